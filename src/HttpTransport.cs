@@ -90,3 +90,25 @@ public sealed class FtpTransportException : IOException {
     public FtpTransportException(string message, Exception inner) : base(message, inner) { Code = 0; }
 }
 }
+namespace Garsania.Setup {
+/// <summary>Tls is fatal, Protocol counts as a server error, anything else as unreachable.</summary>
+public enum HttpFailureKind { Network, Tls, Protocol, Timeout, Other }
+
+/// <summary>A pluggable HTTP stack; when HttpTransport.Current is null, HttpWebRequest is used.</summary>
+public interface IHttpTransport {
+    HttpTransportResponse Send(HttpTransportRequest request);
+}
+
+/// <summary>The FTP fallback of the support upload; it throws FtpTransportException.</summary>
+public interface IFtpTransport {
+    void List(string host, int port, string user, string password, string path, int timeoutMs, CancellationToken ct);
+    void Store(string host, int port, string user, string password, string path, Stream data, long length, int timeoutMs, CancellationToken ct);
+    long Size(string host, int port, string user, string password, string path, int timeoutMs, CancellationToken ct);
+}
+
+/// <summary>Settable globals; null means the built-in .NET classes.</summary>
+public static class HttpTransport {
+    public static IHttpTransport Current;
+    public static IFtpTransport Ftp;
+}
+}

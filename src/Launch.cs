@@ -335,7 +335,8 @@ namespace Garsania.Setup
                 delegate (string m) { },
                 () => sink != null
                     ? UpStructured(compose, composeFile, composeDir, env, log, sink, ctl)
-                    : Proc.Run(compose, Proc.Join("-f", composeFile, "up", "-d", "--remove-orphans"), -1, log, "compose", echo, env, composeDir));
+                    : Proc.Run(compose, Proc.Join("-f", composeFile, "up", "-d", "--remove-orphans"), -1, log, "compose", echo, env, composeDir),
+                null);
             if (ctl != null && ctl.Cancelled) return 1;
             if (up.ExitCode != 0)
             {

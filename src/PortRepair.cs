@@ -337,7 +337,7 @@ namespace Garsania.Setup
             }
             // BASE_PATH is the compose file's folder; output lines go to the log when one is
             // given.
-            ControlOutcome r = _host.Compose(args, folder, new Dictionary<string, string>
+            ProcResult r = _host.Compose(args, folder, new Dictionary<string, string>
             {
                 { "BASE_PATH", folder },
             }, (line, err) => { if (log != null) log.Append("    [compose " + (err ? "err" : "out") + "] " + line); }, new ProcControl());

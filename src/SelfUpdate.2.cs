@@ -7,14 +7,6 @@ using Microsoft.Win32;
 
 namespace Garsania.Setup
 {
-	/// <summary>Who signed one exact file, as reported by the signature check.</summary>
-	public sealed class SignatureFacts
-	{
-		public bool Valid;
-		public string Status = "";
-		public string Subject = "";
-	}
-
 	/// <summary>CALVEBEX authenticode identity, without a network and without a certificate store.</summary>
 	public static class SelfUpdateSigner
 	{

@@ -136,7 +136,7 @@ namespace Garsania.Setup
             {
                 // A null sink means there is no window, so the start runs hidden and the later
                 // verification uses Docker.PlatformUp instead of VerifyRunning.
-                sr = Launch.Start(installFolder, hidden: sink == null, log: log,
+                sr = Launch.Start(installFolder, echo: sink != null, caller: log,
                                   sink: sink, ctl: ctl, skipPull: skipPull);
             }
             catch (Exception ex)
@@ -265,7 +265,7 @@ namespace Garsania.Setup
                 // cancelled.
                 var report = PortHealth.WaitReachable(new SystemPortHost(null), installFolder,
                     90, ms => Thread.Sleep(ms),
-                    shutdown: () => ctl != null && ctl.Cancelled);
+                    cancelled: () => ctl != null && ctl.Cancelled);
                 log.Write("Ports: " + report.Summary);
                 foreach (var l in report.TextLines()) log.Write("  " + l);
                 // One warning: which port(s) did not answer and what to do next.
