@@ -23,15 +23,17 @@ namespace Garsania.Setup
         /// Fixed origins of the catalog and Docker Hub; every URL below is built from these, so a
         /// path segment appended here must stay unescaped and start with a slash.
         /// </summary>
-        public const string ApiBase = "https://api.backoffice.calvebex.com";
+        public static string ApiBase { get { return Env("GARSANIA_UPDATE_API_URL", "https://api.backoffice.calvebex.com").TrimEnd('/'); } }
         /// <summary>
         /// RepoTags follows a page's next link only when it starts with this origin, so paging
         /// never leaves Docker Hub.
         /// </summary>
-        public const string HubOrigin = "https://hub.docker.com/";
-        public const string HubBase = "https://hub.docker.com/v2/repositories/calvebex";
+        public static string HubOrigin { get { return Env("GARSANIA_DOCKER_HUB_URL", "https://hub.docker.com").TrimEnd('/') + "/"; } }
+        public static string HubBase { get { return HubOrigin + "v2/repositories/calvebex"; } }
         public const string CoreHubRepo = "garsania-core-hub";
-        public const string OfflineArtifactsUrl = ApiBase + "/offline-artifacts";
+        public static string OfflineArtifactsUrl { get { return ApiBase + "/offline-artifacts"; } }
+        /// <summary>A blank or unset setting keeps the written origin (as UploadOptions.Env).</summary>
+        static string Env(string name, string fallback) { var v = Environment.GetEnvironmentVariable(name); return string.IsNullOrWhiteSpace(v) ? fallback : v.Trim(); }
 
         readonly IUpdateHttp _http;
         // Cached for the life of one run: every question the updater asks of the catalog.
