@@ -226,10 +226,10 @@ namespace Garsania.Setup
             string m = pin.MissingText(_opt.Acks);
             if (m.Length == 0) return;
 
-            // The Downgrade and CorehubDowngrade acks are treated as explicit confirmations: if
-            // either is required and not given, the error says -y does not replace it. Any other
-            // missing ack falls through to the Downgrade error below.
-            if ((pin.Required & (PinAck.Downgrade | PinAck.CorehubDowngrade) & ~_opt.Acks) != 0)
+            // A pin that is no downgrade, or a missing Downgrade or CorehubDowngrade ack, needs the
+            // confirmation that -y does not replace. A downgrade that has its own ack but lacks
+            // the pin ack gets the Downgrade error below.
+            if (!pin.IsDowngrade || (pin.Required & (PinAck.Downgrade | PinAck.CorehubDowngrade) & ~_opt.Acks) != 0)
                 throw new UpdateException(UpdateErrors.PinConfirmationRequired,
                     "Pinning " + (pin.IsCoreHub ? "Core Hub" : pin.Service) + " to " + pin.Version + " needs your confirmation: give " + m +
                     ". The console asks when it runs interactively; -y does not replace it.");

@@ -147,47 +147,4 @@ namespace Garsania.Setup
     {
         UpdateException Refuse(UpdatePlan plan);
     }
-
-    // GAP: behaviour to be written (update helper).
-    public sealed class ComposeDoc
-    {
-        public string Content = "";
-        public List<ComposeImage> Images = new List<ComposeImage>();
-        public List<string> RunnableServices = new List<string>();
-        public List<ComposeService> Services = new List<ComposeService>();
-        public static ComposeDoc Parse(string content) { throw new NotImplementedException(); }
-    }
-
-    public static class ComposeLabels
-    {
-        public static string Service(string labels) { throw new NotImplementedException(); }
-    }
-
-    public sealed class InstalledStack
-    {
-        public string ComposeFile = "", InstallFolder = "", Content = "", Variant = "", TargetVariant = "", VariantSource = "", VariantSwitchNote = "", ChronosTag = "";
-        public GsVersion Version;
-        public ComposeImage CoreHub;
-        public ComposeDoc Doc;
-        public bool HasBom, SwitchesVariant;
-        public static InstalledStack Locate(string folder, int build) { throw new NotImplementedException(); }
-        public static InstalledStack Read(string composeFile, int build) { throw new NotImplementedException(); }
-        public static string FindCompose(string folder) { throw new NotImplementedException(); }
-    }
-
-    public static class ImageClassifier
-    {
-        public static string[] ThirdPartyApps = new string[0];
-        public static ImageKind Classify(string repo, string moduleType) { throw new NotImplementedException(); }
-        public static string NormalizeRepo(string repo) { throw new NotImplementedException(); }
-        public static string SolrotixName(string repo) { throw new NotImplementedException(); }
-        public static string MoloName(string repo) { throw new NotImplementedException(); }
-        public static string ThirdPartyCatalogName(string name, string variant) { throw new NotImplementedException(); }
-    }
-
-    public static class CoreHubData
-    {
-        public static DataBackupPlan Check(InstalledStack inst, string folder, string backupsDir, IUpdateHost host, IVolumeHost volumes) { throw new NotImplementedException(); }
-        public static string Copy(DataBackupPlan plan, string dir, Action<string> say) { throw new NotImplementedException(); }
-    }
 }
