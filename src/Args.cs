@@ -224,7 +224,7 @@ namespace Garsania.Setup
     {
         readonly System.IO.TextWriter _w;
         readonly string[] _titles;
-        int _lastPull = -1, _lastFiles = -1;
+        int _lastPull = -10, _lastFiles = -10;
         DateTime _lastFilesAt = DateTime.MinValue;
 
         public ConsoleUpdateSink(System.IO.TextWriter w, bool offline)
@@ -244,7 +244,7 @@ namespace Garsania.Setup
                     line = "[" + ((int)step + 1) + "/" + _titles.Length + "] " + _titles[(int)step] + "...";
                     // Each new step resets both progress bands, so its first percent line always
                     // prints.
-                    _lastPull = -1; _lastFiles = -1;
+                    _lastPull = -10; _lastFiles = -10;
                     break;
                 case StepState.Done: line = "      done" + (!string.IsNullOrEmpty(note) ? " (" + note + ")" : ""); break;
                 case StepState.Skipped: line = "      skipped" + (!string.IsNullOrEmpty(note) ? " (" + note + ")" : ""); break;
@@ -258,8 +258,8 @@ namespace Garsania.Setup
         {
             if (!s.Determinate) return;
             int pct = (int)(s.Fraction * 100.0);
-            // Prints only when the tens band changes: 37% after 31% is silent, 40% prints. The -1
-            // start puts band 0 apart, so 0..9% prints once.
+            // Prints only when the tens band changes: 37% after 31% is silent, 40% prints. The
+            // -10 start puts band 0 apart, so 0..9% prints once.
             if (pct / 10 == _lastPull / 10) return;
             _lastPull = pct;
             Write("      " + pct + "%  " + s.Headline);

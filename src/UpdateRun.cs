@@ -918,7 +918,9 @@ namespace Garsania.Setup
                 if (_upStarted && _plan.ChangesCoreHub)
                 {
                     var w = "Core Hub migrates its database when it starts with a newer version, and that migration is one-way. If the update is rolled back, only the images and the compose file are restored; Core Hub keeps its own .bak copies of its data. Back up the data folder first if you need to be able to return to the old version.";
-                    _o.Warnings.Add(w); _sink.Warning(w);
+                    // The plan's own warnings may already hold it; the list keeps it once.
+                    if (!_o.Warnings.Contains(w)) _o.Warnings.Add(w);
+                    _sink.Warning(w);
                 }
                 Say("Rollback done.");
             }

@@ -42,6 +42,7 @@ namespace Garsania.Setup
         public bool Downgrade;
         public string OldRef { get { return Repo + ":" + OldTag; } }
         public string NewRef { get { return Repo + ":" + NewTag; } }
+        public override string ToString() { return (Service.Length > 0 ? Service + ": " : "") + OldRef + " -> " + NewRef + (Downgrade ? " (older)" : ""); }
     }
 
     public sealed class PinnedImage
