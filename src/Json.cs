@@ -62,14 +62,10 @@ namespace Garsania.Setup
             return v;
         }
 
-        /// <summary>Null when the text holds a JSON null (or another value than an object is not wanted: a non-object throws).</summary>
+        /// <summary>Bad text throws FormatException; valid JSON that is not an object gives null.</summary>
         public static JObj ParseObject(string text)
         {
-            object v = Parse(text);
-            if (v == null) return null;
-            var o = v as JObj;
-            if (o == null) throw new FormatException("JSON is not an object");
-            return o;
+            return Parse(text) as JObj;
         }
 
         public static string Serialize(object value, bool indent)

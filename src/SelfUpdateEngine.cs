@@ -281,10 +281,10 @@ namespace Garsania.Setup {
             // starts from an empty file.
             if (_env.FileExists(part)) _env.DeleteFile(part);
 
-            Say("Downloading https://updates.example/gs-content/utils/garsania-windows-setup-wizard.msi ("
+            Say("Downloading " + SelfUpdateConst.MsiUrl + " ("
                 + offer.SizeBytes + " bytes) to " + part);
             string err = _env.Download(
-                "https://updates.example/gs-content/utils/garsania-windows-setup-wizard.msi",
+                SelfUpdateConst.MsiUrl,
                 part, offer.SizeBytes);
             if (err != null)
             {

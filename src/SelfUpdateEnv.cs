@@ -339,6 +339,9 @@ namespace Garsania.Setup
 			string dst = Path.Combine(helperDir, "garsania.com");
 			// An existing copy of the helper is overwritten.
 			File.Copy(src, dst, true);
+			// The helper loads the library it is built on from beside it.
+			string lib = Path.GetFileName(typeof(SystemSelfUpdateEnv).Assembly.Location);
+			File.Copy(Path.Combine(_exeFolder, lib), Path.Combine(helperDir, lib), true);
 			return dst;
 		}
 

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Garsania.Setup.Tests
 {
+    [Collection("Globals")] // Paths.RootOverride
     public class JsonTests
     {
         [Fact]
