@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Garsania.Setup;
+
+namespace Garsania.Setup.Tests
+{
+    /// <summary>One HTTP stand-in of stubs/ (python3) on a free 127.0.0.1 port, stopped on Dispose.</summary>
+    sealed class StandIn : IDisposable
+    {
+        public static readonly string StubsDir = FindStubs();
+        public readonly string Url;
+        readonly Process _p;
+
+        public StandIn(string script, string dataDir)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            _p = Process.Start(new ProcessStartInfo("python3", Proc.Join(Path.Combine(StubsDir, script), "--port", port.ToString(), "--data", dataDir))
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            _p.ErrorDataReceived += (s, e) => { };
+            _p.BeginErrorReadLine();
+            var first = _p.StandardOutput.ReadLineAsync();
+            if (!first.Wait(20000) || first.Result == null || !first.Result.StartsWith("listening on"))
+            {
+                Dispose();
+                throw new InvalidOperationException(script + " did not start");
+            }
+            Url = "http://127.0.0.1:" + port;
+        }
+
+        public void Dispose()
+        {
+            try { if (!_p.HasExited) _p.Kill(); _p.WaitForExit(5000); } catch { }
+        }
+
+        static string FindStubs()
+        {
+            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "stubs", "docker"))) return Path.Combine(d.FullName, "stubs");
+            throw new DirectoryNotFoundException("stubs/ was not found above " + AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        /// <summary>A file of a stand-in's data folder, with its folders.</summary>
+        public static void Write(string dir, string relative, string text)
+        {
+            string f = Path.Combine(dir, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(f));
+            File.WriteAllText(f, text);
+        }
+
+        /// <summary>Runs the Docker stand-in itself, as a run would from the shell (test setup only).</summary>
+        public static ProcResult Docker(params string[] args)
+        {
+            return Proc.Run(Path.Combine(StubsDir, "docker"), Proc.Join(args), 60000);
+        }
+    }
+
+    /// <summary>
+    /// What one test changes in the process (environment, Paths overrides, the console) and puts back on Dispose:
+    /// the Docker stand-in first on PATH with its own state folder, the log and state roots in a temp folder.
+    /// </summary>
+    sealed class TestMachine : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "gs-stub-" + Guid.NewGuid().ToString("N"));
+        public readonly StringWriter Out = new StringWriter(), Err = new StringWriter();
+        readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
+        readonly TextWriter _out = Console.Out, _err = Console.Error;
+
+        public TestMachine()
+        {
+            Directory.CreateDirectory(Root);
+            Set("PATH", StandIn.StubsDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Set("GARSANIA_DOCKER_STUB_STATE", Path.Combine(Root, "docker"));
+            Set("XDG_STATE_HOME", Path.Combine(Root, "state"));
+            Paths.RootOverride = Path.Combine(Root, "state");
+            Paths.SupportLogDirOverride = Path.Combine(Root, "logs");
+            Console.SetOut(Out);
+            Console.SetError(Err);
+        }
+
+        public void Set(string name, string value)
+        {
+            if (!_saved.ContainsKey(name)) _saved[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(_out);
+            Console.SetError(_err);
+            Paths.RootOverride = null;
+            Paths.SupportLogDirOverride = null;
+            foreach (var kv in _saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+}
