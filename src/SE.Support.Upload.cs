@@ -44,7 +44,7 @@ namespace Garsania.Setup
         public const string DefaultPortalUrl = "https://api.support.example";
         public string WebDavBaseUrl = Env("WEBDAV_BASE_URL", "https://webdav.files.example");
         public string WebDavRemotePath = Environment.GetEnvironmentVariable("WEBDAV_REMOTE_PATH") ?? "";
-        public string FtpBaseUrl = "ftp://ftp.files.example/";
+        public string FtpBaseUrl = Env("FTP_BASE_URL", "ftp://ftp.files.example/");
         public const string PortalUrlVariable = "GARSANIA_SUPPORT_API_URL";
         /// <summary>
         /// Blank or whitespace-only environment values fall back to the default. A trailing slash
