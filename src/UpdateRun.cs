@@ -226,10 +226,10 @@ namespace Garsania.Setup
             string m = pin.MissingText(_opt.Acks);
             if (m.Length == 0) return;
 
-            // The Downgrade and CorehubDowngrade acks are treated as explicit confirmations: if
-            // either is required and not given, the error says -y does not replace it. Any other
-            // missing ack falls through to the Downgrade error below.
-            if ((pin.Required & (PinAck.Downgrade | PinAck.CorehubDowngrade) & ~_opt.Acks) != 0)
+            // A pin that is no downgrade, or a missing Downgrade or CorehubDowngrade ack, needs the
+            // confirmation that -y does not replace. A downgrade that has its own ack but lacks
+            // the pin ack gets the Downgrade error below.
+            if (!pin.IsDowngrade || (pin.Required & (PinAck.Downgrade | PinAck.CorehubDowngrade) & ~_opt.Acks) != 0)
                 throw new UpdateException(UpdateErrors.PinConfirmationRequired,
                     "Pinning " + (pin.IsCoreHub ? "Core Hub" : pin.Service) + " to " + pin.Version + " needs your confirmation: give " + m +
                     ". The console asks when it runs interactively; -y does not replace it.");
@@ -918,7 +918,9 @@ namespace Garsania.Setup
                 if (_upStarted && _plan.ChangesCoreHub)
                 {
                     var w = "Core Hub migrates its database when it starts with a newer version, and that migration is one-way. If the update is rolled back, only the images and the compose file are restored; Core Hub keeps its own .bak copies of its data. Back up the data folder first if you need to be able to return to the old version.";
-                    _o.Warnings.Add(w); _sink.Warning(w);
+                    // The plan's own warnings may already hold it; the list keeps it once.
+                    if (!_o.Warnings.Contains(w)) _o.Warnings.Add(w);
+                    _sink.Warning(w);
                 }
                 Say("Rollback done.");
             }
