@@ -201,6 +201,7 @@ namespace Garsania.Setup.Tests
             using (var portal = new StandIn("portal.py", portalData))
             {
                 string zip = Collect(portal, "--voucher", "gsv-7k2m-q9tx-4hwp");
+                Assert.Matches(@"in \d+ parts of 4 kB to ticket GSSD-4711", Output);
                 Assert.Contains("the portal reports the same size", Output);
                 Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(Path.Combine(portalData, "received", "GSSD-4711", Path.GetFileName(zip))));
             }
