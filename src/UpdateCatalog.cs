@@ -23,17 +23,22 @@ namespace Garsania.Setup
         /// Fixed origins of the catalog and Docker Hub; every URL below is built from these, so a
         /// path segment appended here must stay unescaped and start with a slash.
         /// </summary>
-        public static string ApiBase { get { return Env("GARSANIA_UPDATE_API_URL", "https://api.backoffice.calvebex.com").TrimEnd('/'); } }
+        public const string ApiBase = "https://api.backoffice.calvebex.com";
         /// <summary>
         /// RepoTags follows a page's next link only when it starts with this origin, so paging
         /// never leaves Docker Hub.
         /// </summary>
-        public static string HubOrigin { get { return Env("GARSANIA_DOCKER_HUB_URL", "https://hub.docker.com").TrimEnd('/') + "/"; } }
-        public static string HubBase { get { return HubOrigin + "v2/repositories/calvebex"; } }
+        public const string HubOrigin = "https://hub.docker.com/";
+        public const string HubBase = "https://hub.docker.com/v2/repositories/calvebex";
         public const string CoreHubRepo = "garsania-core-hub";
-        public static string OfflineArtifactsUrl { get { return ApiBase + "/offline-artifacts"; } }
-        /// <summary>A blank or unset setting keeps the written origin (as UploadOptions.Env).</summary>
-        static string Env(string name, string fallback) { var v = Environment.GetEnvironmentVariable(name); return string.IsNullOrWhiteSpace(v) ? fallback : v.Trim(); }
+        public const string OfflineArtifactsUrl = ApiBase + "/offline-artifacts";
+        /// <summary>
+        /// The origins asked: GARSANIA_UPDATE_API_URL and GARSANIA_DOCKER_HUB_URL point them elsewhere;
+        /// blank or unset keeps the constants above (as UploadOptions.Env).
+        /// </summary>
+        public static string Api { get { return Env("GARSANIA_UPDATE_API_URL", ApiBase); } }
+        public static string Hub { get { return Env("GARSANIA_DOCKER_HUB_URL", HubOrigin) + "/"; } }
+        static string Env(string name, string fallback) { var v = Environment.GetEnvironmentVariable(name); return (string.IsNullOrWhiteSpace(v) ? fallback : v.Trim()).TrimEnd('/'); }
 
         readonly IUpdateHttp _http;
         // Cached for the life of one run: every question the updater asks of the catalog.
@@ -152,7 +157,7 @@ namespace Garsania.Setup
         {
             UpdateCatalogEntry hit;
             if (_images.TryGetValue(repo, out hit)) return hit;
-            JObj doc = GetJson(ApiBase + "/images/" + Uri.EscapeDataString(repo));
+            JObj doc = GetJson(Api + "/images/" + Uri.EscapeDataString(repo));
             UpdateCatalogEntry entry = doc == null ? null : EntryOf(doc);
             // Caches null as well, so an unknown image costs one request per run.
             _images[repo] = entry;
@@ -164,7 +169,7 @@ namespace Garsania.Setup
         {
             UpdateCatalogEntry hit;
             if (_apps.TryGetValue(name, out hit)) return hit;
-            JObj doc = GetJson(ApiBase + "/agent/" + Uri.EscapeDataString(name) + "/version");
+            JObj doc = GetJson(Api + "/agent/" + Uri.EscapeDataString(name) + "/version");
             UpdateCatalogEntry entry = doc == null ? null : EntryOf(doc);
             _apps[name] = entry;
             return entry;
@@ -209,7 +214,7 @@ namespace Garsania.Setup
             // Only a successful fetch is cached; a throw leaves _releases null so the next call
             // tries again.
             if (_releases != null) return _releases;
-            var doc = GetJsonValue(OfflineArtifactsUrl);
+            var doc = GetJsonValue(Api + OfflineArtifactsUrl.Substring(ApiBase.Length));
             var rows = doc as List<object>;
             // A 404 is also refused here: without the list there is nothing to offer.
             if (rows == null)
@@ -254,7 +259,7 @@ namespace Garsania.Setup
             string key = repo + ":" + tag;
             HubTag hit;
             if (_tagInfo.TryGetValue(key, out hit)) return hit;
-            JObj j = GetJson(HubBase + "/" + Uri.EscapeDataString(repo) + "/tags/" + Uri.EscapeDataString(tag));
+            JObj j = GetJson(Hub + HubBase.Substring(HubOrigin.Length) + "/" + Uri.EscapeDataString(repo) + "/tags/" + Uri.EscapeDataString(tag));
             HubTag t = null;
             if (j != null)
             {
@@ -283,7 +288,7 @@ namespace Garsania.Setup
             // and 50 reads 10, so at most 1000 tags.
             maxPages = Math.Max(1, Math.Min(maxPages, MaxTagPages));
             var tags = new List<HubTag>();
-            string url = HubBase + "/" + Uri.EscapeDataString(repo)
+            string url = Hub + HubBase.Substring(HubOrigin.Length) + "/" + Uri.EscapeDataString(repo)
                 + "/tags?page_size=100" + (string.IsNullOrEmpty(nameFilter)
                     ? "" : "&name=" + Uri.EscapeDataString(nameFilter));
             for (int page = 0; page < maxPages && url.Length > 0; page++)
@@ -309,7 +314,7 @@ namespace Garsania.Setup
                 catch (UpdateException) { if (page > 0) { TagListTruncated = true; return tags; } throw; }
                 tags.AddRange(body.Tags);
                 // An empty or foreign next link ends paging, the same as the last page.
-                url = body.Next.StartsWith(HubOrigin, StringComparison.OrdinalIgnoreCase) ? body.Next : "";
+                url = body.Next.StartsWith(Hub, StringComparison.OrdinalIgnoreCase) ? body.Next : "";
             }
             // Stopping at the cap while a next page exists also counts as truncated.
             if (url.Length > 0) TagListTruncated = true;

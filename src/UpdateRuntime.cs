@@ -71,7 +71,7 @@ namespace Garsania.Setup
 
     public static class SelfUpdateConst
     {
-        public static string CatalogUrl { get { return UpdateCatalog.ApiBase + "/agent/installer-online-windows-setup-wizard/version"; } }
+        public static string CatalogUrl { get { return UpdateCatalog.Api + "/agent/installer-online-windows-setup-wizard/version"; } }
         public const string CatalogName = "installer-online-windows-setup-wizard";
         public const string MsiUrl = "https://calvebex.com/gs-content/utils/garsania-windows-setup-wizard.msi";
         public const string MsiFileName = "garsania-windows-setup-wizard.msi";

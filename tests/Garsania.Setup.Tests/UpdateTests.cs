@@ -14,7 +14,7 @@ namespace Garsania.Setup.Tests
     [Collection("Globals")]
     public class UpdateTests : IDisposable
     {
-        static readonly string Api = UpdateCatalog.ApiBase, Hub = UpdateCatalog.HubBase;
+        const string Api = UpdateCatalog.ApiBase, Hub = UpdateCatalog.HubBase;
         const string Compose =
             "# Garsania\r\nservices:\r\n" +
             "  core-hub:\r\n    image: \"calvebex/garsania-core-hub:2.3.0.1\"   # the hub\r\n    volumes:\r\n      - ./data/core:/data\r\n" +
