@@ -79,10 +79,10 @@ namespace Garsania.Setup.Tests
         {
             Up();
             Assert.Equal(0, Control("status", "--json"));
-            Assert.Contains("\"state\": \"Running\"", Output);
+            Assert.Contains("\"state\": \"running\"", Output);
             Assert.Equal(0, StandIn.Docker("stop", "garsania-db-1").ExitCode);
             Assert.Equal(ControlCli.NotRunningExit, Control("status"));
-            Assert.Contains("Partial", Output);
+            Assert.Contains("Partly running", Output);
         }
 
         [Fact]
