@@ -184,6 +184,7 @@ namespace Garsania.Setup.Tests
 
         string Collect(StandIn portal, params string[] upload)
         {
+            Up();
             string outDir = Path.Combine(_m.Root, "bundle");
             _m.Set("GARSANIA_SUPPORT_API_URL", portal.Url);
             _m.Set("WEBDAV_BASE_URL", portal.Url + "/webdav");
