@@ -438,6 +438,14 @@ public static class FactsProbe {
     /// <summary>Defender's own journaled block evidence.</summary>
     public static List<Preflight.DefenderEvent> DefenderEvents(int[] ids, int minutes) {
         List<Preflight.DefenderEvent> rows = new List<Preflight.DefenderEvent>();
+        // A method of its own, so a runtime without the event log API (Mono) fails inside this try.
+        // It reads the event properties without a lambda: under Mono the lambda's cached delegate
+        // field made every lambda of FactsProbe fail to load, Gather included.
+        try { ReadDefenderEvents(ids, minutes, rows); } catch { }
+        return rows;
+    }
+
+    static void ReadDefenderEvents(int[] ids, int minutes, List<Preflight.DefenderEvent> rows) {
         try {
             // Done in long so that a large number of minutes cannot overflow; for example, 60
             // minutes gives 3600000 ms for timediff.
@@ -452,7 +460,7 @@ public static class FactsProbe {
                         string msg = "";
                         try { msg = rec.FormatDescription() ?? ""; } catch { }
                         if (msg.Length == 0) {
-                            try { msg = string.Join("\n", rec.Properties.Select(p => Convert.ToString(p.Value))); } catch { }
+                            try { foreach (EventProperty p in rec.Properties) msg += (msg.Length > 0 ? "\n" : "") + Convert.ToString(p.Value); } catch { }
                         }
                         rows.Add(new Preflight.DefenderEvent {
                             Id = rec.Id,
@@ -463,7 +471,6 @@ public static class FactsProbe {
                 }
             }
         } catch { }
-        return rows;
     }
 
     /// <summary>Recent Defender block involving the engine, as evidence text, or "".</summary>
