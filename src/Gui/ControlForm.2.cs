@@ -28,7 +28,7 @@ namespace Garsania.Setup.Gui
                     st = ControlStatusReader.Read(_folder, _host);
                     // If Read succeeds but Measure throws, the status is still shown, without a
                     // disk row.
-                    st.Disk = DiskHealth.Measure(_disk, _folder);
+                    st.Disk = DiskHealth.Measure(_disk, _folder, Platform.IsLinux);
                 }
                 catch (Exception ex)
                 {

@@ -54,7 +54,7 @@ namespace Garsania.Setup.Gui
             if (state == ControlState.Running || state == ControlState.Partial) st.HostIp = "10.20.30.40";
             // The stopped sample has 14.5 GB free and the others 212 GB, so both disk levels can
             // be seen.
-            st.Disk = DiskHealth.Measure(new PreviewDisk(state == ControlState.Stopped ? 14500000000L : 212000000000L), st.InstallFolder);
+            st.Disk = DiskHealth.Measure(new PreviewDisk(state == ControlState.Stopped ? 14500000000L : 212000000000L), st.InstallFolder, Platform.IsLinux);
             st.Ports = SamplePorts(state == ControlState.Running, false, false);
             return st;
         }

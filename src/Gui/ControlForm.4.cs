@@ -481,7 +481,7 @@ namespace Garsania.Setup.Gui
                 // If the install cannot be located, installed stays null and Unpin still runs.
                 try { installed = InstalledStack.Locate(_folder, UpdateBuild()); }
                 catch (UpdateException) { }
-                foreach (PinEntry p in AdvancedUpdate.Unpin(installed, service))
+                foreach (PinEntry p in AdvancedUpdate.Unpin(installed, service, null))
                     _log.Write("Unpinned " + p.Service + " (was " + p.Version + ").");
             }
             catch (UpdateException e)
@@ -512,7 +512,7 @@ namespace Garsania.Setup.Gui
                 string error = "";
                 try
                 {
-                    res = UpdateFlow.Resolve(new UpdateOptions { InstallFolder = _folder, Target = target }, _log, new SystemUpdateHost(), new WebUpdateHttp());
+                    res = UpdateFlow.Resolve(new UpdateOptions { InstallFolder = _folder, Target = target }, _log, new SystemUpdateHost(), new WebUpdateHttp(), null);
                 }
                 catch (UpdateMaintenanceException m) { error = m.Error.CodeLine + ": " + m.Message + "\r\n\r\nNothing was changed. Try again later."; }
                 catch (UpdateException u) { error = u.Error.CodeLine + ": " + u.Message + (u.Hint.Length > 0 ? "\r\n\r\n" + u.Hint : ""); }

@@ -413,11 +413,18 @@ namespace Garsania.Setup.Gui
             if (Math.Abs(CurrentScale() - Theme.Scale) > 0.01f) Rescale();
         }
 
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
+        /// <summary>
+        /// WM_DPICHANGED: after the base handling (Form.OnDpiChanged on .NET Framework) the UI is built again.
+        /// Mono's WinForms has no OnDpiChanged to override, and a form that overrides it does not load there.
+        /// </summary>
+        protected override void WndProc(ref Message m)
         {
-            base.OnDpiChanged(e);
-            Rescale();
+            base.WndProc(ref m);
+            if (m.Msg == 0x02E0) Rescale();
         }
+
+        /// <summary>Control.DeviceDpi, which Mono lacks; there the system DPI.</summary>
+        private new int DeviceDpi { get { return Theme.Dpi(this); } }
 
         /// <summary>
         /// A fixed override means DPI changes leave the layout as it is.

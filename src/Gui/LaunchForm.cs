@@ -187,7 +187,10 @@ namespace Garsania.Setup.Gui {
         /// gives the real DPI, the UI is rebuilt only if the scale differs by more than 0.01.
         /// </summary>
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); if (Math.Abs(CurrentScale() - Theme.Scale) > 0.01f) Rescale(); }
-        protected override void OnDpiChanged(DpiChangedEventArgs e) { base.OnDpiChanged(e); Rescale(); }
+        // WM_DPICHANGED, after the base handling (Form.OnDpiChanged, which Mono lacks and so cannot be overridden).
+        protected override void WndProc(ref Message m) { base.WndProc(ref m); if (m.Msg == 0x02E0) Rescale(); }
+        // Control.DeviceDpi, which Mono lacks; there the system DPI.
+        new int DeviceDpi { get { return Theme.Dpi(this); } }
         void Rescale() {
             // A fixed override keeps its size across monitors, so DPI changes are ignored.
             if (_scaleOverride.HasValue) return;
@@ -665,7 +668,10 @@ namespace Garsania.Setup.Gui {
                 _fgTimer.Stop();
                 // A window that is closed, disposed or minimized counts as in front, so no further
                 // retries are made for it.
-                bool inFront = !IsHandleCreated || IsDisposed || WindowState == FormWindowState.Minimized || GetForegroundWindow() == Handle;
+                bool inFront;
+                // Without user32's GetForegroundWindow (Mono) nothing can be told: counted as in front.
+                try { inFront = !IsHandleCreated || IsDisposed || WindowState == FormWindowState.Minimized || GetForegroundWindow() == Handle; }
+                catch (EntryPointNotFoundException) { inFront = true; }
                 if (!inFront) {
                     _fgRetry++;
                     _log.Write("window not in the foreground; retry " + _fgRetry + " of 2");
