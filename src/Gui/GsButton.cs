@@ -47,6 +47,14 @@ namespace Garsania.Setup.Gui
             Size = new Size(Math.Max(Theme.P(minLogical), Theme.TextWidth(Text, Theme.Button) + Theme.P(32)), Theme.P(36));
         }
 
+        protected override void OnParentChanged(EventArgs e)
+        {
+            base.OnParentChanged(e);
+            // Drawn in the order added, like the labels, so a button edge that reaches into the row of a label
+            // added before it stays visible.
+            if (Parent != null) BringToFront();
+        }
+
         protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { _hover = false; _down = false; Invalidate(); base.OnMouseLeave(e); }
         protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left) { _down = true; Invalidate(); } base.OnMouseDown(e); }

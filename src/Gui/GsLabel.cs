@@ -55,6 +55,14 @@ namespace Garsania.Setup.Gui
             }
         }
 
+        protected override void OnParentChanged(EventArgs e)
+        {
+            base.OnParentChanged(e);
+            // Drawn in the order added, each over the ones before, so a slot wider than its text hides only
+            // the empty start of a neighbour added earlier.
+            if (Parent != null) BringToFront();
+        }
+
         protected override void OnFontChanged(EventArgs e) { Invalidate(); base.OnFontChanged(e); }
         protected override void OnForeColorChanged(EventArgs e) { Invalidate(); base.OnForeColorChanged(e); }
 
