@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
+using Garsania.Setup.Gui;
 
 namespace Garsania.Setup
 {
@@ -10,8 +12,15 @@ namespace Garsania.Setup
         public static int Main(string[] args)
         {
             string exeFolder = Path.GetDirectoryName(typeof(ControlProgram).Assembly.Location);
-            // No arguments is the Control window; until the window is joined, ControlCli answers it
-            // with the usage.
+            if (args.Length == 0)
+            {
+                // The Control window, for the folder and with the host the commands use.
+                var ctx = new ControlContext { ExeFolder = exeFolder ?? "" };
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new ControlForm(false, null, ControlCli.ResolveFolder("", ctx), ctx.Host));
+                return 0;
+            }
             return ControlCli.RunConsole(args, exeFolder);
         }
     }
