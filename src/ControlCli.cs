@@ -48,6 +48,7 @@ namespace Garsania.Setup
         public static int RunConsole(string[] argv, string exeFolder)
         {
             var ctx = new ControlContext { ExeFolder = exeFolder ?? "" };
+            if (Platform.IsLinux) new LinuxHost().Use(ctx);
             // The log folder may be uncreatable without rights; the logger is still built and the
             // command still runs.
             try { System.IO.Directory.CreateDirectory(Paths.SupportLogDir); }

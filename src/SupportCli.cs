@@ -165,7 +165,7 @@ namespace Garsania.Setup
                 // (234). The try guards against a Cancel that comes after the source was disposed.
                 ConsoleCancelEventHandler handler = (s, e) => { e.Cancel = true; try { cts.Cancel(); } catch { } };
                 Console.CancelKeyPress += handler;
-                try { return RunConsole(args, Console.Out, Console.Error, null, cts.Token); }
+                try { return RunConsole(args, Console.Out, Console.Error, r => { if (Platform.IsLinux) r.Bundle.Host = new LinuxHost(); }, cts.Token); }
                 finally { Console.CancelKeyPress -= handler; }
             }
         }

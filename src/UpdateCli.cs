@@ -16,6 +16,7 @@ namespace Garsania.Setup
         public static int RunConsole(string[] args)
         {
             var ctx = new UpdateCliContext();
+            if (Platform.IsLinux) ctx.Host = new LinuxHost();
             try { Directory.CreateDirectory(Paths.SupportLogDir); } catch { }
             ctx.Log = new Logger(UpdatePaths.UpdateLog, "iso");
             ctx.Ctl = new ProcControl();

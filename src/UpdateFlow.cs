@@ -15,7 +15,7 @@ namespace Garsania.Setup
         public static UpdateOutcome Execute(UpdateOptions opt, IUpdateSink sink,
             ProcControl ctl, Logger log)
         {
-            return Execute(opt, sink, ctl, log, new SystemUpdateHost(), new WebUpdateHttp(), null);
+            return Execute(opt, sink, ctl, log, Platform.IsLinux ? (IUpdateHost)new LinuxHost() : new SystemUpdateHost(), new WebUpdateHttp(), null);
         }
 
         /// <summary>Injects the host, the transport and a prior resolution.</summary>
