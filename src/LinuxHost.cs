@@ -587,7 +587,7 @@ namespace Garsania.Setup
             sb.AppendLine("Garsania support bundle - system snapshot");
             sb.AppendLine("Collected (UTC): " + SupportUtil.Iso(now));
             sb.AppendLine("Host name: " + Environment.MachineName);
-            sb.AppendLine("User: " + Environment.UserName + (Platform.IsRoot ? " (root)" : ""));
+            sb.AppendLine("User: " + Environment.UserName + (Platform.IsRoot ? "" : " (not root)"));
             sb.AppendLine().AppendLine("== Operating system ==");
             sb.AppendLine("Name: " + (OsRelease("PRETTY_NAME") ?? "unknown"));
             sb.AppendLine("Kernel: " + Read("/proc/sys/kernel/osrelease"));
@@ -611,10 +611,11 @@ namespace Garsania.Setup
                 sb.AppendLine("root dir: " + DockerDataRoot());
                 sb.AppendLine("swarm: " + (IsSwarm ? SwarmText() : "no"));
             }
-            foreach (string path in new[] { "/", DockerDataRoot() }.Distinct())
+            var mounts = new HashSet<string>();
+            foreach (string path in new[] { "/", DockerDataRoot() })
             {
                 var s = Space(path);
-                if (s != null && s.Free >= 0) sb.AppendLine("free on " + s.Mount + " (" + path + "): " + ByteFormat.Size(s.Free) + " of " + ByteFormat.Size(s.Total));
+                if (s != null && s.Free >= 0 && mounts.Add(s.Mount)) sb.AppendLine("free on " + s.Mount + " (" + path + "): " + ByteFormat.Size(s.Free) + " of " + ByteFormat.Size(s.Total));
             }
             return sb.ToString();
         }
