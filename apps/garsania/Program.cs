@@ -16,6 +16,7 @@ namespace Garsania.Setup
             {
                 // The Control window, for the folder and with the host the commands use.
                 var ctx = new ControlContext { ExeFolder = exeFolder ?? "" };
+                if (Platform.IsLinux) new LinuxHost().Use(ctx);
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new ControlForm(false, null, ControlCli.ResolveFolder("", ctx), ctx.Host));

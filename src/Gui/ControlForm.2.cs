@@ -591,7 +591,7 @@ namespace Garsania.Setup.Gui
             if (_op != null && _op.Running) return;
             BeginOp("start", "Starting Garsania", "Starting the Garsania platform. This can take a few minutes.", "Starting", new StepList(), null, null, false, false, true, delegate (OpState op)
             {
-                ControlOutcome outcome = ControlOps.Start(new ControlRun { Folder = _folder, Host = _host, Log = _log, Sink = op.Sink, Ctl = op.Ctl, PortProbe = new SystemPortHost(_host) });
+                ControlOutcome outcome = ControlOps.Start(new ControlRun { Folder = _folder, Host = _host, Log = _log, Sink = op.Sink, Ctl = op.Ctl, Compose = LinuxHost.StartOf(_host), PortProbe = Platform.IsLinux ? null : new SystemPortHost(_host) });
                 // After a start, the ports are measured again on the next status refresh.
                 _portsDue = true;
                 return ResultModel.FromControl(outcome, "start");
@@ -665,7 +665,7 @@ namespace Garsania.Setup.Gui
                 op.Sink.Set(0, stop.Ok ? StepState.Done : StepState.Failed, "");
                 // A failed stop ends the restart. Start is not tried.
                 if (!stop.Ok) return ResultModel.FromControl(stop, "restart");
-                ControlOutcome start = ControlOps.Start(new ControlRun { Folder = _folder, Host = _host, Log = _log, Sink = op.Sink, Ctl = op.Ctl, PortProbe = new SystemPortHost(_host) });
+                ControlOutcome start = ControlOps.Start(new ControlRun { Folder = _folder, Host = _host, Log = _log, Sink = op.Sink, Ctl = op.Ctl, Compose = LinuxHost.StartOf(_host), PortProbe = Platform.IsLinux ? null : new SystemPortHost(_host) });
                 _portsDue = true;
                 return ResultModel.FromControl(start, "restart");
             }, RunRestart, 1);
@@ -696,7 +696,7 @@ namespace Garsania.Setup.Gui
                 string hint = "";
                 try
                 {
-                    listing = UpdateFlow.List(new UpdateOptions { InstallFolder = _folder }, _log, new SystemUpdateHost(), new WebUpdateHttp(), true);
+                    listing = UpdateFlow.List(new UpdateOptions { InstallFolder = _folder }, _log, Platform.IsLinux ? (IUpdateHost)new LinuxHost() : new SystemUpdateHost(), new WebUpdateHttp(), true);
                     state = listing.Offered.Count > 0 ? UpState.Offered : UpState.UpToDate;
                 }
                 catch (UpdateMaintenanceException ex)
@@ -983,6 +983,7 @@ namespace Garsania.Setup.Gui
                 return null;
             }
             SupportRequest req = new SupportRequest { LocalOnly = _supLocalOnly };
+            if (Platform.IsLinux) req.Bundle.Host = new LinuxHost();
             req.Bundle.Days = days;
             // Calculated in long. Example: 1024 MB = 1 073 741 824 bytes. The upper limit of 100
             // 000 MB would overflow int.

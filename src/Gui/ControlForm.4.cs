@@ -512,7 +512,7 @@ namespace Garsania.Setup.Gui
                 string error = "";
                 try
                 {
-                    res = UpdateFlow.Resolve(new UpdateOptions { InstallFolder = _folder, Target = target }, _log, new SystemUpdateHost(), new WebUpdateHttp(), null);
+                    res = UpdateFlow.Resolve(new UpdateOptions { InstallFolder = _folder, Target = target }, _log, Platform.IsLinux ? (IUpdateHost)new LinuxHost() : new SystemUpdateHost(), new WebUpdateHttp(), null);
                 }
                 catch (UpdateMaintenanceException m) { error = m.Error.CodeLine + ": " + m.Message + "\r\n\r\nNothing was changed. Try again later."; }
                 catch (UpdateException u) { error = u.Error.CodeLine + ": " + u.Message + (u.Hint.Length > 0 ? "\r\n\r\n" + u.Hint : ""); }
@@ -575,7 +575,7 @@ namespace Garsania.Setup.Gui
                 {
                     Logger log = new Logger(UpdatePaths.UpdateLog, "iso");
                     UpdateOutcome o = UpdateFlow.Execute(new UpdateOptions { InstallFolder = _folder, Target = t, Acks = acks },
-                        ops.Sink, ops.Ctl, log, new SystemUpdateHost(), new WebUpdateHttp(), res);
+                        ops.Sink, ops.Ctl, log, Platform.IsLinux ? (IUpdateHost)new LinuxHost() : new SystemUpdateHost(), new WebUpdateHttp(), res);
                     return ResultModel.FromUpdate(o, UpdatePaths.UpdateLog);
                 }, delegate { RunTargeted(t, res, acks); });
         }

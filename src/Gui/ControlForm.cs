@@ -95,7 +95,7 @@ namespace Garsania.Setup.Gui
         private Panel _vSettings;
         private Panel _vProgress;
         private Panel _vResult;
-        private readonly IDiskHost _disk = new SystemDiskHost();
+        private readonly IDiskHost _disk = Platform.IsLinux ? new LinuxHost() : new SystemDiskHost();
 
         // Overview.
         private LogoControl _logoBox;
@@ -337,7 +337,7 @@ namespace Garsania.Setup.Gui
             _preview = preview;
             _scaleOverride = scaleOverride;
             _folder = folder;
-            _host = host ?? new SystemControlHost();
+            _host = host ?? (Platform.IsLinux ? (IControlHost)new LinuxHost() : new SystemControlHost());
             // A folder that cannot be created is ignored here, so the window still opens.
             try { Directory.CreateDirectory(Paths.SupportLogDir); } catch { }
             _log = new Logger(ControlInfo.LogFile, "iso");
