@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Garsania.Setup;
+using Xunit;
+
+namespace Garsania.Setup.Tests
+{
+    /// <summary>The Linux host's own rules, against tiny docker scripts in a folder given as its search path.</summary>
+    public class LinuxHostTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "gs-linuxhost-" + Guid.NewGuid().ToString("N"));
+
+        public LinuxHostTests() { Directory.CreateDirectory(_dir); }
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        private string Bin(string name, string body)
+        {
+            string folder = Path.Combine(_dir, "bin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return Script(folder, name, body);
+        }
+
+        private static string Script(string folder, string name, string body)
+        {
+            string f = Path.Combine(folder, name);
+            File.WriteAllText(f, "#!/bin/sh\n" + body + "\n");
+            Platform.Chmod(f, 493);
+            return folder;
+        }
+
+        [Fact]
+        public void PicksThePluginThenDockerComposeThenNothing()
+        {
+            string plugin = Bin("docker", "[ \"$1 $2\" = \"compose version\" ] && exit 0; exit 1");
+            var h = new LinuxHost(plugin);
+            Assert.Equal(new[] { Path.Combine(plugin, "docker"), "compose" }, h.ComposeCommand());
+            Assert.Equal("docker compose", h.ComposeLabel());
+
+            string standalone = Bin("docker", "echo \"docker: 'compose' is not a docker command.\" >&2; exit 1");
+            Script(standalone, "docker-compose", "exit 0");
+            h = new LinuxHost(standalone);
+            Assert.Equal(new[] { Path.Combine(standalone, "docker-compose") }, h.ComposeCommand());
+            Assert.Equal("docker-compose", h.ComposeLabel());
+
+            h = new LinuxHost(Bin("docker", "exit 1"));
+            Assert.Null(h.ComposeCommand());
+            Assert.Null(h.ComposeExe());
+            Assert.Equal("neither the docker compose plugin nor docker-compose was found",
+                h.Compose(new[] { "ps" }, _dir, null, null, null).StartError);
+        }
+
+        [Fact]
+        public void ComposeRunsThePluginWithTheArgumentsAndEnvironment()
+        {
+            string bin = Bin("docker", "[ \"$1\" = compose ] || exit 1; shift; echo \"$BASE_PATH|$*\"");
+            var r = new LinuxHost(bin).Compose(new[] { "-f", "/x y/docker-compose.yml", "up", "-d" }, _dir,
+                new Dictionary<string, string> { { "BASE_PATH", "/x y" } }, null, null);
+            Assert.Equal(0, r.ExitCode);
+            Assert.Equal("/x y|-f /x y/docker-compose.yml up -d", r.OutText);
+        }
+
+        private LinuxHost Daemon(string infoJson)
+        {
+            File.WriteAllText(Path.Combine(_dir, "info.json"), infoJson);
+            return new LinuxHost(Bin("docker", "[ \"$1\" = info ] && cat '" + Path.Combine(_dir, "info.json") + "' && exit 0; exit 1"));
+        }
+
+        [Fact]
+        public void ReadsTheDaemonAndItsSwarmFromDockerInfo()
+        {
+            var h = Daemon("{\"ServerVersion\":\"27.3.1\",\"DockerRootDir\":\"/srv/docker\",\"SecurityOptions\":[\"name=seccomp\"],\"Swarm\":{\"LocalNodeState\":\"active\",\"ControlAvailable\":true,\"Nodes\":3}}");
+            Assert.True(h.DockerRunning());
+            Assert.True(h.IsSwarm);
+            Assert.Equal("swarm manager, 3 nodes", h.SwarmText());
+            Assert.Equal("", h.StackProblem());
+            Assert.Equal("/srv/docker", h.DockerDataRoot());
+            Assert.Equal("Docker data root", h.DataRootRole());
+
+            h = Daemon("{\"ServerVersion\":\"27.3.1\",\"Swarm\":{\"LocalNodeState\":\"active\",\"ControlAvailable\":false}}");
+            Assert.True(h.IsSwarm);
+            Assert.Equal("swarm worker", h.SwarmText());
+            Assert.Contains("worker", h.StackProblem());
+
+            h = Daemon("{\"ServerVersion\":\"27.3.1\",\"Swarm\":{\"LocalNodeState\":\"inactive\"}}");
+            Assert.False(h.IsSwarm);
+
+            // Only the client answered: no daemon, no swarm.
+            h = Daemon("{\"ServerVersion\":\"\",\"ServerErrors\":[\"Cannot connect to the Docker daemon\"]}");
+            Assert.False(h.DockerRunning());
+            Assert.False(h.IsSwarm);
+        }
+
+        [Fact]
+        public void PodmanStorageGetsItsOwnRoleAndHint()
+        {
+            var h = Daemon("{\"ServerVersion\":\"5.2.0\",\"DockerRootDir\":\"/var/lib/containers/storage\"}");
+            Assert.Equal("Podman", h.EngineLabel());
+            Assert.Equal("Podman storage", h.DataRootRole());
+            Assert.Contains("/var/lib/containers/storage", h.DataRootHint());
+        }
+
+        [Fact]
+        public void StackServicesAndASwarmThatRollsTheUpdateBack()
+        {
+            File.WriteAllText(Path.Combine(_dir, "services.txt"),
+                "garsania_core-hub|calvebex/garsania-core-hub:2.3.0.1@sha256:abc|replicated|1/1\n" +
+                "garsania_garsania-conductor|calvebex/garsania-conductor:2.3.0.1|replicated|0/1 (max 1 per node)\n");
+            string bin = Bin("docker",
+                "case \"$1 $2\" in\n" +
+                "  'stack services') cat '" + Path.Combine(_dir, "services.txt") + "';;\n" +
+                "  'service inspect') [ \"$5\" = garsania_garsania-conductor ] && echo '{\"State\":\"rollback_completed\",\"Message\":\"update rolled back due to failure\"}' || echo null;;\n" +
+                "  *) exit 1;;\n" +
+                "esac");
+            var h = new LinuxHost(bin);
+            var s = h.StackServices();
+            Assert.Equal(new[] { "core-hub", "garsania-conductor" }, s.Select(x => x.Service).ToArray());
+            Assert.Equal("calvebex/garsania-core-hub:2.3.0.1", s[0].Image);
+            Assert.True(s[0].AtDesired);
+            Assert.Equal("0/1", s[1].Replicas);
+
+            string why; bool rejected;
+            Assert.True(h.WaitConverged(new[] { "core-hub" }, 0, null, null, out why, out rejected));
+            Assert.False(h.WaitConverged(null, 0, null, null, out why, out rejected));
+            Assert.True(rejected);
+            Assert.Equal("garsania-conductor: update rolled back due to failure", why);
+            Assert.False(h.WaitConverged(new[] { "core-hub", "missing" }, 0, null, null, out why, out rejected));
+            Assert.False(rejected);
+            Assert.Equal("waiting for missing", why);
+        }
+    }
+}
+
+namespace Garsania.Setup.Tests
+{
+    /// <summary>The jobs on the Linux host, with the Docker stand-in (stubs/docker) as the only docker on its path.</summary>
+    [Collection("Globals")]
+    public class LinuxHostJobTests : IDisposable
+    {
+        const string Api = UpdateCatalog.ApiBase, Hub = UpdateCatalog.HubBase;
+        static readonly string[] Vars = { "GARSANIA_DOCKER_STUB_STATE", "GARSANIA_DOCKER_STUB_REGISTRY", "DISPLAY", "WAYLAND_DISPLAY" };
+
+        readonly string _root = Path.Combine(Path.GetTempPath(), "gs-linuxjobs-" + Guid.NewGuid().ToString("N"));
+        readonly string _folder, _file;
+        readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
+        readonly LinuxHost _host;
+        readonly StringWriter _out = new StringWriter(), _err = new StringWriter();
+
+        public LinuxHostJobTests()
+        {
+            _folder = Path.Combine(_root, "garsania");
+            _file = Path.Combine(_folder, "docker-compose.yml");
+            Directory.CreateDirectory(_folder);
+            File.WriteAllText(_file, "services:\n" +
+                "  core-hub:\n    image: calvebex/garsania-core-hub:2.3.0.1\n" +
+                "  conductor:\n    image: calvebex/garsania-conductor:1.4.0\n" +
+                "  reverse-proxy:\n    image: calvebex/traefik:3.6.1\n    ports:\n      - \"80:80\"\n");
+            Registry("garsania-core-hub", "2.3.0.1", "2.3.1.0");
+            Registry("garsania-conductor", "1.4.0", "1.4.2");
+            Registry("traefik", "3.6.1", "3.6.2");
+            foreach (string v in Vars) _saved[v] = Environment.GetEnvironmentVariable(v);
+            Environment.SetEnvironmentVariable("GARSANIA_DOCKER_STUB_STATE", Path.Combine(_root, "state"));
+            Environment.SetEnvironmentVariable("GARSANIA_DOCKER_STUB_REGISTRY", Path.Combine(_root, "registry"));
+            Environment.SetEnvironmentVariable("DISPLAY", null);
+            Environment.SetEnvironmentVariable("WAYLAND_DISPLAY", null);
+            Paths.RootOverride = _root;
+            Paths.SupportLogDirOverride = Path.Combine(_root, "logs");
+            Directory.CreateDirectory(Paths.SupportLogDirOverride);
+            _host = new LinuxHost(Stubs());
+        }
+
+        public void Dispose()
+        {
+            foreach (var kv in _saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+            Paths.RootOverride = null;
+            Paths.SupportLogDirOverride = null;
+            try { Directory.Delete(_root, true); } catch { }
+        }
+
+        static string Stubs()
+        {
+            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "stubs", "docker"))) return Path.Combine(d.FullName, "stubs");
+            throw new InvalidOperationException("stubs/docker was not found above the test folder");
+        }
+
+        void Registry(string repo, params string[] tags)
+        {
+            string dir = Path.Combine(_root, "registry", "calvebex");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, repo + ".json"), "[" + string.Join(",", tags.Select(t => "{\"name\":\"" + t + "\",\"full_size\":1000}")) + "]");
+        }
+
+        int Control(params string[] args)
+        {
+            var ctx = new ControlContext { Out = _out, Err = _err, StateFolder = "", VerifySeconds = 5, Sleep = ms => { },
+                Log = new Logger(Path.Combine(_root, "control.log"), "iso") };
+            _host.Use(ctx);
+            return ControlCli.Run(args.Concat(new[] { "--folder", _folder }).ToArray(), ctx);
+        }
+
+        void Up() { Assert.Equal(0, _host.Compose(new[] { "-f", _file, "up", "-d" }, _folder, null, null, null).ExitCode); }
+
+        List<RunningContainer> Running { get { return _host.Containers().Where(c => c.State == "running").ToList(); } }
+
+        [Fact]
+        public void StartPullsThenBringsTheStackUp()
+        {
+            Assert.Equal(0, Control("start"));
+            Assert.Contains("Garsania is running", _out.ToString());
+            Assert.Equal(new[] { "conductor", "core-hub", "reverse-proxy" }, Running.Select(c => c.Service).OrderBy(s => s).ToArray());
+            Assert.True(File.Exists(Path.Combine(_folder, ".setup_completed")));
+            Assert.Contains("docker compose -f " + _file + " pull", File.ReadAllText(Paths.LaunchLog));
+        }
+
+        [Fact]
+        public void StatusReadsTheStackAndTheDisk()
+        {
+            Up();
+            Assert.Equal(0, Control("status", "--json"));
+            JObj st = Json.ParseObject(_out.ToString());
+            Assert.Equal("running", st.Str("state"));
+            Assert.Equal(3L, st.Obj("services").Long("running"));
+            Assert.True(st.Obj("docker").Bool("composeInstalled"));
+            Assert.Contains("Docker data root", st.Obj("disk").Arr("drives").Cast<JObj>().SelectMany(d => d.Arr("roles")).Cast<string>());
+        }
+
+        [Fact]
+        public void StopTakesTheStackDown()
+        {
+            Up();
+            Assert.Equal(0, Control("stop"));
+            Assert.Contains("Garsania stopped", _out.ToString());
+            Assert.Empty(_host.Containers());
+        }
+
+        [Fact]
+        public void RestartStopsThenStarts()
+        {
+            Up();
+            Assert.Equal(0, Control("restart"));
+            Assert.Contains("Stopping Garsania...", _out.ToString());
+            Assert.Contains("Garsania is running", _out.ToString());
+            Assert.Equal(3, Running.Count);
+        }
+
+        [Fact]
+        public void OpenWithoutADesktopPrintsTheAddress()
+        {
+            Up();
+            Assert.Equal(0, Control("open"));
+            Assert.Contains("Garsania is at https://", _out.ToString());
+        }
+
+        [Fact]
+        public void DiskCheckMeasuresDockersRootDir()
+        {
+            Assert.Equal(0, Control("disk-check"));
+            Assert.NotNull(JsonFile.Read(DiskCheckPaths.StateFile).Str("level"));
+        }
+
+        [Fact]
+        public void UpdatePullsAndRecreatesOnTheNewImages()
+        {
+            Up();
+            var http = new Pages();
+            http.Add(Api + "/agent/core-hub/version", "{\"latestVersionGA\":\"2.3.1.0\",\"latestVersionBeta\":\"\"}");
+            http.Add(Api + "/offline-artifacts", "[{\"componentType\":\"Platform\",\"osName\":\"Linux\",\"version\":\"2.3.1.0\"}]");
+            http.Add(Api + "/images/garsania-conductor", "{\"moduleType\":\"module\",\"latestVersionGA\":\"1.4.2\"}");
+            http.Add(Api + "/agent/traefik/version", "{\"latestVersionGA\":\"3.6.2\"}");
+            foreach (string t in new[] { "garsania-core-hub/tags/2.3.1.0", "garsania-conductor/tags/1.4.2", "traefik/tags/3.6.2" })
+                http.Add(Hub + "/" + t, "{\"name\":\"" + t.Split('/').Last() + "\",\"full_size\":1000}");
+            var ctx = new UpdateCliContext { Out = _out, Host = _host, Http = http, Log = new Logger(Path.Combine(_root, "update.log"), "iso") };
+            Assert.Equal(0, UpdateCli.Run(new[] { "-y", "--folder", _folder }, ctx));
+            Assert.Contains("calvebex/garsania-core-hub:2.3.1.0", File.ReadAllText(_file));
+            Assert.Contains(Running, c => c.Service == "core-hub" && c.Image == "calvebex/garsania-core-hub:2.3.1.0");
+        }
+
+        [Fact]
+        public void CollectLogsBundlesDockerAndTheSystem()
+        {
+            Up();
+            string outDir = Path.Combine(_root, "bundles");
+            Assert.Equal(0, SupportCli.RunConsole(new[] { "--local-only", "--out", outDir, "--install-dir", _folder }, _out, _err,
+                r => r.Bundle.Host = _host, System.Threading.CancellationToken.None));
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(Directory.GetFiles(outDir, "*.zip").Single()))
+            {
+                Assert.Contains(zip.Entries, e => e.FullName == "docker/compose-ps.txt");
+                using (var r = new StreamReader(zip.GetEntry("system/system-info.txt").Open()))
+                    Assert.Contains("daemon: running", r.ReadToEnd());
+            }
+        }
+
+        sealed class Pages : Dictionary<string, string>, IUpdateHttp
+        {
+            public HttpReply Get(string url)
+            {
+                string body;
+                return TryGetValue(url, out body) ? new HttpReply { Status = 200, Body = body } : new HttpReply { Status = 404 };
+            }
+        }
+    }
+}
