@@ -134,121 +134,53 @@ namespace Garsania.Setup.Tests
 
 namespace Garsania.Setup.Tests
 {
-    /// <summary>The jobs on the Linux host, with the Docker stand-in (stubs/docker) as the only docker on its path.</summary>
+    /// <summary>
+    /// The jobs whose Linux side is the host's own (the desktop check, the data root), with the Docker stand-in as
+    /// the only docker on the host's path. Status, start, stop, restart, update and collect-logs run through the
+    /// same host in StubJobTests.
+    /// </summary>
     [Collection("Globals")]
     public class LinuxHostJobTests : IDisposable
     {
-        const string Api = UpdateCatalog.ApiBase, Hub = UpdateCatalog.HubBase;
         static readonly string[] Vars = { "GARSANIA_DOCKER_STUB_STATE", "GARSANIA_DOCKER_STUB_REGISTRY", "DISPLAY", "WAYLAND_DISPLAY" };
 
         readonly string _root = Path.Combine(Path.GetTempPath(), "gs-linuxjobs-" + Guid.NewGuid().ToString("N"));
-        readonly string _folder, _file;
+        readonly string _folder;
         readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
-        readonly LinuxHost _host;
+        readonly LinuxHost _host = new LinuxHost(StandIn.StubsDir);
         readonly StringWriter _out = new StringWriter(), _err = new StringWriter();
 
         public LinuxHostJobTests()
         {
             _folder = Path.Combine(_root, "garsania");
-            _file = Path.Combine(_folder, "docker-compose.yml");
-            Directory.CreateDirectory(_folder);
-            File.WriteAllText(_file, "services:\n" +
-                "  core-hub:\n    image: calvebex/garsania-core-hub:2.3.0.1\n" +
-                "  conductor:\n    image: calvebex/garsania-conductor:1.4.0\n" +
-                "  reverse-proxy:\n    image: calvebex/traefik:3.6.1\n    ports:\n      - \"80:80\"\n");
-            Registry("garsania-core-hub", "2.3.0.1", "2.3.1.0");
-            Registry("garsania-conductor", "1.4.0", "1.4.2");
-            Registry("traefik", "3.6.1", "3.6.2");
+            StandIn.Write(_folder, "docker-compose.yml", "services:\n  core-hub:\n    image: calvebex/garsania-core-hub:2.3.0.1\n");
+            StandIn.Write(_root, "registry/calvebex/garsania-core-hub.json", "[{\"name\":\"2.3.0.1\",\"full_size\":1000}]");
             foreach (string v in Vars) _saved[v] = Environment.GetEnvironmentVariable(v);
             Environment.SetEnvironmentVariable("GARSANIA_DOCKER_STUB_STATE", Path.Combine(_root, "state"));
             Environment.SetEnvironmentVariable("GARSANIA_DOCKER_STUB_REGISTRY", Path.Combine(_root, "registry"));
             Environment.SetEnvironmentVariable("DISPLAY", null);
             Environment.SetEnvironmentVariable("WAYLAND_DISPLAY", null);
             Paths.RootOverride = _root;
-            Paths.SupportLogDirOverride = Path.Combine(_root, "logs");
-            Directory.CreateDirectory(Paths.SupportLogDirOverride);
-            _host = new LinuxHost(Stubs());
         }
 
         public void Dispose()
         {
             foreach (var kv in _saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
             Paths.RootOverride = null;
-            Paths.SupportLogDirOverride = null;
             try { Directory.Delete(_root, true); } catch { }
-        }
-
-        static string Stubs()
-        {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                if (File.Exists(Path.Combine(d.FullName, "stubs", "docker"))) return Path.Combine(d.FullName, "stubs");
-            throw new InvalidOperationException("stubs/docker was not found above the test folder");
-        }
-
-        void Registry(string repo, params string[] tags)
-        {
-            string dir = Path.Combine(_root, "registry", "calvebex");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, repo + ".json"), "[" + string.Join(",", tags.Select(t => "{\"name\":\"" + t + "\",\"full_size\":1000}")) + "]");
         }
 
         int Control(params string[] args)
         {
-            var ctx = new ControlContext { Out = _out, Err = _err, StateFolder = "", VerifySeconds = 5, Sleep = ms => { },
-                Log = new Logger(Path.Combine(_root, "control.log"), "iso") };
+            var ctx = new ControlContext { Out = _out, Err = _err, StateFolder = "", Log = new Logger(Path.Combine(_root, "control.log"), "iso") };
             _host.Use(ctx);
             return ControlCli.Run(args.Concat(new[] { "--folder", _folder }).ToArray(), ctx);
-        }
-
-        void Up() { Assert.Equal(0, _host.Compose(new[] { "-f", _file, "up", "-d" }, _folder, null, null, null).ExitCode); }
-
-        List<RunningContainer> Running { get { return _host.Containers().Where(c => c.State == "running").ToList(); } }
-
-        [Fact]
-        public void StartPullsThenBringsTheStackUp()
-        {
-            Assert.Equal(0, Control("start"));
-            Assert.Contains("Garsania is running", _out.ToString());
-            Assert.Equal(new[] { "conductor", "core-hub", "reverse-proxy" }, Running.Select(c => c.Service).OrderBy(s => s).ToArray());
-            Assert.True(File.Exists(Path.Combine(_folder, ".setup_completed")));
-            Assert.Contains("docker compose -f " + _file + " pull", File.ReadAllText(Paths.LaunchLog));
-        }
-
-        [Fact]
-        public void StatusReadsTheStackAndTheDisk()
-        {
-            Up();
-            Assert.Equal(0, Control("status", "--json"));
-            JObj st = Json.ParseObject(_out.ToString());
-            Assert.Equal("running", st.Str("state"));
-            Assert.Equal(3L, st.Obj("services").Long("running"));
-            Assert.True(st.Obj("docker").Bool("composeInstalled"));
-            Assert.Contains("Docker data root", st.Obj("disk").Arr("drives").Cast<JObj>().SelectMany(d => d.Arr("roles")).Cast<string>());
-        }
-
-        [Fact]
-        public void StopTakesTheStackDown()
-        {
-            Up();
-            Assert.Equal(0, Control("stop"));
-            Assert.Contains("Garsania stopped", _out.ToString());
-            Assert.Empty(_host.Containers());
-        }
-
-        [Fact]
-        public void RestartStopsThenStarts()
-        {
-            Up();
-            Assert.Equal(0, Control("restart"));
-            Assert.Contains("Stopping Garsania...", _out.ToString());
-            Assert.Contains("Garsania is running", _out.ToString());
-            Assert.Equal(3, Running.Count);
         }
 
         [Fact]
         public void OpenWithoutADesktopPrintsTheAddress()
         {
-            Up();
+            Assert.Equal(0, _host.Compose(new[] { "-f", Path.Combine(_folder, "docker-compose.yml"), "up", "-d" }, _folder, null, null, null).ExitCode);
             Assert.Equal(0, Control("open"));
             Assert.Contains("Garsania is at https://", _out.ToString());
         }
@@ -258,47 +190,7 @@ namespace Garsania.Setup.Tests
         {
             Assert.Equal(0, Control("disk-check"));
             Assert.NotNull(JsonFile.Read(DiskCheckPaths.StateFile).Str("level"));
-        }
-
-        [Fact]
-        public void UpdatePullsAndRecreatesOnTheNewImages()
-        {
-            Up();
-            var http = new Pages();
-            http.Add(Api + "/agent/core-hub/version", "{\"latestVersionGA\":\"2.3.1.0\",\"latestVersionBeta\":\"\"}");
-            http.Add(Api + "/offline-artifacts", "[{\"componentType\":\"Platform\",\"osName\":\"Linux\",\"version\":\"2.3.1.0\"}]");
-            http.Add(Api + "/images/garsania-conductor", "{\"moduleType\":\"module\",\"latestVersionGA\":\"1.4.2\"}");
-            http.Add(Api + "/agent/traefik/version", "{\"latestVersionGA\":\"3.6.2\"}");
-            foreach (string t in new[] { "garsania-core-hub/tags/2.3.1.0", "garsania-conductor/tags/1.4.2", "traefik/tags/3.6.2" })
-                http.Add(Hub + "/" + t, "{\"name\":\"" + t.Split('/').Last() + "\",\"full_size\":1000}");
-            var ctx = new UpdateCliContext { Out = _out, Host = _host, Http = http, Log = new Logger(Path.Combine(_root, "update.log"), "iso") };
-            Assert.Equal(0, UpdateCli.Run(new[] { "-y", "--folder", _folder }, ctx));
-            Assert.Contains("calvebex/garsania-core-hub:2.3.1.0", File.ReadAllText(_file));
-            Assert.Contains(Running, c => c.Service == "core-hub" && c.Image == "calvebex/garsania-core-hub:2.3.1.0");
-        }
-
-        [Fact]
-        public void CollectLogsBundlesDockerAndTheSystem()
-        {
-            Up();
-            string outDir = Path.Combine(_root, "bundles");
-            Assert.Equal(0, SupportCli.RunConsole(new[] { "--local-only", "--out", outDir, "--install-dir", _folder }, _out, _err,
-                r => r.Bundle.Host = _host, System.Threading.CancellationToken.None));
-            using (var zip = System.IO.Compression.ZipFile.OpenRead(Directory.GetFiles(outDir, "*.zip").Single()))
-            {
-                Assert.Contains(zip.Entries, e => e.FullName == "docker/compose-ps.txt");
-                using (var r = new StreamReader(zip.GetEntry("system/system-info.txt").Open()))
-                    Assert.Contains("daemon: running", r.ReadToEnd());
-            }
-        }
-
-        sealed class Pages : Dictionary<string, string>, IUpdateHttp
-        {
-            public HttpReply Get(string url)
-            {
-                string body;
-                return TryGetValue(url, out body) ? new HttpReply { Status = 200, Body = body } : new HttpReply { Status = 404 };
-            }
+            Assert.Contains("Docker data root", File.ReadAllText(Path.Combine(_root, "control.log")));
         }
     }
 }
