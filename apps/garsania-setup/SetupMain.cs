@@ -22,7 +22,8 @@ namespace Garsania.Setup
   extract-kit [<install folder>] [<kit ID>]      phase 1: unpack garsania-kit.zip in the install folder
   install-containers                             phase 1: enable the Windows Containers feature
   install-docker [<install folder>] [<version>]  phase 2: download and install the Docker engine
-  download-compose                               phase 2: download and install docker-compose.exe";
+  download-compose                               phase 2: download and install docker-compose.exe
+  disk-check-task [<install folder>] [--remove]  register (or remove) the hourly disk check task";
 
         public static int Main(string[] args)
         {
@@ -47,6 +48,7 @@ namespace Garsania.Setup
                     case "install-containers": return Containers.Install();
                     case "install-docker": return Engine.InstallEngine(arg(1), arg(2), new Logger(Paths.Log("install-docker.log"), "ps", false));
                     case "download-compose": return Engine.InstallCompose(new Logger(Paths.Log("download-compose.log"), "ps", false));
+                    case "disk-check-task": return DiskCheckTask.Cmd(args.Length > 1 && args[1] != "--remove" ? args[1] : "", Array.IndexOf(args, "--remove") > 0);
                 }
             }
             catch (Exception ex)

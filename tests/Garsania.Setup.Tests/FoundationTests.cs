@@ -164,7 +164,11 @@ namespace Garsania.Setup.Tests
             Assert.Equal("S-1-5-32-544", any.Descendants(ns + "GroupId").Single().Value);
             Assert.Null(any.Descendants(ns + "LogonTrigger").Single().Element(ns + "UserId"));
 
-            XDocument disk = XDocument.Parse(Tasks.DiskCheckXml(@"C:\G\garsania.com", "disk-check", new DateTime(2026, 3, 1, 14, 7, 0)));
+            // garsania-setup disk-check-task: the task is first due five minutes later and runs garsania.com.
+            string xml = null;
+            Assert.True(DiskCheckTask.Install("/opt/g", null, x => { xml = x; return 0; }, new DateTime(2026, 3, 1, 14, 2, 0)));
+            XDocument disk = XDocument.Parse(xml);
+            Assert.EndsWith("garsania.com", disk.Descendants(ns + "Command").Single().Value);
             Assert.Equal("2026-03-01T14:07:00", disk.Descendants(ns + "StartBoundary").Single().Value);
             Assert.Equal("PT1H", disk.Descendants(ns + "Interval").Single().Value);
             Assert.Equal("disk-check", disk.Descendants(ns + "Arguments").Single().Value);
