@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using Garsania.Setup;
@@ -105,7 +102,7 @@ namespace Garsania.Setup.Tests
         public void OfflinePackageVerifiesItsFilesAndStagesCompose()
         {
             byte[] image = Encoding.ASCII.GetBytes("image bytes"), compose = Encoding.ASCII.GetBytes("compose exe");
-            string pkg = Package("ok.tar.gz", Manifest(image, Sha(image), compose), image, compose);
+            string pkg = Package("ok.tar.gz", Manifest(image, TestPackage.Sha(image), compose), image, compose);
             OfflinePackage p = OfflinePackage.Open(pkg);
             Assert.Equal(2, p.FormatVersion);
             VerifyResult r = p.Verify(Path.Combine(_dir, "stage"), 20348, null, null, null);
@@ -130,11 +127,7 @@ namespace Garsania.Setup.Tests
         [Fact]
         public void WebUpdateHttpAnswersStatusZeroAndAnErrorWhenNothingListens()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            HttpReply r = new WebUpdateHttp().Get("http://localhost:" + port + "/version");
+            HttpReply r = new WebUpdateHttp().Get("http://localhost:" + StandIn.FreePort() + "/version");
             Assert.Equal(0, r.Status);
             Assert.NotEqual("", r.Error);
         }
@@ -184,11 +177,6 @@ namespace Garsania.Setup.Tests
             return path;
         }
 
-        static string Sha(byte[] b)
-        {
-            using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant();
-        }
-
         static string Manifest(byte[] image, string imageSha, byte[] compose)
         {
             return Json.Serialize(new JObj
@@ -198,44 +186,14 @@ namespace Garsania.Setup.Tests
                 ["files"] = new List<object>
                 {
                     new JObj { ["path"] = LongImage, ["kind"] = "image", ["size"] = (long)image.Length, ["sha256"] = imageSha },
-                    new JObj { ["path"] = "bin/docker-compose.exe", ["kind"] = "compose", ["size"] = (long)compose.Length, ["sha256"] = Sha(compose) },
+                    new JObj { ["path"] = "bin/docker-compose.exe", ["kind"] = "compose", ["size"] = (long)compose.Length, ["sha256"] = TestPackage.Sha(compose) },
                 }
             }, false);
         }
 
         string Package(string name, string manifest, byte[] image, byte[] compose)
         {
-            string path = Path.Combine(_dir, name);
-            using (var fs = File.Create(path))
-            using (var gz = new GZipStream(fs, CompressionMode.Compress))
-            {
-                TarEntry(gz, "./manifest.json", Encoding.UTF8.GetBytes(manifest));
-                TarEntry(gz, LongImage, image);
-                TarEntry(gz, "bin/docker-compose.exe", compose);
-                gz.Write(new byte[1024], 0, 1024);
-            }
-            return path;
+            return TestPackage.Write(Path.Combine(_dir, name), ("./manifest.json", Encoding.UTF8.GetBytes(manifest)), (LongImage, image), ("bin/docker-compose.exe", compose));
         }
-
-        /// <summary>A ustar entry; a name over 100 characters goes first as a GNU long-name record.</summary>
-        static void TarEntry(Stream s, string name, byte[] body, char type = '0')
-        {
-            byte[] n = Encoding.UTF8.GetBytes(name);
-            if (n.Length > 100) TarEntry(s, "././@LongLink", n.Concat(new byte[] { 0 }).ToArray(), 'L');
-            var h = new byte[512];
-            Array.Copy(n, h, Math.Min(100, n.Length));
-            Put(h, 100, "0000644"); Put(h, 108, "0000000"); Put(h, 116, "0000000");
-            Put(h, 124, Convert.ToString(body.Length, 8).PadLeft(11, '0'));
-            Put(h, 136, "00000000000");
-            h[156] = (byte)type;
-            Put(h, 257, "ustar"); Put(h, 263, "00");
-            for (int i = 148; i < 156; i++) h[i] = (byte)' ';
-            Put(h, 148, Convert.ToString(h.Sum(b => (int)b), 8).PadLeft(6, '0'));
-            s.Write(h, 0, 512);
-            s.Write(body, 0, body.Length);
-            s.Write(new byte[(512 - body.Length % 512) % 512], 0, (512 - body.Length % 512) % 512);
-        }
-
-        static void Put(byte[] h, int at, string v) { Encoding.ASCII.GetBytes(v, 0, v.Length, h, at); }
     }
 }

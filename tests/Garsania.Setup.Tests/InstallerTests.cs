@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Garsania.Setup;
 using Xunit;
@@ -57,23 +56,13 @@ namespace Garsania.Setup.Tests
         {
             Directory.CreateDirectory(_root);
             string package = Path.Combine(_root, "garsania-platform-windows-amd64-1.0.tar.gz");
-            var bodies = new Dictionary<string, byte[]>
-            {
-                { "docker-29.2.1.zip", Encoding.ASCII.GetBytes("engine") },
-                { "docker-compose.exe", Encoding.ASCII.GetBytes("compose") },
-                { "images/core.tar", Encoding.ASCII.GetBytes("changed image") },
-            };
-            string Sha(string s) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(Encoding.ASCII.GetBytes(s))).Replace("-", "").ToLowerInvariant(); }
+            string Sha(string s) { return TestPackage.Sha(Encoding.ASCII.GetBytes(s)); }
             string manifest = "{\"formatVersion\":2,\"platform\":\"windows-amd64\",\"files\":[" +
                 "{\"path\":\"docker-29.2.1.zip\",\"kind\":\"docker-engine\",\"size\":6,\"sha256\":\"" + Sha("engine") + "\"}," +
                 "{\"path\":\"docker-compose.exe\",\"kind\":\"compose\",\"size\":7,\"sha256\":\"" + Sha("compose") + "\"}," +
                 "{\"path\":\"images/core.tar\",\"kind\":\"image\",\"size\":13,\"sha256\":\"" + Sha("the real image") + "\"}]}";
-            using (var gz = new GZipStream(File.Create(package), CompressionMode.Compress))
-            {
-                Tar(gz, "manifest.json", Encoding.UTF8.GetBytes(manifest));
-                foreach (var kv in bodies) Tar(gz, kv.Key, kv.Value);
-                gz.Write(new byte[1024], 0, 1024);
-            }
+            TestPackage.Write(package, ("manifest.json", Encoding.UTF8.GetBytes(manifest)), ("docker-29.2.1.zip", Encoding.ASCII.GetBytes("engine")),
+                ("docker-compose.exe", Encoding.ASCII.GetBytes("compose")), ("images/core.tar", Encoding.ASCII.GetBytes("changed image")));
             string kit = Path.Combine(_root, "kit.zip");
             using (var z = ZipFile.Open(kit, ZipArchiveMode.Create))
                 using (var w = new StreamWriter(z.CreateEntry(Kit.Folder2022 + "/docker-compose.yml").Open())) w.Write("services:\n  api:\n    image: x\n");
@@ -236,20 +225,6 @@ namespace Garsania.Setup.Tests
             Assert.False(Boot.Rebooted(new JObj { ["rebootRequestedUtc"] = Utc.Now() }, out ev));
             Assert.Contains("no reboot since", ev);
             Assert.True(Boot.Rebooted(new JObj { ["rebootRequestedUtc"] = "2000-01-01T00:00:00.0000000Z" }, out ev));
-        }
-
-        // One ustar entry: header with its checksum, then the body padded to 512 bytes.
-        static void Tar(Stream s, string name, byte[] body)
-        {
-            var h = new byte[512];
-            Action<int, string> put = (off, v) => Encoding.ASCII.GetBytes(v).CopyTo(h, off);
-            put(0, name); put(100, "0000644"); put(108, "0000000"); put(116, "0000000");
-            put(124, Convert.ToString(body.Length, 8).PadLeft(11, '0')); put(136, "00000000000");
-            put(148, "        "); h[156] = (byte)'0'; put(257, "ustar"); put(263, "00");
-            put(148, Convert.ToString(h.Sum(b => b), 8).PadLeft(6, '0') + "\0 ");
-            s.Write(h, 0, 512);
-            s.Write(body, 0, body.Length);
-            s.Write(new byte[(512 - body.Length % 512) % 512], 0, (512 - body.Length % 512) % 512);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Garsania.Setup;
 using Xunit;
@@ -12,7 +11,7 @@ namespace Garsania.Setup.Tests
     public class SelfUpdateTests : IDisposable
     {
         static readonly byte[] Msi = Encoding.ASCII.GetBytes("the 15.1.2 setup wizard");
-        static readonly string MsiSha = Hex(Msi);
+        static readonly string MsiSha = TestPackage.Sha(Msi);
 
         readonly TestEnv _env = new TestEnv();
         readonly Catalog _http = new Catalog();
@@ -199,11 +198,6 @@ namespace Garsania.Setup.Tests
             return path;
         }
 
-        static string Hex(byte[] b)
-        {
-            using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant();
-        }
-
         sealed class Catalog : IUpdateHttp
         {
             public int Status = 200, Calls;
@@ -247,7 +241,7 @@ namespace Garsania.Setup.Tests
             public string Download(string url, string dest, long maxBytes) { Downloads.Add(url); File.WriteAllBytes(dest, Msi); return null; }
             public bool FileExists(string path) { return File.Exists(path); }
             public long FileSize(string path) { return new FileInfo(path).Length; }
-            public string Sha256(string path) { return Hex(File.ReadAllBytes(path)); }
+            public string Sha256(string path) { return TestPackage.Sha(File.ReadAllBytes(path)); }
             public void DeleteFile(string path) { File.Delete(path); }
             public void MoveFile(string from, string to) { File.Move(from, to); }
             public void WriteText(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text); }

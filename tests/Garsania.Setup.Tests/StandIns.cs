@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using Garsania.Setup;
 
 namespace Garsania.Setup.Tests
@@ -17,10 +21,7 @@ namespace Garsania.Setup.Tests
 
         public StandIn(string script, string dataDir)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = FreePort();
             _p = Process.Start(new ProcessStartInfo("python3", Proc.Join(Path.Combine(StubsDir, script), "--port", port.ToString(), "--data", dataDir))
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             _p.ErrorDataReceived += (s, e) => { };
@@ -37,6 +38,16 @@ namespace Garsania.Setup.Tests
         public void Dispose()
         {
             try { if (!_p.HasExited) _p.Kill(); _p.WaitForExit(5000); } catch { }
+        }
+
+        /// <summary>A 127.0.0.1 port nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         static string FindStubs()
@@ -99,5 +110,46 @@ namespace Garsania.Setup.Tests
             foreach (var kv in _saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
             try { Directory.Delete(Root, true); } catch { }
         }
+    }
+
+    /// <summary>Offline packages as the tests build them: a gzipped tar of the entries in order, and their SHA-256.</summary>
+    static class TestPackage
+    {
+        public static string Sha(byte[] b)
+        {
+            using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant();
+        }
+
+        public static string Write(string path, params (string Name, byte[] Body)[] entries)
+        {
+            using (var fs = File.Create(path))
+            using (var gz = new GZipStream(fs, CompressionMode.Compress))
+            {
+                foreach (var e in entries) TarEntry(gz, e.Name, e.Body);
+                gz.Write(new byte[1024], 0, 1024);
+            }
+            return path;
+        }
+
+        /// <summary>A ustar entry; a name over 100 characters goes first as a GNU long-name record.</summary>
+        static void TarEntry(Stream s, string name, byte[] body, char type = '0')
+        {
+            byte[] n = Encoding.UTF8.GetBytes(name);
+            if (n.Length > 100) TarEntry(s, "././@LongLink", n.Concat(new byte[] { 0 }).ToArray(), 'L');
+            var h = new byte[512];
+            Array.Copy(n, h, Math.Min(100, n.Length));
+            Put(h, 100, "0000644"); Put(h, 108, "0000000"); Put(h, 116, "0000000");
+            Put(h, 124, Convert.ToString(body.Length, 8).PadLeft(11, '0'));
+            Put(h, 136, "00000000000");
+            h[156] = (byte)type;
+            Put(h, 257, "ustar"); Put(h, 263, "00");
+            for (int i = 148; i < 156; i++) h[i] = (byte)' ';
+            Put(h, 148, Convert.ToString(h.Sum(b => (int)b), 8).PadLeft(6, '0'));
+            s.Write(h, 0, 512);
+            s.Write(body, 0, body.Length);
+            s.Write(new byte[(512 - body.Length % 512) % 512], 0, (512 - body.Length % 512) % 512);
+        }
+
+        static void Put(byte[] h, int at, string v) { Encoding.ASCII.GetBytes(v, 0, v.Length, h, at); }
     }
 }

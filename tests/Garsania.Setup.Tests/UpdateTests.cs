@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Garsania.Setup;
 using Xunit;
@@ -272,31 +270,11 @@ namespace Garsania.Setup.Tests
         string Package(params string[] repoTags)
         {
             byte[] image = Encoding.ASCII.GetBytes("an image archive");
-            string sha;
-            using (var h = SHA256.Create()) sha = string.Concat(h.ComputeHash(image).Select(b => b.ToString("x2")));
             string manifest = "{\"formatVersion\":2,\"platform\":\"linux-" + Platform.Arch + "\",\"garsaniaVersion\":\"2.3.1.0\",\"files\":[" +
-                "{\"path\":\"images/garsania.tar\",\"kind\":\"image\",\"size\":" + image.Length + ",\"sha256\":\"" + sha + "\",\"repoTags\":[" +
+                "{\"path\":\"images/garsania.tar\",\"kind\":\"image\",\"size\":" + image.Length + ",\"sha256\":\"" + TestPackage.Sha(image) + "\",\"repoTags\":[" +
                 string.Join(",", repoTags.Select(t => "\"" + t + "\"")) + "]}]}";
-            string path = Path.Combine(_root, "garsania-update-linux-" + Platform.Arch + "-2.3.1.0.tar.gz");
-            using (var fs = File.Create(path))
-            using (var gz = new GZipStream(fs, CompressionMode.Compress))
-            {
-                TarEntry(gz, "manifest.json", Encoding.UTF8.GetBytes(manifest));
-                TarEntry(gz, "images/garsania.tar", image);
-                gz.Write(new byte[1024], 0, 1024);
-            }
-            return path;
-        }
-
-        static void TarEntry(Stream s, string name, byte[] body)
-        {
-            var h = new byte[512];
-            Encoding.ASCII.GetBytes(name).CopyTo(h, 0);
-            Encoding.ASCII.GetBytes(Convert.ToString(body.Length, 8).PadLeft(11, '0')).CopyTo(h, 124);
-            h[156] = (byte)'0';
-            s.Write(h, 0, 512);
-            s.Write(body, 0, body.Length);
-            s.Write(new byte[511 - (body.Length + 511) % 512], 0, 511 - (body.Length + 511) % 512);
+            return TestPackage.Write(Path.Combine(_root, "garsania-update-linux-" + Platform.Arch + "-2.3.1.0.tar.gz"),
+                ("manifest.json", Encoding.UTF8.GetBytes(manifest)), ("images/garsania.tar", image));
         }
 
         sealed class FakeHttp : IUpdateHttp
