@@ -117,6 +117,26 @@ namespace Garsania.Setup.Tests
             Assert.Empty(Ps("{{.ID}}").Intersect(before));
         }
 
+        // ---- garsania open and disk-check, whose Linux side is the host's own
+
+        [Fact]
+        public void OpenWithoutADesktopPrintsTheAddress()
+        {
+            Up();
+            _m.Set("DISPLAY", null);
+            _m.Set("WAYLAND_DISPLAY", null);
+            Assert.Equal(0, Control("open"));
+            Assert.Contains("Garsania is at https://", Output);
+        }
+
+        [Fact]
+        public void DiskCheckMeasuresDockersRootDir()
+        {
+            Assert.Equal(0, Control("disk-check"));
+            Assert.NotNull(JsonFile.Read(DiskCheckPaths.StateFile).Str("level"));
+            Assert.Contains("Docker data root", File.ReadAllText(ControlInfo.LogFile));
+        }
+
         // ---- garsania update against the catalog and Docker Hub stand-in
 
         [Fact]
