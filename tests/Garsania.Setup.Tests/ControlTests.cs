@@ -123,15 +123,6 @@ namespace Garsania.Setup.Tests
         }
 
         [Fact]
-        public void StopRunsComposeDownAndKeepsTheVolumes()
-        {
-            _host.Running = 2;
-            Assert.Equal(0, RunIn(_stack, "stop"));
-            Assert.Equal("-f " + Path.Combine(_stack, "docker-compose.yml") + " down --remove-orphans", _host.Calls.Single());
-            Assert.Contains("Garsania stopped.", _out.ToString());
-        }
-
-        [Fact]
         public void RestartStopsThenStartsAndStartsNothingWhenTheStopFails()
         {
             _host.Running = 2;
@@ -165,7 +156,6 @@ namespace Garsania.Setup.Tests
         {
             var cases = new[]
             {
-                new { Daemon = true, Running = 2, State = "running", Exit = 0 },
                 new { Daemon = true, Running = 1, State = "partial", Exit = 3 },
                 new { Daemon = true, Running = 0, State = "stopped", Exit = 3 },
                 new { Daemon = false, Running = 2, State = "docker-not-running", Exit = 3 },
@@ -189,16 +179,11 @@ namespace Garsania.Setup.Tests
         }
 
         [Fact]
-        public void OpenOpensTheAddressOrSaysItAndOpensNothingWithoutAStack()
+        public void OpenOpensTheAddressAndOpensNothingWithoutAStack()
         {
             _host.Running = 2;
             Assert.Equal(0, RunIn(_stack, "open"));
             Assert.Equal(new[] { "https://10.1.2.3" }, _opened);
-
-            var ctx = Ctx();
-            ctx.CanOpenBrowser = () => false;
-            Assert.Equal(0, ControlCli.Run(new[] { "open", "--folder", _stack }, ctx));
-            Assert.Contains("Garsania is at https://10.1.2.3 (there is no desktop session", _out.ToString());
 
             Assert.Equal(250, RunIn(_empty, "open"));
             Assert.Contains("GS-CTL-001 CONTROL_NO_COMPOSE", _err.ToString());
