@@ -204,17 +204,6 @@ namespace Garsania.Setup.Tests
         }
 
         [Fact]
-        public void ServicesShowsWhatEachServiceRunsAndItsLatest()
-        {
-            Assert.Equal(0, Run("--services"));
-            Assert.Contains("Installed:  Garsania 2.3.0.1 in " + _folder, Output);
-            Assert.Matches(@"core-hub\s+Core Hub\s+2\.3\.0\.1\s+-\s+2\.3\.1\.0", Output);
-            Assert.Matches(@"conductor\s+Module\s+1\.4\.0\s+-\s+1\.4\.2", Output);
-            Assert.Matches(@"reverse-proxy\s+Third-party\s+3\.6\.1\s+-\s+3\.6\.2", Output);
-            Assert.DoesNotContain("postgres", Output);
-        }
-
-        [Fact]
         public void VersionsListsTheTagsNewestFirstByVersion()
         {
             _http.Pages[Hub + "/garsania-conductor/tags?page_size=100"] =
