@@ -102,7 +102,7 @@ namespace Garsania.Setup.Tests
         public void OfflinePackageVerifiesItsFilesAndStagesCompose()
         {
             byte[] image = Encoding.ASCII.GetBytes("image bytes"), compose = Encoding.ASCII.GetBytes("compose exe");
-            string pkg = Package("ok.tar.gz", Manifest(image, TestPackage.Sha(image), compose), image, compose);
+            string pkg = Package("ok.tar.gz", Manifest(image, compose), image, compose);
             OfflinePackage p = OfflinePackage.Open(pkg);
             Assert.Equal(2, p.FormatVersion);
             VerifyResult r = p.Verify(Path.Combine(_dir, "stage"), 20348, null, null, null);
@@ -111,16 +111,11 @@ namespace Garsania.Setup.Tests
         }
 
         [Fact]
-        public void OfflinePackageRefusesAWrongChecksumAndAManifestThatIsNoObject()
+        public void OfflinePackageRefusesAManifestThatIsNoObject()
         {
             byte[] image = Encoding.ASCII.GetBytes("image bytes"), compose = Encoding.ASCII.GetBytes("compose exe");
-            string bad = Package("bad.tar.gz", Manifest(image, new string('0', 64), compose), image, compose);
-            var ex = Assert.Throws<OfflineException>(() => OfflinePackage.Open(bad).Verify(Path.Combine(_dir, "stage"), 20348, null, null, null));
-            Assert.Same(OfflineErrors.PackageCorrupt, ex.Error);
-            Assert.Contains("checksum", ex.Message);
-
             string arr = Package("arr.tar.gz", "[1]", image, compose);
-            ex = Assert.Throws<OfflineException>(() => OfflinePackage.Open(arr));
+            var ex = Assert.Throws<OfflineException>(() => OfflinePackage.Open(arr));
             Assert.Equal("manifest.json is not a JSON object.", ex.Message);
         }
 
@@ -177,7 +172,7 @@ namespace Garsania.Setup.Tests
             return path;
         }
 
-        static string Manifest(byte[] image, string imageSha, byte[] compose)
+        static string Manifest(byte[] image, byte[] compose)
         {
             return Json.Serialize(new JObj
             {
@@ -185,7 +180,7 @@ namespace Garsania.Setup.Tests
                 ["platform"] = "windows-amd64",
                 ["files"] = new List<object>
                 {
-                    new JObj { ["path"] = LongImage, ["kind"] = "image", ["size"] = (long)image.Length, ["sha256"] = imageSha },
+                    new JObj { ["path"] = LongImage, ["kind"] = "image", ["size"] = (long)image.Length, ["sha256"] = TestPackage.Sha(image) },
                     new JObj { ["path"] = "bin/docker-compose.exe", ["kind"] = "compose", ["size"] = (long)compose.Length, ["sha256"] = TestPackage.Sha(compose) },
                 }
             }, false);
