@@ -92,7 +92,7 @@ public sealed class FtpTransportException : IOException {
 }
 namespace Garsania.Setup {
 /// <summary>Tls is fatal, Protocol counts as a server error, anything else as unreachable.</summary>
-public enum HttpFailureKind { Network, Tls, Protocol, Timeout, Other }
+public enum HttpFailureKind { Network, Tls, Protocol }
 
 /// <summary>A pluggable HTTP stack; when HttpTransport.Current is null, HttpWebRequest is used.</summary>
 public interface IHttpTransport {
