@@ -2,7 +2,6 @@ namespace Garsania.Setup.Gui
 {
     using System;
     using System.Drawing;
-    using System.Drawing.Drawing2D;
     using System.Windows.Forms;
 
     /// <summary>
@@ -34,24 +33,7 @@ namespace Garsania.Setup.Gui
             g.Clear(Parent != null ? Parent.BackColor : Theme.White);
             Theme.Smooth(g);
             float d = Math.Min(Width, Height) - 1;
-            var disc = new RectangleF(0, 0, d, d);
-            using (var b = new SolidBrush(_success ? Theme.Green : Theme.Red)) g.FillEllipse(b, disc);
-            using (var pen = new Pen(Theme.White, Math.Max(2f, d * 0.08f)))
-            {
-                pen.StartCap = LineCap.Round;
-                pen.EndCap = LineCap.Round;
-                pen.LineJoin = LineJoin.Round;
-                if (_success)
-                    g.DrawLines(pen, new[]
-                    {
-                        new PointF(d * 0.28f, d * 0.52f), new PointF(d * 0.44f, d * 0.67f), new PointF(d * 0.72f, d * 0.36f),
-                    });
-                else
-                {
-                    g.DrawLine(pen, d * 0.35f, d * 0.35f, d * 0.65f, d * 0.65f);
-                    g.DrawLine(pen, d * 0.65f, d * 0.35f, d * 0.35f, d * 0.65f);
-                }
-            }
+            Theme.ResultMark(g, new RectangleF(0, 0, d, d), _success, Math.Max(2f, d * 0.08f));
         }
     }
 }

@@ -234,27 +234,13 @@ namespace Garsania.Setup.Gui
                         g.DrawArc(pen, Inset(c, w / 2), (_phase * 24) % 360 - 90, 100);
                     break;
                 case StepState.Done:
-                    using (var b = new SolidBrush(Theme.Green)) g.FillEllipse(b, c);
-                    using (var pen = new Pen(Theme.White, w) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
-                        g.DrawLines(pen, new[]
-                        {
-                            new PointF(c.X + c.Width * 0.28f, c.Y + c.Height * 0.52f),
-                            new PointF(c.X + c.Width * 0.44f, c.Y + c.Height * 0.68f),
-                            new PointF(c.X + c.Width * 0.73f, c.Y + c.Height * 0.35f),
-                        });
+                case StepState.Failed:
+                    Theme.ResultMark(g, c, state == StepState.Done, w);
                     break;
                 case StepState.Skipped:
                     using (var b = new SolidBrush(Theme.Disabled)) g.FillEllipse(b, c);
                     using (var pen = new Pen(Theme.White, w) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                         g.DrawLine(pen, c.X + c.Width * 0.3f, c.Y + c.Height / 2, c.X + c.Width * 0.7f, c.Y + c.Height / 2);
-                    break;
-                case StepState.Failed:
-                    using (var b = new SolidBrush(Theme.Red)) g.FillEllipse(b, c);
-                    using (var pen = new Pen(Theme.White, w) { StartCap = LineCap.Round, EndCap = LineCap.Round })
-                    {
-                        g.DrawLine(pen, c.X + c.Width * 0.34f, c.Y + c.Height * 0.34f, c.X + c.Width * 0.66f, c.Y + c.Height * 0.66f);
-                        g.DrawLine(pen, c.X + c.Width * 0.66f, c.Y + c.Height * 0.34f, c.X + c.Width * 0.34f, c.Y + c.Height * 0.66f);
-                    }
                     break;
                 default:
                     using (var pen = new Pen(Theme.Outline, Math.Max(1f, Theme.PF(1.5)))) g.DrawEllipse(pen, Inset(c, w / 2));
