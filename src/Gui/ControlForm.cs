@@ -337,7 +337,7 @@ namespace Garsania.Setup.Gui
             _preview = preview;
             _scaleOverride = scaleOverride;
             _folder = folder;
-            _host = host ?? (Platform.IsLinux ? (IControlHost)new LinuxHost() : new SystemControlHost());
+            _host = host ?? new SystemControlHost();
             // A folder that cannot be created is ignored here, so the window still opens.
             try { Directory.CreateDirectory(Paths.SupportLogDir); } catch { }
             _log = new Logger(ControlInfo.LogFile, "iso");
