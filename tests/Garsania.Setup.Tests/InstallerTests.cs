@@ -227,4 +227,94 @@ namespace Garsania.Setup.Tests
             Assert.True(Boot.Rebooted(new JObj { ["rebootRequestedUtc"] = "2000-01-01T00:00:00.0000000Z" }, out ev));
         }
     }
+
+    /// <summary>
+    /// garsania-setup.exe's verbs through SetupMain.Main, as the program runs them. Docker and docker-compose are the
+    /// Docker stand-in under the installer's names: Program Files (ProgramW6432) is the test's folder, with Docker\*.exe.
+    /// </summary>
+    [Collection("Globals")]
+    public class SetupVerbTests : IDisposable
+    {
+        readonly TestMachine _m = new TestMachine();
+        readonly string _folder;
+
+        public SetupVerbTests()
+        {
+            _folder = Path.Combine(_m.Root, "garsania");
+            Directory.CreateDirectory(Path.Combine(_m.Root, "Docker"));
+            Directory.CreateDirectory(_folder);
+            _m.Set("ProgramW6432", _m.Root);
+            _m.Set("HOME", _m.Root);
+            foreach (string exe in new[] { "docker.exe", "docker-compose.exe" })
+                Proc.Run("ln", Proc.Join("-s", Path.Combine(StandIn.StubsDir, "docker"), Path.Combine(_m.Root, "Docker", exe)), 10000);
+        }
+
+        public void Dispose() { _m.Dispose(); }
+
+        static int Setup(params string[] args) { return SetupMain.Main(args); }
+
+        [Fact]
+        public void LaunchStartsTheStackAndASecondLaunchSkipsThePull()
+        {
+            StandIn.Write(_folder, "docker-compose.yml", "services:\n  api:\n    image: nginx:1\n  db:\n    image: postgres:16\n");
+            StandIn.Write(_m.Root, "hub/library/nginx.json", "[{\"name\":\"1\",\"full_size\":100}]");
+            StandIn.Write(_m.Root, "hub/library/postgres.json", "[{\"name\":\"16\",\"full_size\":100}]");
+            _m.Set("GARSANIA_DOCKER_STUB_REGISTRY", Path.Combine(_m.Root, "hub"));
+
+            Assert.Equal(0, Setup("launch", _folder));
+            Assert.Equal(new[] { "garsania-api-1 running", "garsania-db-1 running" },
+                StandIn.Docker("ps", "--format", "{{.Names}} {{.State}}").StdOut.OrderBy(x => x));
+            Assert.DoesNotContain("skipping docker-compose pull", _m.Out.ToString());
+            Assert.Equal(0, Setup("launch", _folder));
+            Assert.Contains(".setup_completed already exists, skipping docker-compose pull.", _m.Out.ToString());
+        }
+
+        [Fact]
+        public void UserLaunchWithoutAComposeFileEndsFailedWithGsRun050()
+        {
+            Paths.EnsureDirs();
+            File.WriteAllText(Paths.StatePath, "{\"installFolder\":\"" + _folder + "\"}");
+
+            Assert.Equal(1, Setup("user-launch"));
+            JObj st = Status.ReadStatus();
+            Assert.Equal("Failed", st.Str("result"));
+            Assert.Equal("GS-RUN-050", st.Str("errorCode"));
+            Assert.Equal(1L, st.Long("lastExitCode"));
+        }
+
+        [Fact]
+        public void ExtractKitCopiesThePickedFolderSkipsRunPs1AndRemovesTheZip()
+        {
+            string zip = Path.Combine(_folder, "garsania-kit.zip");
+            using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+                foreach (string e in new[] { Kit.Folder2022 + "/docker-compose.yml", "garsania-kubernetes/k.yaml", "run.ps1", "certs/ca.pem" })
+                    using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write(e);
+
+            Assert.Equal(0, Setup("extract-kit", _folder, "kit1"));
+            Assert.Equal(Kit.Folder2022 + "/docker-compose.yml", File.ReadAllText(Path.Combine(_folder, "docker-compose.yml")));
+            Assert.True(File.Exists(Path.Combine(_folder, "certs", "ca.pem")));
+            Assert.Equal(new[] { "certs", "docker-compose.yml" }, Directory.GetFileSystemEntries(_folder).Select(Path.GetFileName).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void WindowsOnlyVerbsEachEndInTheirOwnFailure()
+        {
+            string Last()
+            {
+                JObj st = Status.ReadStatus();
+                return st.Str("result") + " " + st.Str("step") + " " + st.Str("errorCode") + " " + st.Long("lastExitCode");
+            }
+
+            Assert.Equal(1, Setup("download-kit", "abc123", _folder));
+            Assert.Equal("Failed download-kit GS-RUN-010 -1", Last());
+            Assert.Equal(1, Setup("install-containers"));
+            Assert.Equal("Failed install-containers  1", Last());
+            Assert.Equal(1, Setup("install-docker", _folder));
+            Assert.Equal("Failed download-docker GS-RUN-012 -1", Last());
+            Assert.Equal(1, Setup("download-compose"));
+            Assert.Equal("Failed download-compose GS-RUN-011 -1", Last());
+            Assert.Equal(1, Setup("disk-check-task", _folder));
+            Assert.Contains("schtasks.exe /Create", File.ReadAllText(Paths.Log("disk-check-task.log")));
+        }
+    }
 }
