@@ -1,3 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using Garsania.Setup;
 using Garsania.Setup.Gui;
 using Xunit;
@@ -87,6 +95,90 @@ namespace Garsania.Setup.Tests
             Assert.Equal(0.375, verify.Fraction);
             // Before the first count the bar runs without a value.
             Assert.False(Running(4, -1, 0).Determinate);
+        }
+    }
+
+    /// <summary>The windows as their programs build them, shown and pumped until their first work has reported.</summary>
+    [Collection("Globals")]
+    public class WindowGuiTests : IDisposable
+    {
+        readonly TestMachine _m = new TestMachine();
+
+        public void Dispose() { _m.Dispose(); }
+
+        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+
+        /// <summary>The text of every visible control of the form, one a line, once the condition on it holds or 15 s have passed.</summary>
+        static string ShownText(Form form, Func<string, bool> done)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(15);
+            string text;
+            while (!done(text = string.Join("\n", All(form).Where(c => c.Visible && c.Text.Length > 0).Select(c => c.Text))) && DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return text;
+        }
+
+        [Fact]
+        public void ControlWindowShowsTheRunningStackWithItsServiceCount()
+        {
+            string folder = Path.Combine(_m.Root, "garsania"), hub = Path.Combine(_m.Root, "hub");
+            StandIn.Write(folder, "docker-compose.yml", "services:\n  core-hub:\n    image: calvebex/garsania-core-hub:2.3.0.1\n  db:\n    image: postgres:16\n");
+            StandIn.Write(hub, "calvebex/garsania-core-hub.json", "[{\"name\":\"2.3.0.1\",\"full_size\":2900}]");
+            StandIn.Write(hub, "library/postgres.json", "[{\"name\":\"16\",\"full_size\":100}]");
+            _m.Set("GARSANIA_DOCKER_STUB_REGISTRY", hub);
+            Assert.Equal(0, StandIn.Docker("compose", "-f", Path.Combine(folder, "docker-compose.yml"), "up", "-d").ExitCode);
+            // Updating Control automatically is off here, so the window's own update check asks no server.
+            new ControlSettings { AutoUpdateControl = false }.Save(SelfUpdatePaths.SettingsFile);
+
+            var ctx = new ControlContext { ExeFolder = folder };
+            if (Platform.IsLinux) new LinuxHost().Use(ctx);
+            using (var form = new ControlForm(false, null, ControlCli.ResolveFolder("", ctx), ctx.Host))
+            {
+                form.Show();
+                string text = ShownText(form, t => t.Contains("Garsania is running"));
+                form.Close();
+                Assert.Contains("Garsania is running", text);
+                Assert.Contains("All 2 services are running.", text);
+                Assert.Contains("2 of 2 running", text);
+                Assert.Contains(folder, text);
+            }
+        }
+
+        [Fact]
+        public void LaunchWindowEndsAnInstallOfACorruptPackageInItsFailureView()
+        {
+            string package = Path.Combine(_m.Root, "garsania-platform-windows-amd64-1.0.tar.gz"), kit = Path.Combine(_m.Root, "kit.zip");
+            string Sha(string s) { return TestPackage.Sha(Encoding.ASCII.GetBytes(s)); }
+            string manifest = "{\"formatVersion\":2,\"platform\":\"windows-amd64\",\"files\":[" +
+                "{\"path\":\"docker-29.2.1.zip\",\"kind\":\"docker-engine\",\"size\":6,\"sha256\":\"" + Sha("engine") + "\"}," +
+                "{\"path\":\"docker-compose.exe\",\"kind\":\"compose\",\"size\":7,\"sha256\":\"" + Sha("compose") + "\"}," +
+                "{\"path\":\"images/core.tar\",\"kind\":\"image\",\"size\":13,\"sha256\":\"" + Sha("the real image") + "\"}]}";
+            TestPackage.Write(package, ("manifest.json", Encoding.UTF8.GetBytes(manifest)), ("docker-29.2.1.zip", Encoding.ASCII.GetBytes("engine")),
+                ("docker-compose.exe", Encoding.ASCII.GetBytes("compose")), ("images/core.tar", Encoding.ASCII.GetBytes("changed image")));
+            using (var z = ZipFile.Open(kit, ZipArchiveMode.Create))
+                using (var w = new StreamWriter(z.CreateEntry(Kit.Folder2022 + "/docker-compose.yml").Open())) w.Write("services:\n  api:\n    image: x\n");
+            // The setup recorded the install folder before the window opens.
+            Status.SaveState("installFolder", Path.Combine(_m.Root, "inst"));
+
+            OfflineOptions offline = new OfflineOptions { Gui = true, PackagePath = package, KitFile = kit };
+            using (var form = new LaunchForm(false, null, offline))
+            {
+                form.AdminNeeded = !ControlElevation.IsElevated();
+                form.Show();
+                string chosen = ShownText(form, t => t.Contains("kit.zip"));
+                Button install = All(form).OfType<Button>().Single(b => b.Text == "Install" && b.Visible);
+                Assert.True(install.Enabled, chosen);
+                install.PerformClick();
+                string text = ShownText(form, t => t.Contains("GS-RUN-101"));
+                form.Close();
+                Assert.Contains("GS-RUN-101 OFFLINE_PACKAGE_CORRUPT", text);
+                Assert.Contains("Choose files again", text);
+                Assert.Equal(OfflineErrors.PackageCorrupt.Exit, form.ExitCode);
+                Assert.Equal("GS-RUN-101", Status.ReadStatus().Str("errorCode"));
+            }
         }
     }
 }
