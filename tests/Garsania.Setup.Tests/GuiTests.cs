@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Garsania.Setup;
@@ -150,16 +148,7 @@ namespace Garsania.Setup.Tests
         [Fact]
         public void LaunchWindowEndsAnInstallOfACorruptPackageInItsFailureView()
         {
-            string package = Path.Combine(_m.Root, "garsania-platform-windows-amd64-1.0.tar.gz"), kit = Path.Combine(_m.Root, "kit.zip");
-            string Sha(string s) { return TestPackage.Sha(Encoding.ASCII.GetBytes(s)); }
-            string manifest = "{\"formatVersion\":2,\"platform\":\"windows-amd64\",\"files\":[" +
-                "{\"path\":\"docker-29.2.1.zip\",\"kind\":\"docker-engine\",\"size\":6,\"sha256\":\"" + Sha("engine") + "\"}," +
-                "{\"path\":\"docker-compose.exe\",\"kind\":\"compose\",\"size\":7,\"sha256\":\"" + Sha("compose") + "\"}," +
-                "{\"path\":\"images/core.tar\",\"kind\":\"image\",\"size\":13,\"sha256\":\"" + Sha("the real image") + "\"}]}";
-            TestPackage.Write(package, ("manifest.json", Encoding.UTF8.GetBytes(manifest)), ("docker-29.2.1.zip", Encoding.ASCII.GetBytes("engine")),
-                ("docker-compose.exe", Encoding.ASCII.GetBytes("compose")), ("images/core.tar", Encoding.ASCII.GetBytes("changed image")));
-            using (var z = ZipFile.Open(kit, ZipArchiveMode.Create))
-                using (var w = new StreamWriter(z.CreateEntry(Kit.Folder2022 + "/docker-compose.yml").Open())) w.Write("services:\n  api:\n    image: x\n");
+            string kit, package = TestPackage.Corrupt(_m.Root, out kit);
             // The setup recorded the install folder before the window opens.
             Status.SaveState("installFolder", Path.Combine(_m.Root, "inst"));
 

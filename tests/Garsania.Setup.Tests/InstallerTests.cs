@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using Garsania.Setup;
 using Xunit;
 
@@ -54,18 +53,7 @@ namespace Garsania.Setup.Tests
         [Fact]
         public void OfflineInstallRefusesAPackageWhoseImageDoesNotMatchItsManifest()
         {
-            Directory.CreateDirectory(_root);
-            string package = Path.Combine(_root, "garsania-platform-windows-amd64-1.0.tar.gz");
-            string Sha(string s) { return TestPackage.Sha(Encoding.ASCII.GetBytes(s)); }
-            string manifest = "{\"formatVersion\":2,\"platform\":\"windows-amd64\",\"files\":[" +
-                "{\"path\":\"docker-29.2.1.zip\",\"kind\":\"docker-engine\",\"size\":6,\"sha256\":\"" + Sha("engine") + "\"}," +
-                "{\"path\":\"docker-compose.exe\",\"kind\":\"compose\",\"size\":7,\"sha256\":\"" + Sha("compose") + "\"}," +
-                "{\"path\":\"images/core.tar\",\"kind\":\"image\",\"size\":13,\"sha256\":\"" + Sha("the real image") + "\"}]}";
-            TestPackage.Write(package, ("manifest.json", Encoding.UTF8.GetBytes(manifest)), ("docker-29.2.1.zip", Encoding.ASCII.GetBytes("engine")),
-                ("docker-compose.exe", Encoding.ASCII.GetBytes("compose")), ("images/core.tar", Encoding.ASCII.GetBytes("changed image")));
-            string kit = Path.Combine(_root, "kit.zip");
-            using (var z = ZipFile.Open(kit, ZipArchiveMode.Create))
-                using (var w = new StreamWriter(z.CreateEntry(Kit.Folder2022 + "/docker-compose.yml").Open())) w.Write("services:\n  api:\n    image: x\n");
+            string kit, package = TestPackage.Corrupt(_root, out kit);
 
             int exit = OfflineFlow.RunConsole(package, kit, Path.Combine(_root, "inst"));
 

@@ -120,6 +120,24 @@ namespace Garsania.Setup.Tests
             using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant();
         }
 
+        /// <summary>An offline package whose image does not match its manifest's SHA-256, and a good kit zip beside it.</summary>
+        public static string Corrupt(string dir, out string kit)
+        {
+            Directory.CreateDirectory(dir);
+            string package = Path.Combine(dir, "garsania-platform-windows-amd64-1.0.tar.gz");
+            string Hash(string s) { return Sha(Encoding.ASCII.GetBytes(s)); }
+            string manifest = "{\"formatVersion\":2,\"platform\":\"windows-amd64\",\"files\":[" +
+                "{\"path\":\"docker-29.2.1.zip\",\"kind\":\"docker-engine\",\"size\":6,\"sha256\":\"" + Hash("engine") + "\"}," +
+                "{\"path\":\"docker-compose.exe\",\"kind\":\"compose\",\"size\":7,\"sha256\":\"" + Hash("compose") + "\"}," +
+                "{\"path\":\"images/core.tar\",\"kind\":\"image\",\"size\":13,\"sha256\":\"" + Hash("the real image") + "\"}]}";
+            Write(package, ("manifest.json", Encoding.UTF8.GetBytes(manifest)), ("docker-29.2.1.zip", Encoding.ASCII.GetBytes("engine")),
+                ("docker-compose.exe", Encoding.ASCII.GetBytes("compose")), ("images/core.tar", Encoding.ASCII.GetBytes("changed image")));
+            kit = Path.Combine(dir, "kit.zip");
+            using (var z = ZipFile.Open(kit, ZipArchiveMode.Create))
+                using (var w = new StreamWriter(z.CreateEntry(Kit.Folder2022 + "/docker-compose.yml").Open())) w.Write("services:\n  api:\n    image: x\n");
+            return package;
+        }
+
         public static string Write(string path, params (string Name, byte[] Body)[] entries)
         {
             using (var fs = File.Create(path))
