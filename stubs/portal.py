@@ -79,32 +79,28 @@ class Handler(BaseHTTPRequestHandler):
 
     def body_to(self, fh):
         """Reads the request body (Content-Length or chunked) into fh; returns the byte count."""
+        if "chunked" not in (self.headers.get("Transfer-Encoding") or "").lower():
+            return self.copy_to(fh, int(self.headers.get("Content-Length") or 0))
         n = 0
-        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
-            while True:
-                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-                if size == 0:
-                    while self.rfile.readline() not in (b"\r\n", b"\n", b""):
-                        pass
-                    return n
-                left = size
-                while left:
-                    chunk = self.rfile.read(min(left, 1 << 16))
-                    if not chunk:
-                        raise IOError("body cut short")
-                    fh.write(chunk)
-                    left -= len(chunk)
-                n += size
-                self.rfile.readline()
-        left = int(self.headers.get("Content-Length") or 0)
+        while True:
+            size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+            if size == 0:
+                while self.rfile.readline() not in (b"\r\n", b"\n", b""):
+                    pass
+                return n
+            n += self.copy_to(fh, size)
+            self.rfile.readline()
+
+    def copy_to(self, fh, size):
+        """Copies exactly size bytes of the request body into fh."""
+        left = size
         while left:
             chunk = self.rfile.read(min(left, 1 << 16))
             if not chunk:
                 raise IOError("body cut short")
             fh.write(chunk)
             left -= len(chunk)
-            n += len(chunk)
-        return n
+        return size
 
     def json_body(self):
         import io
