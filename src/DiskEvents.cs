@@ -149,7 +149,7 @@ namespace Garsania.Setup
                 case UpdateKind.Cancelled:
                     r.Title = "The update was stopped";
                     r.Subtitle = o.RollbackSucceeded ? "The previous version was restored." : "Nothing more was changed.";
-                    r.Message = o.Message;
+                    r.Message = o.Message ?? "";
                     break;
                 case UpdateKind.Maintenance:
                     r.Title = "Updates are paused";
