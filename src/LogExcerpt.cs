@@ -63,7 +63,7 @@ namespace Garsania.Setup
         /// </summary>
         private static readonly Regex Fqdn = new Regex(@"\b[a-z0-9-]+(?:\.[a-z0-9-]+)+\.[a-z]{2,}\b", OI);
         // The host of a URL, also behind masked userinfo.
-        private static readonly Regex UrlHost = new Regex(@"(?<pre>\b[A-Za-z][A-Za-z0-9+.\-]*://(?:\*\*\*@)?)(?<host>[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)+)(?![A-Za-z0-9.\-])", O);
+        private static readonly Regex UrlHost = new Regex(@"(?<pre>\b[A-Za-z][A-Za-z0-9+.\-]*://(?:\*\*\*@)?)(?<host>[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)+)(?![A-Za-z0-9\-]|\.[A-Za-z0-9\-])", O);
         // Dotted .NET type names, which the FQDN rule would otherwise take for hosts.
         private static readonly Regex DotNetName = new Regex(@"^(?:System|Microsoft|Windows|Garsania)(?:\.[A-Za-z0-9_]+)+$", O);
         // A URL's query string; the URL up to it stays.
