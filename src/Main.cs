@@ -140,8 +140,13 @@ namespace Garsania.Setup
         {
             // A missing file and an unreadable or malformed file both give null, so callers start
             // from an empty object.
-            try { return File.Exists(path) ? Json.ParseObject(File.ReadAllText(path, Encoding.UTF8)) : null; }
-            catch { return null; }
+            // A briefly locked file (AV/indexer) is retried for ~1 s before giving up.
+            for (int i = 0; ; i++)
+            {
+                try { return File.Exists(path) ? Json.ParseObject(File.ReadAllText(path, Encoding.UTF8)) : null; }
+                catch (IOException) { if (i >= 9) return null; Thread.Sleep(100); }
+                catch { return null; }
+            }
         }
 
         // Via temp file + replace (atomic on one volume); on a locked destination (AV/indexer) retries for ~1 s, since these files are read every moment.
@@ -184,7 +189,7 @@ namespace Garsania.Setup
         /// Codes that mean a reboot is needed rather than a failure; IsRebootCode compares the
         /// value as long.
         /// </summary>
-        public static readonly long[] RebootCodes = { 3010, 1641, -2147021886, 0x800706BE };
+        public static readonly long[] RebootCodes = { 3010, 1641, -2147021886, unchecked((int)0x800706BE) };
         private static readonly string[] Phases = { "preflight", "phase1", "reboot", "phase2", "launch", "done" };
         private static readonly string[] Results = { "InProgress", "PendingReboot", "PendingUserLaunch", "Succeeded", "Failed" };
 
