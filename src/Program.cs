@@ -199,6 +199,7 @@ namespace Garsania.Setup
                 // TransientWaitMs.
                 if (probe == null || hcs) sleep(hcs ? TransientWaitMs : TransientWaitMs);   // Windows HCS transient: a short fixed wait
                 Settle(probe, folder, utcNow, sleep, cancelled, say, warn);
+                if (cancelled != null && cancelled()) break;
                 if (beforeRetry != null) beforeRetry();
                 r = runUp();
             }
