@@ -69,7 +69,7 @@ namespace Garsania.Setup
                         {
                             // Takes the first custom action that ended with return value 3, the
                             // Windows Installer failure result; later failures are ignored.
-                            Match m = Regex.Match(l, @"Action ended [^:]*: (\w+)\. Return value 3");
+                            Match m = Regex.Match(l, @"Action ended .*?: (\w+)\. Return value 3");
                             if (m.Success) { action = m.Groups[1].Value; break; }
                         }
                         // Only the last 400 log lines plus the evidence are searched for AV
