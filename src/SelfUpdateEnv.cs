@@ -241,8 +241,8 @@ namespace Garsania.Setup
 		public string Download(string url, string dest, long maxBytes)
 		{
 			string curl = Path.Combine(Paths.System32, "curl.exe");
-			// Falls back to whatever curl.exe is found on the search path.
-			if (!File.Exists(curl)) curl = "curl.exe";
+			// Only the curl.exe in System32 is used; the search path is not consulted.
+			if (!File.Exists(curl)) return curl + " was not found.";
 			ProxyInfo p = Proxy.System(url);
 			var args = new List<string>();
 			args.Add("-f");
