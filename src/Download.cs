@@ -39,7 +39,7 @@ namespace Garsania.Setup
                 log.Write(m);
                 if (caller != null && caller.FilePath != log.FilePath) caller.Write(m);
             };
-            string curl = Path.Combine(Paths.System32, "curl.exe"); if (!File.Exists(curl)) curl = "curl.exe";
+            string curl = Path.Combine(Paths.System32, "curl.exe");
             ProxyInfo px = Proxy.System(url);
             // With -f an HTTP error gives exit 22 instead of saving the error page; --retry 3 with
             // a 5 s delay covers short network drops.
