@@ -102,6 +102,12 @@ namespace Garsania.Setup.Tests
             string conflict = "removal of container abc is already in progress";
             Assert.Equal(1, Run(Out(1, conflict), Out(1, conflict), Out(1, conflict)).ExitCode);
             Assert.Equal(conflict, StackSettle.LastFailure);
+
+            // A stop asked for during the wait before a retry runs docker compose up no more.
+            bool stop = false;
+            int runs = 0;
+            StackSettle.Up(null, "f", () => DateTime.UtcNow, ms => stop = true, () => stop, null, null, () => { runs++; return Out(1, conflict); }, null);
+            Assert.Equal(1, runs);
         }
 
         [Fact]
@@ -213,6 +219,18 @@ namespace Garsania.Setup.Tests
             Assert.False(Boot.Rebooted(new JObj { ["rebootRequestedUtc"] = Utc.Now() }, out ev));
             Assert.Contains("no reboot since", ev);
             Assert.True(Boot.Rebooted(new JObj { ["rebootRequestedUtc"] = "2000-01-01T00:00:00.0000000Z" }, out ev));
+        }
+
+        [Fact]
+        public void PhaseTwoFailureIsNamedFromTheMsiLogAndHresultExitsAskForAReboot()
+        {
+            string msiLog = Path.Combine(_root, "phase2.log");
+            Directory.CreateDirectory(_root);
+            File.WriteAllText(msiLog, "Action ended 12:34:56: DownloadDockerCompose. Return value 3.\r\n");
+            Failure f = Resume.Classify(40, msiLog, null);
+            Assert.Equal("COMPOSE_DOWNLOAD_FAILED", f.Tel);
+            Assert.Equal("DownloadDockerCompose", f.Evidence);
+            Assert.True(Status.IsRebootCode(-2147023170));   // 0x800706BE as a process exit code
         }
     }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Garsania.Setup;
 using Xunit;
 
@@ -16,7 +17,12 @@ namespace Garsania.Setup.Tests
             try
             {
                 Status.Write(new StatusArgs { Phase = "launch", Step = "services", Result = "InProgress", Message = "say \"hi\"" });
+                // A scanner holds the file for a moment: the read waits for it instead of giving null.
+                var held = new FileStream(Paths.StatusPath, FileMode.Open, FileAccess.Read, FileShare.None);
+                var release = new Thread(() => { Thread.Sleep(300); held.Dispose(); });
+                release.Start();
                 JObj o = JsonFile.Read(Paths.StatusPath);
+                release.Join();
                 Assert.Equal("launch", o.Str("phase"));
                 Assert.Equal("say \"hi\"", o.Str("message"));
                 Assert.Equal(2L, o.Long("schemaVersion"));
