@@ -33,7 +33,7 @@ namespace Garsania.Setup
                 // item lines at the same indent still belong to it.
                 int blockIndent = -1;                      // отступ ключей ports:
                 Dictionary<string, string> longItem = null;// текущий элемент list-формы
-                int longItemItem = -1;
+                int longItemKeyColumn = -1;
                 // Emits the pending long-form item: only "published" counts, and only for TCP or
                 // no protocol; a target outside 1..65535 or non-numeric is dropped.
                 Action flushLong = delegate
@@ -57,8 +57,8 @@ namespace Garsania.Setup
                 for (int li = 0; li < lines.Length; li++)
                 {
                     string raw = lines[li];
-                    string full = raw.Trim();
-                    if (full.Length == 0 || full[0] == '#') continue;
+                    string trimmed = raw.Trim();
+                    if (trimmed.Length == 0 || trimmed[0] == '#') continue;
 
                     int indent = 0;
                     while (indent < raw.Length && (raw[indent] == ' ' || raw[indent] == '\t')) indent++;
@@ -70,7 +70,7 @@ namespace Garsania.Setup
                         continue;
                     }
 
-                    bool isItem = full.StartsWith("-");
+                    bool isItem = trimmed.StartsWith("-");
                     // A line at or left of the ports: key ends the block unless it is a list item
                     // at exactly that indent; the same line may open a new ports: block.
                     if (indent <= blockIndent && !(indent == blockIndent && isItem))
@@ -88,14 +88,14 @@ namespace Garsania.Setup
                         Match lis = LongItemStart.Match(raw);
                         // A line such as "- 8080:80" also fits the key: value shape, so lines with
                         // "::" (IPv6) or starting with a digit are read as short form.
-                        if (lis.Success && !full.Contains("::")
-                            && !Regex.IsMatch(full, @"^-\s*[""']?\d"))
+                        if (lis.Success && !trimmed.Contains("::")
+                            && !Regex.IsMatch(trimmed, @"^-\s*[""']?\d"))
                         {
                             longItem = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                             longItem[lis.Groups["k"].Value] = lis.Groups["v"].Value;
                             // Column of the first key; later keys of the same item must sit at
                             // this column or deeper.
-                            longItemItem = raw.IndexOf(lis.Groups["k"].Value, StringComparison.Ordinal);
+                            longItemKeyColumn = raw.IndexOf(lis.Groups["k"].Value, StringComparison.Ordinal);
                         }
                         else if ((shortMatch = ShortItem.Match(raw)).Success)
                         {
@@ -103,7 +103,7 @@ namespace Garsania.Setup
                             if (p > 0) Add(list, p, svc.Name);
                         }
                     }
-                    else if (longItem != null && indent >= longItemItem)
+                    else if (longItem != null && indent >= longItemKeyColumn)
                     {
                         Match m = LongKey.Match(raw);
                         if (m.Success) longItem[m.Groups["k"].Value] = m.Groups["v"].Value;
@@ -129,10 +129,10 @@ namespace Garsania.Setup
             // `host_ip:published:target` --- опубликован средний сегмент,
             // `published:target` или `port`  --- первый.
             string[] parts = s.Split(':');
-            string host = parts.Length == 1 ? parts[0] : parts[parts.Length - 2];
-            if (host.IndexOf('-') >= 0) return 0;   // интервал, не порт
+            string published = parts.Length == 1 ? parts[0] : parts[parts.Length - 2];
+            if (published.IndexOf('-') >= 0) return 0;   // интервал, не порт
             int p;
-            return (int.TryParse(host, NumberStyles.None, CultureInfo.InvariantCulture, out p)
+            return (int.TryParse(published, NumberStyles.None, CultureInfo.InvariantCulture, out p)
                     && p > 0 && p < 65536) ? p : 0;
         }
 
@@ -140,12 +140,12 @@ namespace Garsania.Setup
         {
             try
             {
-                string ct = folder == null ? null :
+                string composeFile = folder == null ? null :
                     (ControlPaths.FindCompose(folder) ?? InstalledStack.FindCompose(folder));
                 // Any failure to find, read or parse the file yields an empty set rather than an
                 // exception.
-                if (ct != null)
-                    return new HashSet<string>(ComposeDoc.Parse(File.ReadAllText(ct)).RunnableServices,
+                if (composeFile != null)
+                    return new HashSet<string>(ComposeDoc.Parse(File.ReadAllText(composeFile)).RunnableServices,
                         StringComparer.OrdinalIgnoreCase);
             }
             catch { }
@@ -165,10 +165,10 @@ namespace Garsania.Setup
         {
             try
             {
-                string ct = ControlPaths.FindCompose(folder) ?? InstalledStack.FindCompose(folder);
-                if (ct != null)
+                string composeFile = ControlPaths.FindCompose(folder) ?? InstalledStack.FindCompose(folder);
+                if (composeFile != null)
                 {
-                    var parsed = Parse(File.ReadAllText(ct));
+                    var parsed = Parse(File.ReadAllText(composeFile));
                     // An empty parse result falls back to the defaults, the same as an unreadable
                     // file.
                     if (parsed.Count > 0) return parsed;

@@ -568,7 +568,7 @@ namespace Garsania.Setup {
         private readonly long _max;
         private readonly Action _onLimit;
         private bool _closed;
-        private readonly object _l = new object();
+        private readonly object _lock = new object();
         public long Bytes, Lines;
         public bool Truncated;
 
@@ -581,7 +581,7 @@ namespace Garsania.Setup {
 
         public void Line(string line)
         {
-            lock (_l)
+            lock (_lock)
             {
                 // Nothing is written after the cap is reached
                 if (_closed || Truncated) { return; }
@@ -606,7 +606,7 @@ namespace Garsania.Setup {
         /// </summary>
         public void Raw(string line)
         {
-            lock (_l)
+            lock (_lock)
             {
                 if (_closed) { return; }
                 _w.Write(line); _w.Write('\n');
@@ -615,7 +615,7 @@ namespace Garsania.Setup {
 
         public void Dispose()
         {
-            lock (_l)
+            lock (_lock)
             {
                 if (_closed) { return; }
                 _closed = true;

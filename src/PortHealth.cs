@@ -186,16 +186,16 @@ namespace Garsania.Setup
                 // gives for None.
                 var p = FirewallEval.ProfileText(ActiveProfile);
                 var rules = Ports.Where(x => x.Firewall == FwVerdict.BlockedByRule).ToList();
-                var offc = Ports.Where(x => x.Firewall == FwVerdict.ContainerRulesOff).ToList();
+                var rulesOff = Ports.Where(x => x.Firewall == FwVerdict.ContainerRulesOff).ToList();
                 var absent = Ports.Where(x => x.Firewall == FwVerdict.NoContainerRules).ToList();
                 var policy = Ports.Where(x => x.Firewall == FwVerdict.GroupPolicyOnly).ToList();
                 // Ports stopped by the same Block rule share one sentence, for example "rule 'X'
                 // blocks port 443, 80".
                 foreach (var g in rules.GroupBy(x => x.FirewallRule))
                     bits.Add("The Windows Firewall rule '" + g.Key + "' blocks port " + List(g) + ", for this server too.");
-                if (offc.Count > 0)
+                if (rulesOff.Count > 0)
                     bits.Add("Docker's Windows Firewall rules for its containers (" + DisabledContainerRules.Count + " 'Compartment ...' rule" + (DisabledContainerRules.Count == 1 ? "" : "s")
-                        + ") are turned off, so Windows Firewall drops port " + List(offc) + " (" + p + " profile).");
+                        + ") are turned off, so Windows Firewall drops port " + List(rulesOff) + " (" + p + " profile).");
                 if (absent.Count > 0)
                     bits.Add("Docker's Windows Firewall rules for its containers ('Compartment ...') are missing, so Windows Firewall drops port " + List(absent) + " (" + p + " profile).");
                 if (ContainersWithoutRules.Count > 0)

@@ -361,16 +361,16 @@ namespace Garsania.Setup
 		/// </summary>
 		public static List<string> ToDelete(IEnumerable<string> dirNames, int keep, string protect)
 		{
-			var ok = new List<KeyValuePair<SelfVersion, string>>();
+			var parsed = new List<KeyValuePair<SelfVersion, string>>();
 			foreach (string name in dirNames)
 			{
 				SelfVersion v;
 				// Names that do not parse never enter the list, so they are never deleted.
 				if (SelfVersion.TryParse(name, out v, true))
-					ok.Add(new KeyValuePair<SelfVersion, string>(v, name));
+					parsed.Add(new KeyValuePair<SelfVersion, string>(v, name));
 			}
 			// Newest first, by the ordering of the parsed version.
-			var all = ok.OrderByDescending(x => x.Key).ToList();
+			var all = parsed.OrderByDescending(x => x.Key).ToList();
 			var deleted = new List<string>();
 			int i = 0;
 			foreach (var kv in all)

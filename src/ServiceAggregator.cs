@@ -19,9 +19,9 @@ namespace Garsania.Setup
     /// </summary>
     public sealed class UpAggregator
     {
-        private sealed class C { public string Text = ""; public long Seq; }
+        private sealed class ContainerState { public string Text = ""; public long Seq; }
 
-        private readonly Dictionary<string, C> _c = new Dictionary<string, C>();
+        private readonly Dictionary<string, ContainerState> _containers = new Dictionary<string, ContainerState>();
         private string[] _services = new string[0];
         private int _expected;
         private long _seq;
@@ -33,8 +33,8 @@ namespace Garsania.Setup
         public void Apply(ComposeEvent e)
         {
             if (e == null || e.Kind != ResKind.Container) return;
-            C c;
-            if (!_c.TryGetValue(e.Id, out c)) { c = new C(); _c[e.Id] = c; }
+            ContainerState c;
+            if (!_containers.TryGetValue(e.Id, out c)) { c = new ContainerState(); _containers[e.Id] = c; }
             // An event without text keeps the last known text but still counts as the freshest
             // one.
             if (e.Text.Length > 0) c.Text = e.Text;
@@ -108,7 +108,7 @@ namespace Garsania.Setup
             // One state per service, the least far along among its replicas.
             var worst = new Dictionary<string, double>();
             var up = new Dictionary<string, bool>();
-            foreach (KeyValuePair<string, C> kv in _c)
+            foreach (KeyValuePair<string, ContainerState> kv in _containers)
             {
                 string svc = ServiceName(kv.Key);
                 double w = Weight(kv.Value.Text);
@@ -137,20 +137,20 @@ namespace Garsania.Setup
                 : "Creating the services";
 
             // Prefer what is happening now, over the order things finished in.
-            KeyValuePair<string, C>? cur2 = null, best = null;
-            foreach (KeyValuePair<string, C> kv in _c)
+            KeyValuePair<string, ContainerState>? newestPending = null, best = null;
+            foreach (KeyValuePair<string, ContainerState> kv in _containers)
             {
                 if (!Up(kv.Value.Text) && Verb(kv.Value.Text).Length > 0)
-                    if (cur2 == null || kv.Value.Seq > cur2.Value.Value.Seq) cur2 = kv;
+                    if (newestPending == null || kv.Value.Seq > newestPending.Value.Value.Seq) newestPending = kv;
             }
-            foreach (KeyValuePair<string, C> kv in _c)
+            foreach (KeyValuePair<string, ContainerState> kv in _containers)
             {
                 if (Verb(kv.Value.Text).Length > 0)
                     if (best == null || kv.Value.Seq > best.Value.Value.Seq) best = kv;
             }
             // The newest container not yet up is preferred; only when all are up is the newest
             // event of any kind shown.
-            KeyValuePair<string, C>? pick = cur2 ?? best;
+            KeyValuePair<string, ContainerState>? pick = newestPending ?? best;
             s.Detail = pick != null ? (Verb(pick.Value.Value.Text) + " " + ServiceName(pick.Value.Key)).Trim() : "";
             return s;
         }

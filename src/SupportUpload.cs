@@ -476,7 +476,7 @@ namespace Garsania.Setup {
 
       ProxyInfo pinfo = o.UseSystemProxy ? Proxy.System(WebDavRootUri(o)) : null;
       IWebProxy proxy = ProxyFor(pinfo);
-      string pproxyUrl = pinfo != null && !string.IsNullOrEmpty(pinfo.Uri) ? pinfo.Uri : null;
+      string proxyUrl = pinfo != null && !string.IsNullOrEmpty(pinfo.Uri) ? pinfo.Uri : null;
       if (pinfo != null && !string.IsNullOrEmpty(pinfo.Uri))
         res.Proxy = Redactor.Line(pinfo.Uri) + " (" + pinfo.Source + ")";
 
@@ -490,11 +490,11 @@ namespace Garsania.Setup {
         res.Attempts++;
         try
         {
-          PutWebDav(zipPath, fi.Length, norm, em, name, o, proxy, pproxyUrl, sink, i, attempts, ct);
+          PutWebDav(zipPath, fi.Length, norm, em, name, o, proxy, proxyUrl, sink, i, attempts, ct);
           res.Status    = UploadStatus.Uploaded;
           res.Method    = "WebDAV";
           res.RemoteUrl = WebDavFileUri(o, name);
-          res.Verified  = VerifyWebDav(norm, em, name, fi.Length, o, proxy, pproxyUrl, ct);
+          res.Verified  = VerifyWebDav(norm, em, name, fi.Length, o, proxy, proxyUrl, ct);
           Finish(res, name, sink);
           return res;
         }
@@ -1059,32 +1059,31 @@ namespace Garsania.Setup {
               attempt--;   // the wait is not an attempt
               continue;
             }
-            PortalException far = ApiFailure(r);
+            PortalException failure = ApiFailure(r);
             // When the wait is too long the message tells the user how long: 300 s reads as "5
             // minutes", 90 s as "90 seconds".
             throw wait > p.O.MaxRateLimitWaitSeconds
-              ? new PortalException(far.Error, far.Status, far.Message + " Try again in " +
-                  (wait >= 120 ? (wait / 60) + " minutes" : wait + " seconds") + ".") { Http = 429, Code = far.Code }
-              : far;
+              ? new PortalException(failure.Error, failure.Status, failure.Message + " Try again in " +
+                  (wait >= 120 ? (wait / 60) + " minutes" : wait + " seconds") + ".") { Http = 429, Code = failure.Code }
+              : failure;
           }
           // Any other 4xx is an answer from the portal itself and is not retried.
           if (r.Status < 500 && r.Status != 408) throw ApiFailure(r);
           net = new Failure { Kind = Kind.Server, Text = "HTTP " + r.Status + (r.Reason.Length > 0 ? " " + r.Reason : "") };
         }
-        Failure f = net;
-        if (f.Kind == Kind.Fatal)
+        if (net.Kind == Kind.Fatal)
           throw new PortalException(SupportErrors.UploadFailed, UploadStatus.Failed,
-            "The support portal call failed (" + f.Text + ").");
+            "The support portal call failed (" + net.Text + ").");
         if (attempt >= attempts)
         {
           // An HTTP status from the portal itself is a failed upload, not an
           // unreachable network.
-          if (f.Kind == Kind.Server)
+          if (net.Kind == Kind.Server)
             throw new PortalException(SupportErrors.UploadFailed, UploadStatus.Failed,
-              "The support portal answered with an error after " + attempts + " attempt(s) (" + f.Text + ").");
-          throw NetworkFailure(f, attempts, "support portal");
+              "The support portal answered with an error after " + attempts + " attempt(s) (" + net.Text + ").");
+          throw NetworkFailure(net, attempts, "support portal");
         }
-        p.Say("Support portal call attempt " + attempt + " of " + attempts + " failed: " + f.Text);
+        p.Say("Support portal call attempt " + attempt + " of " + attempts + " failed: " + net.Text);
         Sleep(DelayFor(p.O, attempt), p.Ct);
       }
     }
@@ -1234,7 +1233,7 @@ namespace Garsania.Setup {
     {
       // The last part is the remainder: size 40 MiB, part size 16 MiB, part 3 gives min(16, 40 -
       // 32) = 8 MiB.
-      return Math.Min(partSize, size - (long)(part - 1) * partSize);
+      return Math.Min(partSize, size - (part - 1) * partSize);
     }
 
     // Send a set of parts (all of them, or only those the portal said are
@@ -1252,7 +1251,7 @@ namespace Garsania.Setup {
       p.DoneBase = Math.Max(0, size - remaining);
       foreach (int part in parts)
       {
-        long offset = links.Single ? 0 : (long)(part - 1) * partSize;
+        long offset = links.Single ? 0 : (part - 1) * partSize;
         long length = links.Single ? size : PartLength(size, partSize, part);
         string label = links.Single ? "the file" : "part " + part + " of " + totalParts;
         // A single upload always uses link 1, whatever number the caller passed.
@@ -1318,7 +1317,7 @@ namespace Garsania.Setup {
       public override int Read(byte[] buffer, int offset, int count)
       {
         // Reads are capped at the slice length, so a part never runs into the next part's bytes.
-        int want = (int)Math.Min((long)count, _len - _read);
+        int want = (int)Math.Min(count, _len - _read);
         if (want <= 0) return 0;
         int k = _fs.Read(buffer, offset, want);
         _read += k;
@@ -1559,8 +1558,7 @@ namespace Garsania.Setup {
       string id = null;
       try
       {
-        JObj initBody = InitBody(name, size, o);
-        JObj init = Api(p, "/support/log-uploads", initBody, o.ConnectTimeoutMs, o.Attempts);
+        JObj init = Api(p, "/support/log-uploads", InitBody(name, size, o), o.ConnectTimeoutMs, o.Attempts);
         id = init.Str("id") ?? "";
         // id is cleared again so the catch below does not try to abort an upload that never got an
         // id.

@@ -114,23 +114,23 @@ namespace Garsania.Setup
         public GsVersion CoreVersion(string variant)
         {
             GsVersion best = null;
-            foreach (string others in Refs)
+            foreach (string imageRef in Refs)
             {
-                string ot, otag;
-                ComposeRetag.Split(others, out ot, out otag);
-                if (ImageClassifier.NormalizeRepo(ot) != "calvebex/garsania-core-hub") continue;
+                string repo, tag;
+                ComposeRetag.Split(imageRef, out repo, out tag);
+                if (ImageClassifier.NormalizeRepo(repo) != "calvebex/garsania-core-hub") continue;
                 if (Platform.IsLinux)
                 {
                     // On Linux, Usable compares the variant with the architecture suffix removed;
                     // the Windows branch below accepts tags that carry no variant.
-                    if (!UpdatePackageLinux.Usable(ot, otag, variant)) continue;
+                    if (!UpdatePackageLinux.Usable(repo, tag, variant)) continue;
                 }
                 else
                 {
-                    string ov = UpdateTags.VariantOf(otag);
-                    if (ov.Length > 0 && ov != variant) continue;
+                    string tagVariant = UpdateTags.VariantOf(tag);
+                    if (tagVariant.Length > 0 && tagVariant != variant) continue;
                 }
-                GsVersion v = GsVersion.FromTag(otag);
+                GsVersion v = GsVersion.FromTag(tag);
                 // Refs whose tag is not a readable version are ignored; with none left the result
                 // is null.
                 if (v != null && (best == null || v > best)) best = v;

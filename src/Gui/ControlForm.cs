@@ -206,7 +206,7 @@ namespace Garsania.Setup.Gui
         /// </summary>
         private string _supVoucherLast = "";
         /// <summary>
-        /// A re-entrancy guard. Writing _supVoucher.Value raises TextChanged2 again, and without
+        /// A re-entrancy guard. Writing _supVoucher.Value raises ValueChanged again, and without
         /// the guard VoucherTyped would call itself.
         /// </summary>
         private bool _supVoucherBusy;
@@ -661,7 +661,7 @@ namespace Garsania.Setup.Gui
             // 60 characters allows a voucher with extra spaces or other noise. SupportVoucher
             // trims it to shape.
             _supVoucher.Input.MaxLength = 60;
-            _supVoucher.TextChanged2 += delegate { VoucherTyped(); };
+            _supVoucher.ValueChanged += delegate { VoucherTyped(); };
             // Leaving the field completes the voucher formatting that typing left half done.
             _supVoucher.Input.LostFocus += delegate { VoucherLeft(); };
             _supVoucherHelp = MakeLabel(_supCard, "On the ticket page of the support portal and in the ticket e-mail. It looks like GSV-XXXX-XXXX-XXXX.", Theme.Small, Theme.Muted, R(348, 146, 324, 40), ContentAlignment.TopLeft, false, true);
@@ -765,7 +765,7 @@ namespace Garsania.Setup.Gui
             GsField f = new GsField { Bounds = R(x, y, w, 36), FieldName = name };
             f.Value = text;
             // Typing clears a red mark that an earlier validation left on the field.
-            f.TextChanged2 += delegate { changed(f.Value); if (f.Invalid) { f.Invalid = false; f.Invalidate(); } };
+            f.ValueChanged += delegate { changed(f.Value); if (f.Invalid) { f.Invalid = false; f.Invalidate(); } };
             parent.Controls.Add(f);
             return f;
         }

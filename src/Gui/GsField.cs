@@ -23,13 +23,13 @@ namespace Garsania.Setup.Gui
             Input.GotFocus += delegate { Invalidate(); };
             Input.LostFocus += delegate { Invalidate(); };
             // Re-raised with this control as sender.
-            Input.TextChanged += delegate { if (TextChanged2 != null) TextChanged2(this, EventArgs.Empty); };
+            Input.TextChanged += delegate { if (ValueChanged != null) ValueChanged(this, EventArgs.Empty); };
             Controls.Add(Input);
             Height = Theme.P(36);
         }
 
         /// <summary>Fires on the inner TextBox's TextChanged (the event name is taken by Control.Text).</summary>
-        public event EventHandler TextChanged2;
+        public event EventHandler ValueChanged;
 
         public string Value
         {
