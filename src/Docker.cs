@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace Garsania.Setup
 {
-    // SPEC section 16. Engine resolution, compatibility and install plumbing.
+    // Engine resolution, compatibility and install plumbing.
     public static class Docker
     {
         public const string ComposeUrl = "https://github.com/docker/compose/releases/download/v2.39.3/docker-compose-windows-x86_64.exe";
@@ -17,7 +17,7 @@ namespace Garsania.Setup
             return "https://download.docker.com/win/static/stable/x86_64/docker-" + version + ".zip";
         }
 
-        // development.md 0.4: Server 2019 pins 28.5.2; Server 2022+ carries 29.2.1.
+        // Server 2019 pins 28.5.2; Server 2022+ carries 29.2.1.
         public static string VersionFor(int build)
         {
             return build > 0 && build < 20348 ? "28.5.2" : "29.2.1";
@@ -90,7 +90,7 @@ namespace Garsania.Setup
             return null;
         }
 
-        // SPEC 16.4 step 10 data-root detection (best effort).
+        // Data-root detection (best effort).
         public static string DataRoot()
         {
             string root = Path.Combine(Paths.ProgramData, @"docker");
@@ -108,7 +108,7 @@ namespace Garsania.Setup
             return root;
         }
 
-        // Compose files in folder and up to maxDepth levels down (SPEC 17.1).
+        // Compose files in folder and up to maxDepth levels down.
         public static IEnumerable<string> ComposeFiles(string folder, string namePattern, int maxDepth = 2)
         {
             var acc = new List<string>();
@@ -156,7 +156,7 @@ namespace Garsania.Setup
             return n;
         }
 
-        // Count service definitions in the compose folder (backup-first-phase4).
+        // Count service definitions in the compose folder.
         public static int ExpectedServices(string folder)
         {
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return 0;
@@ -210,7 +210,7 @@ namespace Garsania.Setup
             return true;
         }
 
-        // SPEC 18.1 step 16 / 18.2 step 18: count >= 1 within the window.
+        // At least one running container within the window.
         public static bool PlatformUp(int timeoutSeconds)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);

@@ -15,7 +15,7 @@ namespace Garsania.Setup
 
         public static Action<Logger> KeepInstalledAction = KeepInstalled;
 
-        // SPEC 18.1 step 9 / 18.2 step 12: never replace a newer installed engine.
+        // Never replace a newer installed engine.
         public static bool ShouldKeepInstalled(string installed, string target, int build)
         {
             int[] inst = Docker.ParseVersion(installed);
@@ -51,7 +51,7 @@ namespace Garsania.Setup
             {
                 InstallEngineFromZip(zip, installFolder, version, log);
                 // The ~395 MB archive goes only after the whole engine install path
-                // succeeded; until then it is the resume-decides sentinel (SPEC 11.2).
+                // succeeded; until then it is the resume-decides sentinel.
                 try { File.Delete(zip); } catch { }
                 return 0;
             }
