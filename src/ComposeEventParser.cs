@@ -81,10 +81,8 @@ namespace Garsania.Setup
             e.Text = (o.Str("text") ?? "").Trim();
             e.State = (o.Str("status") ?? "").Trim();
             e.Parent = o.Str("parent_id") ?? "";
-            long cur = o.Long("current") ?? 0;
-            long tot = o.Long("total") ?? 0;
-            e.Current = Math.Max(0, cur);
-            e.Total = Math.Max(0, tot);
+            e.Current = Math.Max(0, o.Long("current") ?? 0);
+            e.Total = Math.Max(0, o.Long("total") ?? 0);
 
             // Without counters in the JSON fields, look for them in the message text.
             long c2, t2;

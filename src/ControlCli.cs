@@ -325,7 +325,7 @@ namespace Garsania.Setup
                 }
                 // Exit 5 marks a port that does not answer or is blocked; the report itself is
                 // already printed.
-                return r.Low ? 5 : 0;
+                return r.Low ? PortRepair.ProblemExit : 0;
             }
             if (!json) ctx.Out.WriteLine("Checking the ports Garsania publishes...");
             var outcome = PortRepair.Run(host, PortRepairHostOf(ctx), folder, ctx.Log, ctx.Sleep, (step, state, note) =>

@@ -355,7 +355,7 @@ namespace Garsania.Setup
             if (now == DiskLevel.Warning) return Warning;
             // Recovery is announced only after a stored Warning or Critical. Starting from Unknown
             // (no state file) to Ok writes nothing.
-            if (now == DiskLevel.Ok && (int)prev >= (int)DiskLevel.Warning) return Information;
+            if (now == DiskLevel.Ok && prev >= DiskLevel.Warning) return Information;
             return 0;
         }
     }

@@ -71,13 +71,13 @@ namespace Garsania.Setup
 
         public bool Low
         {
-            get { return (int)Level >= (int)DiskLevel.Warning; }
+            get { return Level >= DiskLevel.Warning; }
         }
 
         public IEnumerable<DiskDrive> LowDrives
         {
             // Critical drives come first, so the message starts with the worst one.
-            get { return Drives.Where(d => (int)d.Level >= (int)DiskLevel.Warning).OrderByDescending(d => d.Level); }
+            get { return Drives.Where(d => d.Level >= DiskLevel.Warning).OrderByDescending(d => d.Level); }
         }
 
         public DiskDrive Lowest

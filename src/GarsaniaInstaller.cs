@@ -440,7 +440,7 @@ public sealed class KitInfo
             List<string> bits = new List<string>();
             bits.Add(KitId.Length > 0 ? "Kit ID " + KitId : "Kit file");
             bits.Add(ByteFormat.Size(SizeBytes));
-            return string.Join(" · ", bits);
+            return string.Join(PackageInfo.Dot, bits);
         }
     }
 

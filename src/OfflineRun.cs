@@ -324,7 +324,7 @@ namespace Garsania.Setup
             var sa = new StatusArgs
             {
                 Phase = "phase2", Step = OfflineSteps.StatusSteps[(int)_cur], Result = "Failed",
-                LastExitCode = (int)ex.Error.Exit, Message = ex.Message,
+                LastExitCode = ex.Error.Exit, Message = ex.Message,
                 Logs = Status.Logs("offline", Paths.OfflineLog),
                 ErrorCode = ex.Error.Code, ErrorName = ex.Error.Name, Hint = ex.Hint
             };

@@ -336,7 +336,7 @@ namespace Garsania.Setup {
                 // This keeps 2 version folders, always including protectVersion. Each deletion is
                 // tried on its own, so one folder that cannot be removed does not stop the rest.
                 List<string> doomed = SelfUpdateRetention.ToDelete(
-                    _env.ListDirs(_env.Root), 2, protectVersion);
+                    _env.ListDirs(_env.Root), SelfUpdateConst.KeepDownloads, protectVersion);
                 foreach (string name in doomed)
                 {
                     Say("Removing the old download " + name);
@@ -366,7 +366,7 @@ namespace Garsania.Setup {
             try
             {
                 List<string> doomed = SelfUpdateRetention.LogsToDelete(
-                    _env.ListFiles(Path.Combine(_env.Root, "logs")), 20);
+                    _env.ListFiles(Path.Combine(_env.Root, "logs")), SelfUpdateConst.KeepLogs);
                 foreach (string f in doomed)
                 {
                     try { _env.DeleteFile(f); } catch { /* ignore */ }

@@ -530,7 +530,7 @@ namespace Garsania.Setup
             var skippedList = new List<object>();
             // At most 2000 skipped files are listed, scan skips first, so the manifest stays
             // bounded; the full number is in counts.filesSkipped.
-            foreach (SkippedFile s in scan.Skipped.Concat(zo.ReadSkips).Take(2000))
+            foreach (SkippedFile s in scan.Skipped.Concat(zo.ReadSkips).Take(ScanResult.MaxSkippedListed))
             {
                 var j = new JObj();
                 j["path"] = s.Path;
@@ -539,7 +539,7 @@ namespace Garsania.Setup
                 skippedList.Add(j);
             }
             m["skipped"] = skippedList;
-            m["skippedListedMax"] = 2000L;
+            m["skippedListedMax"] = (long)ScanResult.MaxSkippedListed;
 
             var warnings = new List<object>();
             foreach (SupportIssue w in res.Warnings)

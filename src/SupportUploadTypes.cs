@@ -51,7 +51,7 @@ namespace Garsania.Setup
         /// is removed, so paths can be appended with "/".
         /// </summary>
         public string PortalBaseUrl =
-            Env(PortalUrlVariable, "https://api.support.example").TrimEnd('/');
+            Env(PortalUrlVariable, DefaultPortalUrl).TrimEnd('/');
         public string PortalUserAgent;
         public string SourceVersion;
         public string SourceHostname;

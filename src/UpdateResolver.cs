@@ -695,7 +695,7 @@ namespace Garsania.Setup
                 string suffix = UpdateTagRules.SuffixFor(inst, cls.Kind, img.Tag);
                 // On Windows, module tag queries are narrowed to the installed nanoserver variant.
                 string winPrefix = Platform.IsLinux || cls.Kind == ImageKind.CoreHub ? "" : "win-nanoserver-" + inst.Variant;
-                List<HubTag> pub = _catalog.RepoTags(cls.Name, winPrefix, 10);
+                List<HubTag> pub = _catalog.RepoTags(cls.Name, winPrefix, UpdateCatalog.MaxTagPages);
                 if (_catalog.TagListTruncated) list.Note = "This list may be missing the oldest versions (Docker Hub answers at most 1000 tags of a query). A version that is not listed can still be pinned by naming it.";
                 var seen = new HashSet<string>(StringComparer.Ordinal);
                 foreach (HubTag t in pub)
@@ -893,7 +893,7 @@ namespace Garsania.Setup
                 latest.Length > 0 ? latest + suffix : "", false);
             // A changed service whose size is unknown gets the flat 10 GB default; a known size is
             // doubled, as in EstimateOnline.
-            r.Plan.EstimatedBytes = !r.Plan.HasChanges ? 0 : (st != null && st.FullSize > 0 ? st.FullSize * 2 : DefaultDownloadBytes);
+            r.Plan.EstimatedBytes = !r.Plan.HasChanges ? 0 : (st != null && st.FullSize > 0 ? st.FullSize * ExpandFactor : DefaultDownloadBytes);
             PlanBlocker b = r.Plan.Blockers.FirstOrDefault();
             if (b != null) throw b.ToException();
             Say("service plan: " + img.Service + " " + img.Tag + " -> " + version + (pin ? " (pin)" : ""));

@@ -212,7 +212,7 @@ namespace Garsania.Setup
             long free = _host.FreeBytes(root);
             // When the plan has no size estimate, 10,000,000,000 bytes (shown as about 10 GB) is
             // required instead. A negative free size means unknown and never blocks the update.
-            long need = _plan.EstimatedBytes > 0 ? _plan.EstimatedBytes : 10000000000L;
+            long need = _plan.EstimatedBytes > 0 ? _plan.EstimatedBytes : UpdateResolver.DefaultDownloadBytes;
             Say("Free space on the " + (Platform.IsLinux ? "file system of the Docker data folder" : "Docker data drive") + " (" + root + "): " + (free >= 0 ? ByteFormat.Size(free) : "unknown") + "; this update needs about " + ByteFormat.Size(need));
             if (free >= 0 && free < need)
                 throw new UpdateException(UpdateErrors.LowDisk,
@@ -849,7 +849,7 @@ namespace Garsania.Setup
             _sink.StepChanged(_cur, StepState.Failed, "stopped");
             _o.Kind = UpdateKind.Cancelled;
             // 1223 is the exit code for a run the user stopped.
-            _o.ExitCode = 1223;
+            _o.ExitCode = UpdateFlow.CancelledExit;
             _o.Error = null;
             _o.Message = "The update was stopped.";
             if (_rewritten)
@@ -858,7 +858,7 @@ namespace Garsania.Setup
                 // When the rollback succeeds, the outcome is set back to cancelled with 1223,
                 // because RollBack would otherwise mark the run as RolledBack. When it fails,
                 // RollBack's error outcome is kept.
-                if (_o.RollbackSucceeded) { _o.Kind = UpdateKind.Cancelled; _o.ExitCode = 1223; _o.Error = null; _o.Message = "The update was stopped and the previous version was restored."; }
+                if (_o.RollbackSucceeded) { _o.Kind = UpdateKind.Cancelled; _o.ExitCode = UpdateFlow.CancelledExit; _o.Error = null; _o.Message = "The update was stopped and the previous version was restored."; }
             }
             RevertPin();
             return _o;

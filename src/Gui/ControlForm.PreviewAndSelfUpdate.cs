@@ -411,7 +411,7 @@ namespace Garsania.Setup.Gui
         {
             if (_cuCard == null) return;
             bool show = _cuState != CuState.None;
-            int extra = show ? _cuCard.Height + Theme.P(12) : 0;
+            int extra = show ? _cuCard.Height + Theme.P(BannerGap) : 0;
             _cuCard.Visible = show;
             _upCard.Top = Theme.P(56) + extra;
             _upFileCard.Top = Theme.P(268) + extra;

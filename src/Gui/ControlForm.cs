@@ -526,7 +526,7 @@ namespace Garsania.Setup.Gui
             _accent = new Panel { BackColor = Theme.Red, Bounds = R(0, 0, W, 4), TabStop = false };
             _root.Controls.Add(_accent);
 
-            _logoBox = new LogoControl { Logo = _logo, Bounds = R(32, 24, ContentY, 26), AccessibleName = "Garsania", AccessibleRole = AccessibleRole.Graphic };
+            _logoBox = new LogoControl { Logo = _logo, Bounds = R(32, 24, 140, 26), AccessibleName = "Garsania", AccessibleRole = AccessibleRole.Graphic };
             _root.Controls.Add(_logoBox);
 
             _pill = new StatusPill { Frozen = _preview };
@@ -583,7 +583,7 @@ namespace Garsania.Setup.Gui
             _btnFixPorts.AccessibleName = "Fix the Garsania ports";
             // The Fix button sits in the Ports row at the card's right content edge (24 + 648). It
             // appears only when ApplyPorts finds a port problem it can repair.
-            _btnFixPorts.Location = new Point(Theme.P(648 + 24) - _btnFixPorts.Width, ControlLayout.CenterTop(Theme.P(80 + 5 * 30), Theme.P(28), _btnFixPorts.Height));
+            _btnFixPorts.Location = new Point(Theme.P(648 + 24) - _btnFixPorts.Width, ControlLayout.CenterTop(Theme.P(80 + OvPortsRow * 30), Theme.P(28), _btnFixPorts.Height));
             _btnFixPorts.Visible = false;
             _btnOpen.Location = new Point(Theme.P(648 + 24) - _btnOpen.Width, ControlLayout.CenterTop(Theme.P(14), Theme.P(30), _btnOpen.Height));
             int by = 338;

@@ -353,8 +353,8 @@ namespace Garsania.Setup.Gui {
             _btnFolder = MakeButton(_vSuccess, "Open install folder", false, delegate { ShellOpen(_success != null ? _success.InstallFolder : ""); });
             _btnCloseSuccess = MakeButton(_vSuccess, "Close", false, delegate { Close(); });
             _btnOpen = MakeButton(_vSuccess, "Open Garsania", true, delegate { if (_success != null) ShellOpen(_success.Url); });
-            _btnCopy.Location = new Point(Theme.P(32), Theme.P(288));
-            _btnFolder.Location = new Point(_btnCopy.Right + Theme.P(12), Theme.P(288));
+            _btnCopy.Location = new Point(Theme.P(32), Theme.P(FooterBtnY));
+            _btnFolder.Location = new Point(_btnCopy.Right + Theme.P(12), Theme.P(FooterBtnY));
             RightAlign(FooterBtnY, _btnOpen, _btnCloseSuccess);
             _btnCopy.TabIndex = 0;
             _btnFolder.TabIndex = 1;
