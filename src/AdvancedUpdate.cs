@@ -25,8 +25,7 @@ namespace Garsania.Setup
             // The installed stack is located with the host's Windows build, which the resolver
             // needs before it can compare anything.
             InstalledStack inst = InstalledStack.Locate(installFolder, host.WindowsBuild());
-            UpdateResolver resolver = Resolver(http, log, store);
-            return resolver.Overview(inst, channel);
+            return Resolver(http, log, store).Overview(inst, channel);
         }
 
         /// <summary>

@@ -82,8 +82,8 @@ namespace Garsania.Setup
             }
 
             // Candidates of the other host's variant are dropped unless that would leave none.
-            var platformRather = set.Where(c => c.IndexOf(OtherVariant(build), StringComparison.OrdinalIgnoreCase) < 0).ToList();
-            if (platformRather.Count > 0) set = platformRather;
+            var withoutOtherVariant = set.Where(c => c.IndexOf(OtherVariant(build), StringComparison.OrdinalIgnoreCase) < 0).ToList();
+            if (withoutOtherVariant.Count > 0) set = withoutOtherVariant;
 
             var sameVariant = set.Where(c => c.IndexOf(HostVariant(build), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             if (sameVariant.Count > 0) return sameVariant[sameVariant.Count - 1];

@@ -11,30 +11,30 @@ namespace Garsania.Setup
         /// <summary>Buttons laid out from a right edge: widths[0] is the rightmost button; returns each button's left, with an equal gap between neighbours.</summary>
         public static int[] RightToLeft(int rightEdge, int gap, params int[] widths)
         {
-            // Holds each button's left edge despite its name; for right edge 500, gap 8 and widths
+            // Each button's left edge; for right edge 500, gap 8 and widths
             // 100, 80 the result is 400, 312.
-            var tops = new int[widths.Length];
+            var lefts = new int[widths.Length];
             var right = rightEdge;
             for (var i = 0; i < widths.Length; i++)
             {
                 right -= widths[i];
-                tops[i] = right;
+                lefts[i] = right;
                 right -= gap;
             }
-            return tops;
+            return lefts;
         }
 
         /// <summary>Buttons laid out from a left edge, with the same equal gap between neighbours.</summary>
         public static int[] LeftToRight(int leftEdge, int gap, params int[] widths)
         {
-            var tops = new int[widths.Length];
+            var lefts = new int[widths.Length];
             var left = leftEdge;
             for (var i = 0; i < widths.Length; i++)
             {
-                tops[i] = left;
+                lefts[i] = left;
                 left += widths[i] + gap;
             }
-            return tops;
+            return lefts;
         }
 
         /// <summary>A card's height around its content rows: top pad, the rows, the gaps between them, bottom pad, floored at min.</summary>

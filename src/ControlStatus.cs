@@ -293,7 +293,7 @@ namespace Garsania.Setup
         static bool IsCancelled(ControlRun r) { return r.Ctl != null && r.Ctl.Cancelled; }
 
         // The compose command as the host names it.
-        static string Cmp(ControlRun r)
+        static string ComposeName(ControlRun r)
         {
             var lbl = r.Host as IComposeLabel;
             return lbl != null ? lbl.ComposeLabel() : "docker-compose";
@@ -379,7 +379,7 @@ namespace Garsania.Setup
             // rather than failed.
             if (IsCancelled(r)) return Cancelled(r, "Start");
             if (code != 0)
-                return Fail(r, ControlErrors.StartFailed, Cmp(r) + " could not start Garsania (exit " + code + ")."
+                return Fail(r, ControlErrors.StartFailed, ComposeName(r) + " could not start Garsania (exit " + code + ")."
                     + (StackSettle.LastFailure.Length > 0 ? " Docker said: " + StackSettle.LastFailure : ""));
 
             return Verify(r, "Garsania is running", "Garsania started." );
@@ -388,7 +388,7 @@ namespace Garsania.Setup
         // Wait for the services to come up, read them, probe the ports. Shared by start and restart.
         static ControlOutcome Verify(ControlRun r, string runningMessage, string startedMessage)
         {
-            Say(r, Cmp(r) + " finished; checking that the services are running.");
+            Say(r, ComposeName(r) + " finished; checking that the services are running.");
             if (r.Sink != null) r.Sink.StepChanged(LaunchStep.Verify, StepState.Running);
 
             // A successful `up` does not mean the services stayed up; give them a short
@@ -411,7 +411,7 @@ namespace Garsania.Setup
             if (st.Running == 0 && st.State != ControlState.Running)
             {
                 if (r.Sink != null) r.Sink.StepChanged(LaunchStep.Verify, StepState.Failed, "no service is running");
-                var failed = Fail(r, ControlErrors.NotUp, Cmp(r) + " finished, but no Garsania service is running.",
+                var failed = Fail(r, ControlErrors.NotUp, ComposeName(r) + " finished, but no Garsania service is running.",
                                   null);
                 failed.Status = st;
                 return failed;
@@ -519,7 +519,7 @@ namespace Garsania.Setup
             string workDir = Path.GetDirectoryName(composeFile);
             // BASE_PATH is set to the compose file's folder for this compose run.
             var env = new Dictionary<string, string> { { "BASE_PATH", workDir } };
-            Say(r, "Running: " + Cmp(r) + " -f " + composeFile + " down --remove-orphans");
+            Say(r, "Running: " + ComposeName(r) + " -f " + composeFile + " down --remove-orphans");
 
             Action<string, bool> onLine = (line, isErr) =>
             {
@@ -537,7 +537,7 @@ namespace Garsania.Setup
                 // line, then the last non-blank stdout line.
                 string detail = res.StartError ?? (res.StdErr.LastOrDefault(x => x.Trim().Length > 0)
                               ?? res.StdOut.LastOrDefault(x => x.Trim().Length > 0) ?? "").Trim();
-                return Fail(r, ControlErrors.StopFailed, Cmp(r) + " down exited " + res.ExitCode + (detail.Length > 0 ? ": " + detail : "") + ".");
+                return Fail(r, ControlErrors.StopFailed, ComposeName(r) + " down exited " + res.ExitCode + (detail.Length > 0 ? ": " + detail : "") + ".");
             }
 
             var done = new ControlOutcome { Message = "Garsania stopped. Your data is kept; run garsania start to start it again." };

@@ -359,11 +359,11 @@ namespace Garsania.Setup
 
         private static ProcResult PullInWindow(string compose, string composeFile, string composeDir, IDictionary<string, string> env, Logger log)
         {
-            string psi = Proc.Join("-f", composeFile, "pull");
+            string args = Proc.Join("-f", composeFile, "pull");
             DateTime start = DateTime.Now;
-            log.Write("pull (console inherited, progress not logged): " + compose + " " + psi
+            log.Write("pull (console inherited, progress not logged): " + compose + " " + args
                       + " | started " + start.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
-            ProcResult r = Proc.RunInherit(compose, psi, -1, env, composeDir);
+            ProcResult r = Proc.RunInherit(compose, args, -1, env, composeDir);
             DateTime end = DateTime.Now;
             if (r.StartError != null) log.Write("pull could not start: " + r.StartError);
             log.Write("pull ended " + end.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
@@ -389,11 +389,11 @@ namespace Garsania.Setup
                 // is sent at once and resets the timer.
                 if (!ev.IsTick || (now - last).TotalMilliseconds >= 200) { last = now; sink.PullProgress(agg.Snapshot()); }
             };
-            string psi = Proc.Join("--progress", "json", "-f", composeFile, "pull");
+            string args = Proc.Join("--progress", "json", "-f", composeFile, "pull");
             log.Write("pull (progress shown in the launch window; raw output follows, " +
-                      "per-tick byte updates thinned out): " + compose + " " + psi);
+                      "per-tick byte updates thinned out): " + compose + " " + args);
             DateTime start = DateTime.Now;
-            ProcResult r = Proc.Run(compose, psi, -1, log, "compose", false, env, composeDir, onLine, ctl);
+            ProcResult r = Proc.Run(compose, args, -1, log, "compose", false, env, composeDir, onLine, ctl);
             // A cancelled run is never retried, even if its output happens to match the
             // missing-flag text.
             if (r.ExitCode != 0 && (ctl == null || !ctl.Cancelled) && LacksProgressFlag(r))
@@ -403,8 +403,8 @@ namespace Garsania.Setup
                 // the new ones. The onLine closure captures these variables, so it sees the
                 // replacements.
                 agg = new PullAggregator(); thin = new LogThrottle();
-                psi = Proc.Join("-f", composeFile, "pull");
-                r = Proc.Run(compose, psi, -1, log, "compose", false, env, composeDir, onLine, ctl);
+                args = Proc.Join("-f", composeFile, "pull");
+                r = Proc.Run(compose, args, -1, log, "compose", false, env, composeDir, onLine, ctl);
             }
             log.Write("pull ended (" + (int)(DateTime.Now - start).TotalSeconds + " s), exit " + r.ExitCode);
             sink.PullProgress(agg.Snapshot());
@@ -426,8 +426,8 @@ namespace Garsania.Setup
                 sink.ServicesProgress(agg.Snapshot());
             };
             sink.ServicesProgress(agg.Snapshot());
-            string psi = Proc.Join("--progress", "json", "-f", composeFile, "up", "-d", "--remove-orphans");
-            ProcResult r = Proc.Run(compose, psi, -1, log, "compose", false, env, composeDir, onLine, ctl);
+            string args = Proc.Join("--progress", "json", "-f", composeFile, "up", "-d", "--remove-orphans");
+            ProcResult r = Proc.Run(compose, args, -1, log, "compose", false, env, composeDir, onLine, ctl);
             // The first failure's output is not checked for other causes. Only the missing-flag
             // text triggers a rerun, and its exit code replaces the first one.
             if (r.ExitCode != 0 && (ctl == null || !ctl.Cancelled) && LacksProgressFlag(r))

@@ -145,7 +145,7 @@ namespace Garsania.Setup
             int fileIndex = 0;
             // Drops the fraction of a second, so a line stamped in the same second as 'since' is
             // kept.
-            var sinceMinute = new DateTime(since.Year, since.Month, since.Day, since.Hour, since.Minute, since.Second);
+            var sinceSecond = new DateTime(since.Year, since.Month, since.Day, since.Hour, since.Minute, since.Second);
             foreach (var file in files ?? new string[0])
             {
                 var matched = new List<string>();
@@ -157,7 +157,7 @@ namespace Garsania.Setup
                     if (TryStamp(line, out w)) { current = w; started = true; }
                     // A line without a stamp is judged by the last stamp above it; lines before
                     // the file's first stamp have none and are dropped.
-                    if (!started || current < sinceMinute || TelemetryNoise.IsMatch(line)) { continue; }
+                    if (!started || current < sinceSecond || TelemetryNoise.IsMatch(line)) { continue; }
                     matched.Add(line); whenOf.Add(current);
                 }
                 // Each file gets a new line filter, so its state never carries across files;

@@ -52,13 +52,13 @@ namespace Garsania.Setup
         /// the whole entry has been read.
         /// </summary>
         public static List<string> LoadArchive(string docker, Stream entry, string name, PackageFileInfo decl,
-                                               Logger _olog, ProcControl _ctl, Action onChunk)
+                                               Logger log, ProcControl ctl, Action onChunk)
         {
-            return LoadArchive(docker, "load -q", entry, name, decl, _olog, _ctl, onChunk);
+            return LoadArchive(docker, "load -q", entry, name, decl, log, ctl, onChunk);
         }
 
         public static List<string> LoadArchive(string docker, string loadArgs, Stream entry, string name, PackageFileInfo decl,
-                                               Logger _olog, ProcControl _ctl, Action onChunk)
+                                               Logger log, ProcControl ctl, Action onChunk)
         {
             var loaded = new List<string>();
             var err = new List<string>();
@@ -79,7 +79,7 @@ namespace Garsania.Setup
                     if (ev.Data == null) return;
                     lock (lockObj)
                     {
-                        _olog.Append("    [docker load out] " + ev.Data);
+                        log.Append("    [docker load out] " + ev.Data);
                         var t = ParseLoadedLine(ev.Data);
                         if (t != null) loaded.Add(t);
                     }
@@ -90,11 +90,11 @@ namespace Garsania.Setup
                     lock (lockObj)
                     {
                         err.Add(ev.Data);
-                        _olog.Append("    [docker load err] " + ev.Data);
+                        log.Append("    [docker load err] " + ev.Data);
                     }
                 };
                 p.Start();
-                if (_ctl != null) _ctl.Attach(p);   // Stop kills docker load and publishes Cancelled
+                if (ctl != null) ctl.Attach(p);   // Stop kills docker load and publishes Cancelled
                 try
                 {
                     p.BeginOutputReadLine();
@@ -110,19 +110,19 @@ namespace Garsania.Setup
                     var buf = new byte[1024 * 1024];
                     try
                     {
-                        var ip = p.StandardInput.BaseStream;
+                        var stdin = p.StandardInput.BaseStream;
                         int r;
                         while ((r = stream.Read(buf, 0, buf.Length)) > 0)
                         {
                             // Writes are synchronous, so a read error or a cancel stops the feed
                             // before more data reaches docker.
-                            ip.Write(buf, 0, r);            // SYNC write - see the method's comment
+                            stdin.Write(buf, 0, r);            // SYNC write - see the method's comment
                             onChunk();
                             // A cancel stops the feed; the check after WaitForExit then turns it
                             // into OperationCanceledException instead of a load error.
-                            if (_ctl != null && _ctl.Cancelled) break;
+                            if (ctl != null && ctl.Cancelled) break;
                         }
-                        ip.Flush();
+                        stdin.Flush();
                     }
                     catch (IOException)                        // docker exited early: it has already said why
                     { pipeBroke = true; }
@@ -143,7 +143,7 @@ namespace Garsania.Setup
                     // WaitForExit without a timeout, called a second time, waits for the async
                     // output handlers to finish, so loaded and err are complete.
                     p.WaitForExit();   // drains the async error/output streams
-                    if (_ctl != null && _ctl.Cancelled) throw new OperationCanceledException();
+                    if (ctl != null && ctl.Cancelled) throw new OperationCanceledException();
                     // A broken pipe fails the load even when docker exits 0, because the archive
                     // was not fully sent.
                     if (p.ExitCode != 0 || pipeBroke)
@@ -173,7 +173,7 @@ namespace Garsania.Setup
                 }
                 finally
                 {
-                    if (_ctl != null) _ctl.Detach();
+                    if (ctl != null) ctl.Detach();
                     // Kills docker if the method leaves by an exception while it is still running.
                     try { if (!p.HasExited) p.Kill(); } catch { }
                 }

@@ -87,7 +87,7 @@ namespace Garsania.Setup
         /// Same as the missingRules test below plus disabled container rules, used to tell missing
         /// rules apart from security software.
         /// </summary>
-        static bool missing0(PortReport r)
+        static bool RulesMissingOrDisabled(PortReport r)
         {
             return r.Ports.Any(p =>
                 p.Firewall == FwVerdict.NoContainerRules || p.Firewall == FwVerdict.ContainerRulesOff
@@ -162,7 +162,7 @@ namespace Garsania.Setup
                 );
                 // Suspected security software only stops the repair when no container rules are
                 // missing or disabled; otherwise those are fixed first.
-                if (r.SecuritySuspected && !missing0(r))
+                if (r.SecuritySuspected && !RulesMissingOrDisabled(r))
                 {
                     firewallDecides = true;
                 }

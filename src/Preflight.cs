@@ -220,9 +220,9 @@ namespace Garsania.Setup
             List<Check> checks = new List<Check>();
             // In "phase2" the OS, account, kit, memory, disk, proxy, ASR, real-time and
             // third-party AV checks are skipped and the GitHub check blocks instead of warning.
-            bool offline = (context == "phase2");
+            bool isPhase2 = (context == "phase2");
 
-            if (!offline)
+            if (!isPhase2)
             {
                 if (f.ProductType == 1)
                 {
@@ -254,7 +254,7 @@ namespace Garsania.Setup
             }
 
             // The account checks are skipped in the "ui" context.
-            if (!offline && context != "ui")
+            if (!isPhase2 && context != "ui")
             {
                 if (f.IsAdmin == false)
                 {
@@ -296,7 +296,7 @@ namespace Garsania.Setup
 
             // Only a Kit.Status of "notFound" (any case) raises GS-PRE-031; other statuses and a
             // null Kit raise nothing here.
-            if (!offline && context != "ui" && f.Kit != null && string.Equals(f.Kit.Status, "notFound", StringComparison.OrdinalIgnoreCase))
+            if (!isPhase2 && context != "ui" && f.Kit != null && string.Equals(f.Kit.Status, "notFound", StringComparison.OrdinalIgnoreCase))
             {
                 string hsStr = f.Kit.HttpStatus.ToString(CultureInfo.InvariantCulture);
                 checks.Add(New("GS-PRE-031", "block",
@@ -380,7 +380,7 @@ namespace Garsania.Setup
                 }
             }
 
-            if (!offline)
+            if (!isPhase2)
             {
                 double? memBytes = null;
                 // The larger of the two RAM readings is used; either may be null. With 3.9e9 and
@@ -436,7 +436,7 @@ namespace Garsania.Setup
             }
 
             ProxyInfo p0 = f.Proxy;
-            if (p0 != null && !string.IsNullOrEmpty(p0.Uri) && !offline)
+            if (p0 != null && !string.IsNullOrEmpty(p0.Uri) && !isPhase2)
             {
                 checks.Add(New("GS-PRE-060", "warn",
                     "A proxy is configured (" + p0.Uri + ", from " + p0.Source + "). The installer downloads through it.",
@@ -450,7 +450,7 @@ namespace Garsania.Setup
             foreach (string code in new string[] { "GS-PRE-062", "GS-PRE-061", "GS-PRE-063" })
             {
                 // CALVEBEX hosts are not checked in "phase2"; Docker and GitHub hosts still are.
-                if (offline && code == "GS-PRE-062")
+                if (isPhase2 && code == "GS-PRE-062")
                 {
                     continue;
                 }
@@ -481,7 +481,7 @@ namespace Garsania.Setup
                 }
                 // GitHub failures only warn outside "phase2"; CALVEBEX and Docker failures always
                 // block.
-                string result = (code == "GS-PRE-063" && !offline) ? "warn" : "block";
+                string result = (code == "GS-PRE-063" && !isPhase2) ? "warn" : "block";
                 checks.Add(New(code, result, msg, hint, string.Join("; ", bad.Select(x => x.Url + ": " + x.Error))));
             }
 
@@ -516,7 +516,7 @@ namespace Garsania.Setup
                     }
                 }
 
-                if (!offline)
+                if (!isPhase2)
                 {
                     List<string> asrHits = new List<string>();
                     // AsrIds and AsrActions are paired by index; an id with no matching action
@@ -560,7 +560,7 @@ namespace Garsania.Setup
             }
 
             List<AvFinding> av = f.Av.Where(x => x != null).ToList();
-            if (av.Count > 0 && !offline)
+            if (av.Count > 0 && !isPhase2)
             {
                 // Any confidence other than "low", including null, counts as high.
                 List<AvFinding> high = av.Where(x => x.Confidence != "low").ToList();
@@ -620,21 +620,21 @@ namespace Garsania.Setup
         {
             // The report takes its error fields from the first blocking check in list order, so
             // the order of checks in Run decides which error is reported.
-            Check let = checks.FirstOrDefault(c => c.Result == "block");
+            Check firstBlock = checks.FirstOrDefault(c => c.Result == "block");
             Report r = new Report();
             r.Context = context;
             r.Checks = checks;
             r.TimestampUtc = Utc.Now();
-            if (let != null)
+            if (firstBlock != null)
             {
                 r.Result = "block";
-                r.ErrorCode = let.Code;
-                r.ErrorName = let.Name;
-                r.Message = let.Message;
-                r.Hint = let.Hint;
-                r.ExitCode = ExitCodeFor(let.Code);
+                r.ErrorCode = firstBlock.Code;
+                r.ErrorName = firstBlock.Name;
+                r.Message = firstBlock.Message;
+                r.Hint = firstBlock.Hint;
+                r.ExitCode = ExitCodeFor(firstBlock.Code);
                 // Entry is not null-checked; every code produced by Run is in the Catalogue.
-                r.TelemetryCode = Entry(let.Code).Tel;
+                r.TelemetryCode = Entry(firstBlock.Code).Tel;
             }
             else
             {

@@ -132,7 +132,7 @@ public static class FactsProbe {
 
         // ---- network + TLS interception ----------------------------------------
         if (!skipNetwork) {
-            HashSet<string> tlsFiredCodes = new HashSet<string>();
+            HashSet<string> failedCodes = new HashSet<string>();
             foreach (string[] ep in Preflight.Endpoints) {
                 string code = ep[0];
                 string url = ep[1];
@@ -141,7 +141,7 @@ public static class FactsProbe {
                 if (context == "phase2" && code == "GS-PRE-062") continue;
                 // Once one URL under a code has failed, later URLs under the same code are
                 // skipped, so each code reports at most one failure.
-                if (tlsFiredCodes.Contains(code)) continue;
+                if (failedCodes.Contains(code)) continue;
                 string epProxy = Proxy.System(url).Uri;
                 Endpoint got = Probe(url, epProxy, 15);
                 // Only a failure with no HTTP status (DNS, refused, TLS, timeout) is retried once
@@ -157,7 +157,7 @@ public static class FactsProbe {
                 }
                 got.Code = code;
                 facts.Endpoints.Add(got);
-                if (!got.Ok) tlsFiredCodes.Add(code);
+                if (!got.Ok) failedCodes.Add(code);
             }
         }
 

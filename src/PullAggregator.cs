@@ -29,12 +29,12 @@ namespace Garsania.Setup
         /// Events can arrive out of order, and a late "Downloading" must not drag a layer
         /// that has already moved on back to an earlier stage.
         /// </summary>
-        private enum L { Queued, Waiting, Downloading, Verifying, DownloadDone, Extracting, Done }
+        private enum LayerPhase { Queued, Waiting, Downloading, Verifying, DownloadDone, Extracting, Done }
 
         private sealed class Layer
         {
             public string Key, Id, Parent;
-            public L Phase = L.Queued;
+            public LayerPhase Phase = LayerPhase.Queued;
             public long Cur, Total;        // download / verify byte counters
             public long ExtCur, ExtTotal;  // extraction counters, separate on purpose
             public long Seq;               // last event seen, to pick the freshest for display
@@ -71,37 +71,37 @@ namespace Garsania.Setup
             l.Seq = ++_seq;
 
             // Done is final; late events for a finished layer change nothing.
-            if (l.Phase == L.Done) return;
+            if (l.Phase == LayerPhase.Done) return;
 
             switch (e.Text)
             {
                 case "Pulling fs layer":
                 case "Preparing":
                     // Queueing words never move a layer back once it has started downloading.
-                    if (l.Phase < L.Downloading) l.Phase = L.Queued;
+                    if (l.Phase < LayerPhase.Downloading) l.Phase = LayerPhase.Queued;
                     break;
                 case "Waiting":
-                    if (l.Phase < L.Downloading) l.Phase = L.Waiting;
+                    if (l.Phase < LayerPhase.Downloading) l.Phase = LayerPhase.Waiting;
                     break;
                 case "Downloading":
-                    if (l.Phase <= L.Downloading) l.Phase = L.Downloading;
+                    if (l.Phase <= LayerPhase.Downloading) l.Phase = LayerPhase.Downloading;
                     // The current count is clamped to the total so one layer can never add more
                     // than its own size to the done bytes.
                     if (e.Total > 0) { l.Total = e.Total; l.Cur = Math.Min(e.Current, e.Total); }
                     break;
                 case "Verifying Checksum":
-                    if (l.Phase <= L.Verifying) l.Phase = L.Verifying;
+                    if (l.Phase <= LayerPhase.Verifying) l.Phase = LayerPhase.Verifying;
                     if (e.Total > 0) { l.Total = e.Total; l.Cur = Math.Min(e.Current, e.Total); }
                     break;
                 case "Download complete":
-                    if (l.Phase < L.DownloadDone) l.Phase = L.DownloadDone;
+                    if (l.Phase < LayerPhase.DownloadDone) l.Phase = LayerPhase.DownloadDone;
                     if (e.Total > 0) l.Total = e.Total;
                     if (l.Total > 0) l.Cur = l.Total;
                     break;
                 case "Extracting":
                     // Extracting is taken at once from any phase before Done, and marks the whole
                     // download as finished.
-                    l.Phase = L.Extracting;
+                    l.Phase = LayerPhase.Extracting;
                     if (l.Total > 0) l.Cur = l.Total;
                     // Extraction counters are kept apart so they never mix into the download bytes
                     // behind the headline.
@@ -109,7 +109,7 @@ namespace Garsania.Setup
                     break;
                 case "Pull complete":
                 case "Already exists":
-                    l.Phase = L.Done;
+                    l.Phase = LayerPhase.Done;
                     if (l.Total > 0) l.Cur = l.Total;
                     break;
             }
@@ -130,7 +130,7 @@ namespace Garsania.Setup
 
             foreach (Layer l in _layers.Values)
             {
-                if (l.Phase == L.Done) s.LayersDone++;
+                if (l.Phase == LayerPhase.Done) s.LayersDone++;
 
                 if (l.Total > 0)
                 {
@@ -139,27 +139,27 @@ namespace Garsania.Setup
                     s.KnownBytes += l.Total;
                     s.DoneBytes += Math.Min(l.Cur, l.Total);
                 }
-                else if (l.Phase != L.Done)
+                else if (l.Phase != LayerPhase.Done)
                 {
                     // Finished layers with no size, such as "Already exists", are not counted as
                     // still to come.
                     awaitingSize++;   // size not reported yet
                 }
 
-                if (l.Phase == L.Downloading || l.Phase == L.Verifying)
+                if (l.Phase == LayerPhase.Downloading || l.Phase == LayerPhase.Verifying)
                 {
                     downloadingCount++;
                     if (downloading == null || l.Seq > downloading.Seq) downloading = l;
                 }
                 // DownloadDone counts as extraction, but only a layer actually extracting is
                 // picked for the detail line.
-                if (l.Phase == L.Extracting || l.Phase == L.DownloadDone)
+                if (l.Phase == LayerPhase.Extracting || l.Phase == LayerPhase.DownloadDone)
                 {
                     extractingCount++;
-                    if (l.Phase == L.Extracting && (extracting == null || l.Seq > extracting.Seq))
+                    if (l.Phase == LayerPhase.Extracting && (extracting == null || l.Seq > extracting.Seq))
                         extracting = l;
                 }
-                if (l.Phase == L.Queued || l.Phase == L.Waiting)
+                if (l.Phase == LayerPhase.Queued || l.Phase == LayerPhase.Waiting)
                 {
                     if (waiting == null || l.Seq > waiting.Seq) waiting = l;
                 }

@@ -80,8 +80,8 @@ namespace Garsania.Setup
                 }
                 // AV evidence takes precedence over the failing action, so a blocked install
                 // reports GS-PRE-084 even when an action name was found.
-                string cfaPath = FactsProbe.FindCfaBlockEvidence(text, 60);
-                if (cfaPath.Length > 0) return new Failure("AV_BLOCKED", "GS-PRE-084", "AV_BLOCK_OBSERVED", cfaPath);
+                string cfaEvidence = FactsProbe.FindCfaBlockEvidence(text, 60);
+                if (cfaEvidence.Length > 0) return new Failure("AV_BLOCKED", "GS-PRE-084", "AV_BLOCK_OBSERVED", cfaEvidence);
                 if (Regex.IsMatch(action, "DockerCompose")) return new Failure("COMPOSE_DOWNLOAD_FAILED", "GS-RUN-040", "PHASE2_MSIEXEC_FAILED", action);
                 return new Failure("DOCKER_INSTALL_FAILED", "GS-RUN-040", "PHASE2_MSIEXEC_FAILED", action);
             }
@@ -255,8 +255,7 @@ namespace Garsania.Setup
                 WaitForReboot();
                 string msi = _state.Str("msiPath");
                 if (!File.Exists(msi)) Stop(70, "phase2", "resume-start", "Failed", "The cached MSI is missing (" + msi + "); re-run the installer.", removeTask: true);
-                DateTime netStart = DateTime.UtcNow;
-                DateTime netDeadline = netStart.AddMinutes(10);
+                DateTime netDeadline = DateTime.UtcNow.AddMinutes(10);
                 bool dns = false;
                 // Waits up to 10 minutes for DNS, polling every 15 s. The result is only logged: a
                 // failed lookup does not stop the run, and the recheck reports network problems.
@@ -278,9 +277,7 @@ namespace Garsania.Setup
                 // leave the reboot to this runner.
                 string args = "/i \"" + msi + "\" AFTERREBOOT=1 GARSANIA_RESUMED=1 REINSTALL=ALL REINSTALLMODE=vomus /qn /norestart /l*vx \"" + p2log + "\"";
                 int code;
-                TimeSpan window = TimeSpan.FromMinutes(30);
-                DateTime msiStart = DateTime.UtcNow;
-                DateTime msiDeadline = msiStart.Add(window);
+                DateTime msiDeadline = DateTime.UtcNow.AddMinutes(30);
                 do
                 {
                     Status.Write(new StatusArgs { Phase = "phase2", Step = "msiexec", Result = "InProgress", Message = "Phase 2 (Docker engine) running.", Logs = Status.Logs("msiPhase2", p2log, "resume", _log.FilePath) });

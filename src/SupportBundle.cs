@@ -351,11 +351,10 @@ namespace Garsania.Setup
                 {
                     long copied = 0;
                     int idx = 0, added = 0;
-                    long configTotal = scan.ConfigBytes;
                     foreach (BundleFile f in scan.Config)
                     {
                         ct.ThrowIfCancellationRequested();
-                        if (zo.AddFile(f, ref copied, configTotal, idx, scan.Config.Count, SupportStep.Config))
+                        if (zo.AddFile(f, ref copied, scan.ConfigBytes, idx, scan.Config.Count, SupportStep.Config))
                         {
                             added++;
                         }

@@ -186,8 +186,7 @@ namespace Garsania.Setup
             output.WriteLine("Garsania support bundle" + (request.WantsUpload ? " (collect and upload)" : " (local only)")
                 + ": last " + request.Bundle.Days + " day(s), up to " + ByteFormat.Size(request.Bundle.MaxBytes) + " of logs.");
 
-            var bundle = new ConsoleSupportSink(output);
-            var outcome = SupportSession.Run(request, bundle, ct);
+            var outcome = SupportSession.Run(request, new ConsoleSupportSink(output), ct);
 
             // The bundle summary is printed even when the run failed later, because the kept file
             // is what the operator sends by hand.

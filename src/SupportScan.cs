@@ -92,7 +92,6 @@ namespace Garsania.Setup
             {
                 return false;
             }
-            var n = name.ToLowerInvariant();
             if (IsEnvName(name))
             {
                 return true;
@@ -292,10 +291,10 @@ namespace Garsania.Setup
                     var picked = new List<FileInfo>();
                     var last = new FileInfo(Path.Combine(suDir, "last-result.json"));
                     if (last.Exists) picked.Add(last);
-                    var lu = Path.Combine(suDir, "logs");
-                    if (Directory.Exists(lu))
+                    var logsDir = Path.Combine(suDir, "logs");
+                    if (Directory.Exists(logsDir))
                     {
-                        picked.AddRange(new DirectoryInfo(lu).GetFiles("msiexec-*.log")
+                        picked.AddRange(new DirectoryInfo(logsDir).GetFiles("msiexec-*.log")
                             .OrderByDescending(f => f.LastWriteTimeUtc)
                             .ThenByDescending(f => f.Name, StringComparer.OrdinalIgnoreCase)
                             .Take(3));

@@ -76,11 +76,11 @@ namespace Garsania.Setup
 			}
 			catch (Exception e) { sb.AppendLine("(WMI unavailable: " + e.Message + ")"); }
 
-			string cimDescription = "";
-			try { cimDescription = RuntimeInformation.OSDescription; } catch { }
+			string runtimeDescription = "";
+			try { runtimeDescription = RuntimeInformation.OSDescription; } catch { }
 			// Name falls back from the WMI caption to the runtime OS description, then to
 			// Environment.OSVersion.
-			sb.AppendLine("Name: " + (caption ?? (cimDescription.Length > 0 ? cimDescription : Environment.OSVersion.ToString())));
+			sb.AppendLine("Name: " + (caption ?? (runtimeDescription.Length > 0 ? runtimeDescription : Environment.OSVersion.ToString())));
 			sb.AppendLine("Version: " + (version ?? Environment.OSVersion.Version.ToString()));
 
 			int build = 0;

@@ -331,9 +331,9 @@ namespace Garsania.Setup
         {
             string cur = c.Image.Tag;
             string tag = latest + "-debian";
-            bool cdb = UpdateTags.IsDebianTag(cur);
+            bool curIsDebian = UpdateTags.IsDebianTag(cur);
             // A -debian install already on the channel's version needs nothing, not even a note.
-            if (cdb && Regex.IsMatch(cur, "^" + Regex.Escape(latest) + "(-debian)*$")) return;
+            if (curIsDebian && Regex.IsMatch(cur, "^" + Regex.Escape(latest) + "(-debian)*$")) return;
             HubTag st = _catalog.TagInfo(c.Name, tag);
             if (st != null)
             {
@@ -341,9 +341,9 @@ namespace Garsania.Setup
                 sizes[c.Repo] = st.FullSize;
                 // The CPU note is only added when a plain install moves to -debian at the same or
                 // a newer version. A tag pair that cannot be compared counts as newer.
-                if (!cdb && NewerOrSame(tag, cur)) notes.Add(ChronosCpuNote);
+                if (!curIsDebian && NewerOrSame(tag, cur)) notes.Add(ChronosCpuNote);
             }
-            else if (cdb)
+            else if (curIsDebian)
             {
                 notes.Add(c.Repo + ": " + tag + " is not on Docker Hub; left as it is.");
             }
@@ -431,11 +431,11 @@ namespace Garsania.Setup
             // Checked before the pin handling, so a package whose Core Hub is only for another
             // variant is refused even when Core Hub is pinned.
             if (coreVersion == null &&
-                otherRef.Any(f => ImageClassifier.NormalizeRepo(Split(f)) == "calvebex/garsania-core-hub"))
+                otherRef.Any(f => ImageClassifier.NormalizeRepo(RepoOf(f)) == "calvebex/garsania-core-hub"))
             { // The package has Core Hub only for another image variant.
                 throw new UpdateException(UpdateErrors.PackageNotForThisStack, Platform.IsLinux
                     ? "The package has Core Hub for another image variant only (" +
-                      string.Join(", ", otherRef.Where(f => ImageClassifier.NormalizeRepo(Split(f)) == "calvebex/garsania-core-hub").Select(TagOf)) +
+                      string.Join(", ", otherRef.Where(f => ImageClassifier.NormalizeRepo(RepoOf(f)) == "calvebex/garsania-core-hub").Select(TagOf)) +
                       "), this installation runs " + UpdatePackageLinux.VariantText(inst.TargetVariant) + "."
                     : "The package has Core Hub for " + string.Join("/", otherRef.Select(UpdateTags.VariantOf).Distinct()) +
                       " only, this installation runs " + inst.TargetVariant + ".");
@@ -467,8 +467,8 @@ namespace Garsania.Setup
             // Linux: Chronos keeps only the package's images of the family (plain or -debian) this host uses.
             string chFamily = Platform.IsLinux ? UpdatePackageLinux.ChronosFamily(usable, inst.ChronosTag) : "";
             var set = usable
-                .Where(f => !Platform.IsLinux || UpdatePackageLinux.ChronosKeep(Split(f), TagOf(f), chFamily))
-                .GroupBy(f => ImageClassifier.NormalizeRepo(Split(f)))
+                .Where(f => !Platform.IsLinux || UpdatePackageLinux.ChronosKeep(RepoOf(f), TagOf(f), chFamily))
+                .GroupBy(f => ImageClassifier.NormalizeRepo(RepoOf(f)))
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
             foreach (ComposeImage img in inst.Doc.Images)
             {
@@ -483,7 +483,7 @@ namespace Garsania.Setup
                 {
                     // Linux: the package has Chronos, but not of the family this install runs.
                     if (Platform.IsLinux && repo == "calvebex/garsania-chronos" && PinOf(img.Service) == null &&
-                        usable.Any(f => ImageClassifier.NormalizeRepo(Split(f)) == repo))
+                        usable.Any(f => ImageClassifier.NormalizeRepo(RepoOf(f)) == repo))
                     {
                         r.Notes.Add(repo + ": the package has no " + (UpdateTags.IsDebianTag(img.Tag) ? "-debian" : "plain") + " image; left as it is.");
                     }
@@ -542,7 +542,7 @@ namespace Garsania.Setup
             return DateTime.TryParse(p.PinnedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t)
                 ? t.ToUniversalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : p.PinnedAt;
         }
-        private static string Split(string r) { string a, b; ComposeRetag.Split(r, out a, out b); return a; }
+        private static string RepoOf(string r) { string a, b; ComposeRetag.Split(r, out a, out b); return a; }
         private static string TagOf(string r) { string a, b; ComposeRetag.Split(r, out a, out b); return b; }
         /// <summary>Among repeated refs of a repo: the newest semantic tag, else the last one.</summary>
         private static string Pick(IList<string> cands)

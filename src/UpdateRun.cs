@@ -46,7 +46,7 @@ namespace Garsania.Setup
         private void Say(string m) { _log.Write(m); _sink.Log(m); }
 
         private IStackUpdateHost Stack { get { var s = _host as IStackUpdateHost; return s != null && s.IsSwarm ? s : null; } }
-        private string Cmp() { var l = _host as IComposeLabel; return l == null ? "docker-compose" : l.ComposeLabel(); }
+        private string ComposeName() { var l = _host as IComposeLabel; return l == null ? "docker-compose" : l.ComposeLabel(); }
         private string Engine() { var w = _host as IEngineWords; return w == null ? (Platform.IsLinux ? "Docker daemon" : "docker service") : w.Engine(); }
 
         private void Step(UpdateStep s, StepState st, string note)
@@ -307,7 +307,7 @@ namespace Garsania.Setup
             var r = _host.Compose(args, _inst.InstallFolder, Env(), (line, e) => _log.Append("    [compose " + (e ? "err" : "out") + "] " + line), _ctl);
             CheckCancel();
             if (r.ExitCode != 0)
-                throw new UpdateException(UpdateErrors.DataBackupFailed, "Core Hub could not be stopped to back up its data (" + Cmp() + " stop exited " + r.ExitCode + (r.StartError != null ? ": " + r.StartError : "") + ").");
+                throw new UpdateException(UpdateErrors.DataBackupFailed, "Core Hub could not be stopped to back up its data (" + ComposeName() + " stop exited " + r.ExitCode + (r.StartError != null ? ": " + r.StartError : "") + ").");
             // With no data sources nothing is copied, and DataBackupDir keeps its earlier value;
             // the message below reads it as "there was none" when its length is 0.
             if (_dataPlan.Sources.Count > 0)
@@ -427,7 +427,7 @@ namespace Garsania.Setup
             // progress twice.
             if (r.ExitCode != 0 && (ctl == null || !ctl.Cancelled) && Launch.LacksProgressFlag(r))
             {
-                Say("This " + Cmp() + " has no --progress flag; running " + tail[0] + " again with its plain output.");
+                Say("This " + ComposeName() + " has no --progress flag; running " + tail[0] + " again with its plain output.");
                 reset();
                 var plain = new List<string> { "-f", _inst.ComposeFile };
                 plain.AddRange(tail);
@@ -463,7 +463,7 @@ namespace Garsania.Setup
             var th2 = new LogThrottle();
             var tail = new List<string> { "pull" };
             if (Targeted) tail.AddRange(ChangedServices());
-            Say("Running: " + Cmp() + " -f " + _inst.ComposeFile + " " + string.Join(" ", tail));
+            Say("Running: " + ComposeName() + " -f " + _inst.ComposeFile + " " + string.Join(" ", tail));
             if (!Platform.IsLinux) Say("Windows container image pulls can sit at 99% for several minutes while a layer is extracted. This is normal.");
             var r = ComposeProgress(tail,
                 ev =>
@@ -485,7 +485,7 @@ namespace Garsania.Setup
             if (r.ExitCode != 0)
             {
                 string why = r.StartError ?? LastLine(r);
-                throw new UpdateException(UpdateErrors.PullFailed, Cmp() + " pull exited " + r.ExitCode + (why.Length > 0 ? ": " + why : "") + ".");
+                throw new UpdateException(UpdateErrors.PullFailed, ComposeName() + " pull exited " + r.ExitCode + (why.Length > 0 ? ": " + why : "") + ".");
             }
             Step(UpdateStep.Images, StepState.Done, _plan.Changes.Count + (_plan.Changes.Count == 1 ? " image" : " images"));
         }
@@ -642,7 +642,7 @@ namespace Garsania.Setup
             if (up.ExitCode != 0)
             {
                 string why = up.StartError ?? LastLine(up);
-                throw new UpdateException(UpdateErrors.StartFailed, Cmp() + " up exited " + up.ExitCode + (why.Length > 0 ? ": " + why : "") + ".");
+                throw new UpdateException(UpdateErrors.StartFailed, ComposeName() + " up exited " + up.ExitCode + (why.Length > 0 ? ": " + why : "") + ".");
             }
             Step(UpdateStep.Services, StepState.Done, "");
         }
@@ -682,7 +682,7 @@ namespace Garsania.Setup
                 names = _plan.ExpectedServices.ToArray();
             }
             var agg = new UpAggregator { Services = names, Expected = names.Length };
-            Say("Running: " + Cmp() + " -f " + _inst.ComposeFile + " " + string.Join(" ", tail));
+            Say("Running: " + ComposeName() + " -f " + _inst.ComposeFile + " " + string.Join(" ", tail));
             if (report) _sink.ServicesProgress(agg.Snapshot());
             var result = StackSettle.Up(_host as IStackProbe, _inst.InstallFolder,
                 () => _host.UtcNow, _host.Sleep, () => ctl != null && ctl.Cancelled,
@@ -897,7 +897,7 @@ namespace Garsania.Setup
                     // still waits for StackSettle like a normal up.
                     var r = Up(null, report: false);
                     if (r.ExitCode != 0)
-                        rbErr = Cmp() + " up of the previous configuration exited " + r.ExitCode + (r.StartError != null ? ": " + r.StartError : "");
+                        rbErr = ComposeName() + " up of the previous configuration exited " + r.ExitCode + (r.StartError != null ? ": " + r.StartError : "");
                     else
                     {
                         string why;

@@ -157,9 +157,8 @@ namespace Garsania.Setup
             foreach (JObj r in results.OfType<JObj>())
             {
                 HubTag t = new HubTag { Name = r.Str("name") ?? "" };
-                long? size = r.Long("full_size");
                 // -1 tells a missing size apart from a size of zero.
-                t.FullSize = size ?? -1;
+                t.FullSize = r.Long("full_size") ?? -1;
                 GsVersion v; string variant;
                 if (TryParseTag(t.Name, out v, out variant))
                 {

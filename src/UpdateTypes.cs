@@ -134,7 +134,7 @@ namespace Garsania.Setup
         bool IsSwarm { get; }
         string StackProblem();
         ProcResult PullImages(IList<string> refs, Action<string, bool> onLine, ProcControl ctl);
-        ProcResult DeployStack(string folder, bool offline, bool flag, Action<string, bool> onLine, ProcControl ctl);
+        ProcResult DeployStack(string folder, bool offline, bool prune, Action<string, bool> onLine, ProcControl ctl);
         bool WaitConverged(IList<string> services, int timeoutSeconds, ProcControl ctl, Action<int, int> progress, out string why, out bool rejected);
     }
 

@@ -218,10 +218,9 @@ namespace Garsania.Setup
                     ErrorCode = "GS-RUN-055",
                     ErrorName = "NO_CONTAINERS_RUNNING"
                 };
-                var fo = Fail(o, fsa, 55, log, "CONTAINERS_NOT_RUNNING", "GS-RUN-055",
-                              "Garsania launch finished but no container is running. Check docker ps and the logs.",
-                              telemetry);
-                return fo;
+                return Fail(o, fsa, 55, log, "CONTAINERS_NOT_RUNNING", "GS-RUN-055",
+                            "Garsania launch finished but no container is running. Check docker ps and the logs.",
+                            telemetry);
             }
 
             // Containers running but a port dead: surface it as a warning, NOT a failure.

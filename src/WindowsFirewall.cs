@@ -58,7 +58,7 @@ namespace Garsania.Setup
         /// Any null or unconvertible value becomes -1, so tests such as "== 0" or "== 2" read a
         /// missing property as neither state.
         /// </summary>
-        static int I(object v)
+        static int WmiInt(object v)
         {
             try
             {
@@ -73,7 +73,7 @@ namespace Garsania.Setup
         /// <summary>
         /// Null becomes an empty string, so Length checks and ToLowerInvariant never meet null.
         /// </summary>
-        static string S(object v)
+        static string WmiString(object v)
         {
             return v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture);
         }
@@ -98,7 +98,7 @@ namespace Garsania.Setup
                     FwProfile p;
                     // Profiles other than domain, private and public are skipped rather than
                     // mapped.
-                    switch (S(o["Name"]).ToLowerInvariant())
+                    switch (WmiString(o["Name"]).ToLowerInvariant())
                     {
                         case "domain":
                             p = FwProfile.Domain;
@@ -116,10 +116,10 @@ namespace Garsania.Setup
                         new FwProfileState
                         {
                             Profile = p,
-                            Enabled = I(o["Enabled"]) != 0,
-                            DefaultInboundAllow = I(o["DefaultInboundAction"]) == 2,
-                            LocalRulesIgnored = I(o["AllowLocalFirewallRules"]) == 0,
-                            InboundRulesIgnored = I(o["AllowInboundRules"]) == 0,
+                            Enabled = WmiInt(o["Enabled"]) != 0,
+                            DefaultInboundAllow = WmiInt(o["DefaultInboundAction"]) == 2,
+                            LocalRulesIgnored = WmiInt(o["AllowLocalFirewallRules"]) == 0,
+                            InboundRulesIgnored = WmiInt(o["AllowInboundRules"]) == 0,
                         }
                     );
                 }
@@ -137,29 +137,29 @@ namespace Garsania.Setup
                         + "FROM MSFT_NetFirewallRule WHERE Direction = 1"
                 ))
                 {
-                    string id = S(o["InstanceID"]);
+                    string id = WmiString(o["InstanceID"]);
                     // A rule without an InstanceID cannot be joined to its filters and is dropped.
                     if (id.Length == 0)
                     {
                         continue;
                     }
                     // Action 2 and 3 both count as allow, 4 as block.
-                    int action = I(o["Action"]);
+                    int action = WmiInt(o["Action"]);
                     // Only the low three bits are kept; 0 or a missing value (-1) means all three,
                     // so 7.
-                    int profiles = I(o["Profiles"]);
+                    int profiles = WmiInt(o["Profiles"]);
                     rules[id] = new FwRule
                     {
                         Name = id,
-                        DisplayName = S(o["ElementName"]),
-                        Group = S(o["DisplayGroup"]),
-                        Enabled = I(o["Enabled"]) == 1,
+                        DisplayName = WmiString(o["ElementName"]),
+                        Group = WmiString(o["DisplayGroup"]),
+                        Enabled = WmiInt(o["Enabled"]) == 1,
                         Inbound = true,
                         Allow = action == 2 || action == 3,
                         Block = action == 4,
                         Profiles = (FwProfile)(profiles <= 0 ? 7 : profiles & 0x7),
-                        Source = S(o["PolicyStoreSource"]),
-                        FromGroupPolicy = I(o["PolicyStoreSourceType"]) == 2,
+                        Source = WmiString(o["PolicyStoreSource"]),
+                        FromGroupPolicy = WmiInt(o["PolicyStoreSourceType"]) == 2,
                     };
                 }
 
@@ -169,10 +169,10 @@ namespace Garsania.Setup
                 ))
                 {
                     FwRule rule;
-                    if (rules.TryGetValue(S(f["InstanceID"]), out rule))
+                    if (rules.TryGetValue(WmiString(f["InstanceID"]), out rule))
                     {
                         // An empty protocol is shown as "Any".
-                        rule.Protocol = S(f["Protocol"]).Length > 0 ? S(f["Protocol"]) : "Any";
+                        rule.Protocol = WmiString(f["Protocol"]).Length > 0 ? WmiString(f["Protocol"]) : "Any";
                         // Rules with no port filter keep LocalPorts null and are removed by the
                         // final filter.
                         rule.LocalPorts = Wmi.Strings(f["LocalPort"]);
@@ -189,11 +189,11 @@ namespace Garsania.Setup
                 {
                     FwRule rule;
                     if (
-                        rules.TryGetValue(S(f["InstanceID"]), out rule)
-                        && S(f["AppPath"]).Length > 0
+                        rules.TryGetValue(WmiString(f["InstanceID"]), out rule)
+                        && WmiString(f["AppPath"]).Length > 0
                     )
                     {
-                        rule.Program = S(f["AppPath"]);
+                        rule.Program = WmiString(f["AppPath"]);
                     }
                 }
                 foreach (
@@ -205,11 +205,11 @@ namespace Garsania.Setup
                 {
                     FwRule rule;
                     if (
-                        rules.TryGetValue(S(f["InstanceID"]), out rule)
-                        && S(f["ServiceName"]).Length > 0
+                        rules.TryGetValue(WmiString(f["InstanceID"]), out rule)
+                        && WmiString(f["ServiceName"]).Length > 0
                     )
                     {
-                        rule.Service = S(f["ServiceName"]);
+                        rule.Service = WmiString(f["ServiceName"]);
                     }
                 }
 
@@ -223,8 +223,8 @@ namespace Garsania.Setup
                 {
                     // The text after the "\Container_" prefix is the key; a repeated description
                     // keeps the last compartment ID, and IDs of 0 or below are ignored.
-                    string desc = S(c["CompartmentDescription"]);
-                    int cid = I(c["CompartmentId"]);
+                    string desc = WmiString(c["CompartmentDescription"]);
+                    int cid = WmiInt(c["CompartmentId"]);
                     if (
                         cid > 0
                         && desc.StartsWith("\\Container_", StringComparison.OrdinalIgnoreCase)
@@ -336,7 +336,7 @@ namespace Garsania.Setup
                         )
                     )
                     {
-                        interfaces.Add(I(o["InterfaceIndex"]));
+                        interfaces.Add(WmiInt(o["InterfaceIndex"]));
                     }
                 }
                 foreach (
@@ -348,11 +348,11 @@ namespace Garsania.Setup
                 {
                     // Profiles accumulate as flags: one IP on two interfaces can yield e.g.
                     // Private | Domain.
-                    if (interfaces.Count > 0 && !interfaces.Contains(I(o["InterfaceIndex"])))
+                    if (interfaces.Count > 0 && !interfaces.Contains(WmiInt(o["InterfaceIndex"])))
                     {
                         continue;
                     }
-                    switch (I(o["NetworkCategory"]))
+                    switch (WmiInt(o["NetworkCategory"]))
                     {
                         // NetworkCategory: 0 public, 1 private, 2 domain; other values add
                         // nothing.

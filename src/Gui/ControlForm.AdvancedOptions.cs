@@ -566,16 +566,16 @@ namespace Garsania.Setup.Gui
         {
             PinInfo pin = res.Plan.Pin;
             string name = pin != null && pin.IsCoreHub ? "Core Hub" : pin != null ? pin.Service : t.Service;
-            string op = (t.Pin ? "Pinning " : "Updating ") + name;
+            string title = (t.Pin ? "Pinning " : "Updating ") + name;
             string sub = (t.Pin ? "Pinning " + name + " to " + (pin != null ? pin.Version : t.Version) : "Updating " + name + " to " + (pin != null ? pin.Version : t.Version)) + ". Keep this window open; " + (pin != null && pin.IsCoreHub ? "Core Hub restarts" : "only " + name + " restarts") + " when the new image is ready.";
             StepKind[] kinds = { StepKind.Plain, StepKind.Plain, StepKind.Bytes, StepKind.Services, StepKind.Verify };
             // Runs as an "update" kind, so the result and logs follow the update path and Try
             // again reuses the same resolution.
-            BeginOp("update", op, sub, "Updating", UpdateSteps.NewList(false), kinds, new[] { null, "Saving the compose file and .env" }, false, false, true, delegate (OpState ops)
+            BeginOp("update", title, sub, "Updating", UpdateSteps.NewList(false), kinds, new[] { null, "Saving the compose file and .env" }, false, false, true, delegate (OpState op)
                 {
                     Logger log = new Logger(UpdatePaths.UpdateLog, "iso");
                     UpdateOutcome o = UpdateFlow.Execute(new UpdateOptions { InstallFolder = _folder, Target = t, Acks = acks },
-                        ops.Sink, ops.Ctl, log, Platform.IsLinux ? (IUpdateHost)new LinuxHost() : new SystemUpdateHost(), new WebUpdateHttp(), res);
+                        op.Sink, op.Ctl, log, Platform.IsLinux ? (IUpdateHost)new LinuxHost() : new SystemUpdateHost(), new WebUpdateHttp(), res);
                     return ResultModel.FromUpdate(o, UpdatePaths.UpdateLog);
                 }, delegate { RunTargeted(t, res, acks); });
         }

@@ -580,7 +580,7 @@ namespace Garsania.Setup.Gui
             base.OnShown(e);
             // Preview windows only draw. No polling and no self-update check.
             if (_preview) return;
-            BringToFront2();
+            RestoreAndActivate();
             RefreshStatus();
             _statusTimer.Start();
             StartControlCheck();

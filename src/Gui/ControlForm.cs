@@ -1033,7 +1033,7 @@ namespace Garsania.Setup.Gui
         /// Restores a minimized window and forces it to the front. Any failure is ignored because
         /// this only affects where the window appears.
         /// </summary>
-        public void BringToFront2()
+        public void RestoreAndActivate()
         {
             try
             {

@@ -934,9 +934,9 @@ namespace Garsania.Setup.Gui {
                 dlg.Multiselect = false;
                 // The folder the dialog opens in is the one of the file being chosen. If that file
                 // is not set yet, the folder of the other file is used.
-                string current = kit ? _pkgPath : _kitPath;
+                string otherPath = kit ? _pkgPath : _kitPath;
                 try {
-                    string dir = Path.GetDirectoryName((kit ? _kitPath : _pkgPath).Length > 0 ? (kit ? _kitPath : _pkgPath) : current);
+                    string dir = Path.GetDirectoryName((kit ? _kitPath : _pkgPath).Length > 0 ? (kit ? _kitPath : _pkgPath) : otherPath);
                     if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir)) dlg.InitialDirectory = dir;
                 } catch { }
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
